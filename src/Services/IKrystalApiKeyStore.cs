@@ -1,0 +1,10 @@
+namespace LPGuardians.Services;
+
+public interface IKrystalApiKeyStore
+{
+    string? Load();
+    void Save(string apiKey);
+    void Delete();
+
+    bool HasStoredKey { get; }
+}

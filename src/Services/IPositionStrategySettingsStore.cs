@@ -1,0 +1,15 @@
+using LPGuardians.Models;
+
+namespace LPGuardians.Services;
+
+public interface IPositionStrategySettingsStore
+{
+    /// <summary>
+    /// Returns the stored settings for the position, or the given defaults when none exist.
+    /// </summary>
+    PositionStrategySettingsSnapshot GetOrCreate(
+        string positionId,
+        PositionStrategySettingsSnapshot defaults);
+
+    void Save(PositionStrategySettingsSnapshot settings);
+}

@@ -1,0 +1,7 @@
+namespace LPGuardians.Services;
+
+public enum LPGuardiansDataMode
+{
+    Demo,
+    ReadOnly
+}
