@@ -59,7 +59,7 @@ public static class AccumulationRangeOptimizer
             return Unavailable("Guardian attend un regime directionnel fiable avant d'optimiser une accumulation.");
         }
 
-        if (!guardianRange.HasProposedRange || guardianRange.PriceOrientation == MarketRegimePriceOrientation.Unknown)
+        if (!guardianRange.HasProposedRange || guardianRange.PriceOrientation == MarketPriceOrientation.Unknown)
         {
             return Unavailable("Orientation pool/marche insuffisamment fiable pour optimiser l'accumulation.");
         }

@@ -42,7 +42,7 @@ public static class FirstPositionRangeAdvisor
 
         // Below 60% confidence or without sufficient 7-day history, no range is proposed at all.
         if (!regime.IsAvailable ||
-            regime.Regime == MarketRegime.None ||
+            regime.Regime == MarketRegime.Unknown ||
             regime.ConfidenceScore < MinimumConfidence ||
             !regime.HasSufficient7dHistory)
         {

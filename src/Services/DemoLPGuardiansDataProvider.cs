@@ -176,7 +176,7 @@ public sealed class DemoLPGuardiansDataProvider : ILPGuardiansDataProvider
         var simulation = GetRebalancingSimulation();
         // Runs the real engine on the demo portfolio with no market data, so the first event's
         // title and score follow the engine's current rules rather than fixed text.
-        var currentDecision = _guardianEngine.Evaluate(portfolio, marketData: null);
+        var currentDecision = _guardianEngine.Evaluate(portfolio, rangeAnalysis: null);
         var transitionCost = string.Format(CultureInfo.InvariantCulture, "${0:N2}", simulation.EstimatedTransitionCost);
         // The sign is written separately and the amount made absolute, so -98.33 shows as
         // "-$98.33" instead of "$-98.33".

@@ -377,7 +377,7 @@ public sealed class HttpCommercialApiClient : ICommercialApiClient, IDisposable
             System.Net.HttpStatusCode.Unauthorized => "La demande commerciale n est pas autorisee.",
             System.Net.HttpStatusCode.Forbidden => "L acces au service commercial est refuse.",
             System.Net.HttpStatusCode.NotFound => "La ressource commerciale demandee est introuvable.",
-            System.Net.HttpStatusCode.TooManyRequests => "Le service commercial recoit trop de demandes. Reessayez plus tard.",
+            (System.Net.HttpStatusCode)429 => "Le service commercial recoit trop de demandes. Reessayez plus tard.",
             _ => $"Le serveur commercial a repondu avec le statut HTTP {(int)statusCode}."
         };
 

@@ -264,7 +264,7 @@ public sealed class KrakenMarketDataReadOnlySource : IMarketHistoryReadOnlySourc
         var normalized = symbol.Trim().ToUpperInvariant().Replace(" ", string.Empty);
         var pairParts = normalized.Split(
             '/',
-            StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            StringSplitOptions.RemoveEmptyEntries);
 
         foreach (var part in pairParts)
         {

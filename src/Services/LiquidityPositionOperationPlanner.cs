@@ -64,7 +64,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         var addLiquidityGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
             evaluatedSettings);
         operations.Add(Create(
-            LiquidityPositionOperationType.AddLiquidity,
+            LiquidityPositionOperationType.EnterLiquidityPosition,
             lp,
             t0,
             t1,
@@ -93,7 +93,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         // tokens, unlike a fresh entry which needs both.
         var increaseLiquidityAvailable = hasPosition && walletAvailable && (hasToken0InWallet || hasToken1InWallet);
         operations.Add(Create(
-            LiquidityPositionOperationType.IncreaseLiquidity,
+            LiquidityPositionOperationType.AddLiquidity,
             lp,
             t0,
             t1,
@@ -118,7 +118,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 ? Math.Round(position.PortfolioValue * demoPartialWithdrawPercent / 100m, 2)
                 : null;
         operations.Add(Create(
-            LiquidityPositionOperationType.DecreaseLiquidity,
+            LiquidityPositionOperationType.RemoveLiquidity,
             lp,
             t0,
             t1,
@@ -146,7 +146,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             evaluatedSettings,
             knownMinimumTransitionCostUsd: plannedSwapFeeUsd);
         operations.Add(Create(
-            LiquidityPositionOperationType.Rebalance,
+            LiquidityPositionOperationType.RebalanceLiquidityPosition,
             lp,
             t0,
             t1,
@@ -169,7 +169,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         // absent data and a zero balance get different messages.
         var hasCollectableFees = position.HasUnclaimedFeesData && position.UnclaimedFees > 0;
         operations.Add(Create(
-            LiquidityPositionOperationType.CollectFees,
+            LiquidityPositionOperationType.ClaimFees,
             lp,
             t0,
             t1,
@@ -189,7 +189,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 ? position.PortfolioValue
                 : null;
         operations.Add(Create(
-            LiquidityPositionOperationType.ClosePosition,
+            LiquidityPositionOperationType.ExitLiquidityPosition,
             lp,
             t0,
             t1,
@@ -205,7 +205,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
 
         // Both migrations are always unavailable and skip guardrail evaluation.
         operations.Add(Create(
-            LiquidityPositionOperationType.MigratePool,
+            LiquidityPositionOperationType.DepositToVault,
             lp,
             t0,
             t1,
@@ -214,7 +214,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
         operations.Add(Create(
-            LiquidityPositionOperationType.MigrateChain,
+            LiquidityPositionOperationType.WithdrawFromVault,
             lp,
             t0,
             t1,

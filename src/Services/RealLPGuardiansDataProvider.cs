@@ -235,7 +235,7 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
     {
         return _walletBalanceSource.GetBalancesAsync(
             chainId,
-            markPublicGasPriority: false,
+            includeDustTokens: false,
             cancellationToken);
     }
 

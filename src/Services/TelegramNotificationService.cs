@@ -60,7 +60,7 @@ public sealed class TelegramNotificationService
             return null;
         }
 
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
         using var json = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
 
         // The body must hold ok = true and an array in result; anything else is treated as no chat

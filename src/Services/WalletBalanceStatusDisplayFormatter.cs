@@ -40,7 +40,7 @@ public static class WalletBalanceStatusDisplayFormatter
 
         var state = status.Availability switch
         {
-            DataSourceAvailability.NotConnected => "Balances : deconnectees",
+            DataSourceAvailability.Disconnected => "Balances : deconnectees",
             DataSourceAvailability.Error => "Balances : erreur de lecture",
             _ => "Balances : indisponibles"
         };
