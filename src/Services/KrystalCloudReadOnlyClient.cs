@@ -9,7 +9,7 @@ namespace LPGuardians.Services;
 
 public sealed class KrystalCloudReadOnlyClient
 {
-    private const string BaseUrl = "https://cloud-api.krystal.app";
+    private static string BaseUrl => KrystalReadOnlyConfiguration.ApiUrl;
     private readonly KrystalReadOnlyConfiguration _configuration;
 
     public int ChainId => _configuration.ChainId;

@@ -6,6 +6,10 @@ namespace LPGuardians.Services;
 /// </summary>
 public sealed class KrystalReadOnlyConfiguration
 {
+    /// <summary>Adresse de Krystal Cloud (réglage LP_GUARDIANS_KRYSTAL_API_URL).</summary>
+    public static string ApiUrl =>
+        Environment.GetEnvironmentVariable("LP_GUARDIANS_KRYSTAL_API_URL") ?? "https://cloud-api.krystal.app";
+
     public string ApiKey { get; set; } = string.Empty;
 
     public string WalletAddress { get; set; } = string.Empty;

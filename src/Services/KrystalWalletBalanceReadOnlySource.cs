@@ -9,7 +9,7 @@ namespace LPGuardians.Services;
 /// <summary>Lecture MAINNET agrégée des soldes publics du wallet connu via Krystal Cloud.</summary>
 public sealed class KrystalWalletBalanceReadOnlySource : IWalletBalanceReadOnlySource
 {
-    private const string BaseUrl = "https://cloud-api.krystal.app";
+    private static string BaseUrl => KrystalReadOnlyConfiguration.ApiUrl;
     private static readonly HttpClient Http = CreateHttpClient();
     private readonly KrystalReadOnlyConfiguration _configuration;
     private long _statusRequestVersion;
