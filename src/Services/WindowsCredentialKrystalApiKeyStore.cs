@@ -12,9 +12,9 @@ namespace LPGuardians.Services;
 public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
 {
     private const string TargetName = "LPGuardians/KrystalApiKey";
-    private const uint CredTypeGeneric = 1;
-    private const uint CredPersistLocalMachine = 2;
-    private const int ErrorNotFound = 1168;
+    internal const uint CredTypeGeneric = 1;
+    internal const uint CredPersistLocalMachine = 2;
+    internal const int ErrorNotFound = 1168;
 
     /// <summary>
     /// Performs a full vault read on each access, and can throw on vault errors other than
@@ -118,28 +118,28 @@ public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
     }
 
     [DllImport("advapi32.dll", EntryPoint = "CredReadW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool CredRead(
+    internal static extern bool CredRead(
         string target,
         uint type,
         int reservedFlag,
         out IntPtr credentialPtr);
 
     [DllImport("advapi32.dll", EntryPoint = "CredWriteW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool CredWrite(
+    internal static extern bool CredWrite(
         ref CREDENTIAL credential,
         uint flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern bool CredDelete(
+    internal static extern bool CredDelete(
         string target,
         uint type,
         uint flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredFree")]
-    private static extern void CredFree(IntPtr credentialPtr);
+    internal static extern void CredFree(IntPtr credentialPtr);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct CREDENTIAL
+    internal struct CREDENTIAL
     {
         public uint Flags;
         public uint Type;
