@@ -11,9 +11,14 @@ namespace LPGuardians.Services;
 public sealed class DemoLPGuardiansDataProvider : ILPGuardiansDataProvider
 {
     private readonly GuardianEngine _guardianEngine = new();
+    private readonly IPositionStrategySettingsStore _positionSettingsStore;
 
-    public DemoLPGuardiansDataProvider()
+    /// <summary>
+    /// Without a store, the default per-position file is used, the one Program.cs gives Form1.
+    /// </summary>
+    public DemoLPGuardiansDataProvider(IPositionStrategySettingsStore? positionSettingsStore = null)
     {
+        _positionSettingsStore = positionSettingsStore ?? new JsonPositionStrategySettingsStore();
     }
 
     public string ProviderName => "Démonstration";
@@ -169,6 +174,8 @@ public sealed class DemoLPGuardiansDataProvider : ILPGuardiansDataProvider
         };
     }
 
+    public string? SavePositionStrategySettings(PositionStrategySettingsSnapshot settings) =>
+        PositionStrategySettingsSave.Save(_positionSettingsStore, GetPositionStrategySettingsSnapshot(), settings);
 
     public GuardianHistorySnapshot GetHistorySnapshot()
     {

@@ -18,14 +18,18 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
     private readonly ILiquidityPositionReadOnlySource _positionSource;
     private readonly IMarketDataReadOnlySource _marketSource;
     private readonly IWalletBalanceReadOnlySource _walletBalanceSource;
+    private readonly IPositionStrategySettingsStore _positionSettingsStore;
     private string? _activePositionKey;
 
     public RealLPGuardiansDataProvider(
         IWalletReadOnlySource walletSource,
         IWalletBalanceReadOnlySource walletBalanceSource,
         ILiquidityPositionReadOnlySource positionSource,
-        IMarketDataReadOnlySource marketSource)
+        IMarketDataReadOnlySource marketSource,
+        IPositionStrategySettingsStore? positionSettingsStore = null)
     {
+        // Without a store, the default per-position file is used, the one Program.cs gives Form1.
+        _positionSettingsStore = positionSettingsStore ?? new JsonPositionStrategySettingsStore();
         _walletSource = walletSource ?? throw new ArgumentNullException(nameof(walletSource));
         _walletBalanceSource = walletBalanceSource ?? throw new ArgumentNullException(nameof(walletBalanceSource));
         _positionSource = positionSource ?? throw new ArgumentNullException(nameof(positionSource));
@@ -162,6 +166,9 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
             SimulationOnly = true
         };
     }
+
+    public string? SavePositionStrategySettings(PositionStrategySettingsSnapshot settings) =>
+        PositionStrategySettingsSave.Save(_positionSettingsStore, GetPositionStrategySettingsSnapshot(), settings);
 
     public GuardianHistorySnapshot GetHistorySnapshot()
     {
