@@ -67,10 +67,33 @@ public partial class Form1 : Form
         };
         // Flag for the lazy chain load below; it is captured by the closures of this page.
         var supportedChainsLoaded = false;
-        // The chain list is fetched when the page becomes visible, not when it is built.
-        // VisibleChanged also fires on hide and on every later show, so the load routine has to
-        // tolerate repeated calls.
-        host.VisibleChanged += async (_, _) => await LoadSupportedChainsAsync();
+        // The chain list is fetched when the page is shown (its handle is created once it joins
+        // the window), not when it is built. VisibleChanged is not raised on that show under
+        // Mono, only on removal. A recreated handle calls again, so the load tolerates repeats.
+        host.HandleCreated += async (_, _) => await LoadSupportedChainsAsync();
+        async Task LoadSupportedChainsAsync()
+        {
+            // Loads once; a failed read keeps Base and lets a recreated handle retry. Chains
+            // already listed keep their item, so the selection never moves.
+            if (supportedChainsLoaded) return;
+            supportedChainsLoaded = true;
+            try
+            {
+                var chains = await _poolDiscoverySource.GetSupportedChainsAsync(CancellationToken.None);
+                if (network.IsDisposed) return;
+                foreach (var chain in chains)
+                {
+                    if (chain.ChainId <= 0 || string.IsNullOrWhiteSpace(chain.Name) || networkIds.ContainsValue(chain.ChainId)) continue;
+                    var name = networkIds.ContainsKey(chain.Name.Trim()) ? $"{chain.Name.Trim()} (chain {chain.ChainId})" : chain.Name.Trim();
+                    networkIds[name] = chain.ChainId;
+                    network.Items.Add(name);
+                }
+            }
+            catch
+            {
+                supportedChainsLoaded = false;
+            }
+        }
         var objective = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, FlatStyle = FlatStyle.Flat, Font = new WinFont("Segoe UI", 10.5F), Margin = new Padding(0, 8, 0, 8) };
         objective.Items.AddRange(["Je ne sais pas — Guardian me guide", "Générer des frais", "Accumuler un actif", "Rester équilibré"]);
         objective.SelectedIndex = 0;
@@ -79,6 +102,7 @@ public partial class Form1 : Form
         // objective. Reordering the objective items shifts this index.
         objective.SelectedIndexChanged += (_, _) => target.Enabled = objective.SelectedIndex == 2;
 
+        Label Label(string text) => new() { Text = text, Dock = DockStyle.Fill, ForeColor = TextMuted, Font = new WinFont("Segoe UI Semibold", 10.5F), TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
         form.Controls.Add(Label("Capital à analyser"), 0, 0); form.Controls.Add(capital, 1, 0);
         form.Controls.Add(Label("Réseau"), 0, 1); form.Controls.Add(network, 1, 1);
         form.Controls.Add(Label("Mon objectif principal"), 0, 2); form.Controls.Add(objective, 1, 2);
@@ -183,9 +207,14 @@ public partial class Form1 : Form
         detailLayout.Controls.Add(poolDetailBody, 0, 5);
         poolDetail.Controls.Add(detailLayout);
         resultLayout.Controls.Add(poolDetail, 0, 2);
-        // Counter for detail loads triggered by row selection; it starts at zero each time the
-        // page is built and belongs to this page instance through the closures below.
-        var poolDetailLoadVersion = 0;
+        // The search and detail code is shared with RenderSelectedPool; the view also holds the
+        // detail load counter of this page instance.
+        var poolView = new PoolSearchView(result, poolGrid, poolDetail, poolDetailTitle, poolDetailStatus, poolDetailScores, poolGuardianRange, poolEntryCosts, poolWalletBalances, poolDetailBody);
+        // Shown results are cleared; a search still running is dropped by its own context check.
+        void InvalidatePoolScan(string reason)
+        {
+            if (poolGrid.Visible || poolDetail.Visible) ClearPoolScan(poolView, reason);
+        }
 
         // Every input that shapes the ranking invalidates the current scan, so the grid never
         // shows pools ranked for a capital, network, objective or target the user has since
@@ -198,13 +227,13 @@ public partial class Form1 : Form
         target.TextChanged += (_, _) => InvalidatePoolScan("l'actif ciblé a été modifié après la recherche");
         // Selecting another row reloads the detail panel, which holds scores, range, entry costs
         // and wallet balances for that pool.
-        poolGrid.SelectionChanged += (_, _) => LoadSelectedPoolDetails();
+        poolGrid.SelectionChanged += async (_, _) => await ShowSelectedPoolDetailsAsync(poolView, capital.Value);
         rightPanel.Controls.Add(resultLayout);
         layout.Controls.Add(rightPanel, 0, 3);
 
         // The scan starts only on an explicit click; changing inputs never starts a search by
         // itself.
-        prepare.Click += async (_, _) => await FindPoolsAsync();
+        prepare.Click += async (_, _) => await SearchFirstPositionPoolsAsync(poolView, host, prepare, () => selectedChainId, objective, capital, target);
         return host;
     }
 
@@ -216,7 +245,7 @@ public partial class Form1 : Form
         // Invariant culture keeps the dollar amount grouped with commas and free of decimals
         // whatever the user's locale, so 1234567.89 shows as "$1,234,568". A French locale would
         // otherwise use spaces and a comma decimal separator.
-        return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"${value.Value:N0}");
+        return string.Format(System.Globalization.CultureInfo.InvariantCulture, "${0:N0}", value.Value);
     }
 
     private static string PoolGuardianStatusLabel(PoolGuardianVerdict verdict)
@@ -234,6 +263,6 @@ public partial class Form1 : Form
         // The three-part format gives positives an explicit plus sign, negatives a minus and zero
         // no sign, with at most two decimals: 3.456 shows as "+3.46%", -0.5 as "-0.5%", 0 as "0%".
         // A null value shows "n/d" rather than a number so missing data is not read as zero.
-        return value is null ? "n/d" : string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{value.Value:+0.##;-0.##;0.##}%");
+        return value is null ? "n/d" : string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:+0.##;-0.##;0.##}%", value.Value);
     }
 }

@@ -8,8 +8,6 @@ namespace LPGuardians;
 
 public partial class Form1 : Form
 {
-    private readonly ILiquidityPositionOperationQuoteReadOnlySource _operationQuoteSource;
-
     /// <summary>
     /// Shows a modal summary of a prepared operation after refreshing it with a read-only quote.
     /// The flow returns silently, without a dialog, whenever the context is stale or the calling

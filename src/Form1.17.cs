@@ -107,13 +107,13 @@ public partial class Form1
             : normalized;
     }
 
-    private async Task ActivateWalletProfileFromPageAsync(string profileId)
+    private async Task<bool> ActivateWalletProfileFromPageAsync(string profileId)
     {
         var settings = GlobalSettings;
-        if (!settings.ActivateWalletProfile(profileId)) return;
+        if (!settings.ActivateWalletProfile(profileId)) return false;
 
         var walletProfile = settings.GetActiveWalletProfile();
-        if (walletProfile is null || !walletProfile.HasValidAddress) return;
+        if (walletProfile is null || !walletProfile.HasValidAddress) return false;
 
         // The timer is stopped and the gate held so no scheduled sync runs while the wallet and
         // chain are half switched.
@@ -149,6 +149,8 @@ public partial class Form1
             BuildUi();
             ShowPage("wallet");
         }
+
+        return true;
     }
 
     private static readonly TimeSpan WalletBalanceUiReuseWindow = TimeSpan.FromSeconds(15);
@@ -159,6 +161,14 @@ public partial class Form1
 
     private bool CouldStillBeCurrent(ref ApprovalFollowUp context)
         => PositionSelectionContinuationPolicy.IsStillCurrent(context.operation.PositionKey, _dataProvider.ActivePositionKey);
+
+    private bool IsSamePositionOperationContext(LiquidityPositionOperationSnapshot operation)
+    {
+        var context = new ApprovalFollowUp(operation);
+        return CouldStillBeCurrent(ref context);
+    }
+
+    private record struct ApprovalFollowUp(LiquidityPositionOperationSnapshot operation);
 
     private sealed class PositionSelectorItem
     {
@@ -172,5 +182,10 @@ public partial class Form1
     private sealed class WalletPagePanel : Panel
     {
         public Func<Task>? LoadBalanceStatusAsync { get; set; }
+
+        // ShowPage and BuildUi detach the previous page from the form.
+        public bool IsCurrentPage() => !IsDisposed && FindForm() is not null;
+
+        public Task LoadBalancesAsync() => LoadBalanceStatusAsync?.Invoke() ?? Task.CompletedTask;
     }
 }

@@ -490,6 +490,9 @@ namespace LPGuardians
         private readonly SemaphoreSlim _refreshGate = new SemaphoreSlim(1, 1);
         private readonly KrystalSwapRateObservationReadOnlyService _swapObservationService = new KrystalSwapRateObservationReadOnlyService();
         private string _commercialInvoiceMessage = string.Empty;
+        private readonly Presentation.KrystalReadOnlyBalanceService _krystalBalanceService;
+        private readonly Presentation.AppPreferences _appPreferences;
+        private readonly Presentation.ManualWalletOnboardingService _manualWalletOnboardingService;
 
         public Form1(
             ILPGuardiansDataProvider dataProvider,
@@ -522,6 +525,20 @@ namespace LPGuardians
             // recording below, since HasCommercialProductAccess is read immediately afterwards.
             LoadVerifiedCommercialLicenseFromCache();
             _operationPlanner = new LiquidityPositionOperationPlanner();
+            _appPreferences = new Presentation.AppPreferences();
+            // The wallet page's balance line reuses the recent balance cache for the configured
+            // wallet, else reads fresh balances and caches them.
+            _krystalBalanceService = new Presentation.KrystalReadOnlyBalanceService(
+                () => TryGetRecentWalletBalanceSnapshot(_krystalConfiguration.ChainId, _krystalConfiguration.WalletAddress, out var recent) ? recent : null,
+                async cancellationToken =>
+                {
+                    var address = _krystalConfiguration.WalletAddress;
+                    var fresh = await _dataProvider.GetWalletBalancesAsync(_krystalConfiguration.ChainId, cancellationToken);
+                    if (fresh is { IsAvailable: true }) RememberWalletBalanceSnapshot(fresh, address);
+                    return fresh;
+                });
+            _manualWalletOnboardingService = new Presentation.ManualWalletOnboardingService(
+                _ => ShowWalletSelectorDialog(), () => _krystalConfiguration.HasWalletAddress);
             InitializeComponent();
             // Observations and simulations are recorded at startup only when the product is
             // unlocked; without access nothing is written to local history.

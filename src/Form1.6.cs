@@ -142,8 +142,8 @@ namespace LPGuardians
                 : "Lecture Guardian\n\nLa comparaison HODL n'est pas encore disponible avec les données réelles actuelles. LP Guardians n'affiche donc aucune estimation HODL artificielle.\n\n" + pnlExplanation + "\n\nLa décision Guardian utilise uniquement les données réellement disponibles : range, frais et PnL de la position.";
             // The reading text can be longer than its row, so it sits in a scrolling host. Its
             // label is AutoSize and is kept to the host width by ResizeAnalysisReadingLabel.
-            analysisReadingHost = new Panel { Dock = DockStyle.Fill, BackColor = Panel, AutoScroll = true, Margin = new Padding(0), Padding = new Padding(0) };
-            analysisReadingLabel = new Label
+            var analysisReadingHost = new Panel { Dock = DockStyle.Fill, BackColor = Panel, AutoScroll = true, Margin = new Padding(0), Padding = new Padding(0) };
+            var analysisReadingLabel = new Label
             {
                 Text = analysisReadingText,
                 AutoSize = true,
@@ -155,6 +155,10 @@ namespace LPGuardians
             analysisReadingHost.Controls.Add(analysisReadingLabel);
             // Called once right away because Resize may not fire before the first layout.
             ResizeAnalysisReadingLabel();
+            // Wraps the label at the host width, less a vertical scroll bar, so only vertical
+            // scrolling is ever needed.
+            void ResizeAnalysisReadingLabel()
+                => analysisReadingLabel.MaximumSize = new Size(Math.Max(1, analysisReadingHost.ClientSize.Width - SystemInformation.VerticalScrollBarWidth), 0);
             compareContent.Controls.Add(analysisReadingHost, 0, 3);
             comparePanel.Controls.Add(compareContent);
             analysesMain.Controls.Add(comparePanel, 0, 0);

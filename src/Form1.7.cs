@@ -204,12 +204,12 @@ public partial class Form1 : Form
                 currentScoreText,
                 !decision.HasSufficientData
                     ? "Données de range insuffisantes"
-                    : decision.RiskLevel == RiskLevel.Low
+                    : decision.RiskLevel == GuardianRiskLevel.Low
                         ? "Position stable"
                         : "Position à surveiller",
                 !decision.HasSufficientData
                     ? TextMuted
-                    : decision.RiskLevel == RiskLevel.Low
+                    : decision.RiskLevel == GuardianRiskLevel.Low
                         ? Accent
                         : Warning,
                 24f),
@@ -560,7 +560,7 @@ public partial class Form1 : Form
                 Dock = DockStyle.Fill,
                 ForeColor = !decision.HasSufficientData
                     ? TextMuted
-                    : decision.RiskLevel == RiskLevel.Low
+                    : decision.RiskLevel == GuardianRiskLevel.Low
                         ? Accent
                         : Warning,
                 TextAlign = ContentAlignment.MiddleLeft,
@@ -587,10 +587,10 @@ public partial class Form1 : Form
             2);
 
         // The minimum transition-cost breakdown is built only when an accumulation target exists
-        // and the simulator picked a candidate. The third argument is the lower-to-upper distance
+        // and the optimizer picked a candidate. The third argument is the lower-to-upper distance
         // ratio of that candidate. For example, -4% / +6% passes about 0.667.
         var minimumTransitionCostDetail = positionSettings.HasAccumulationTarget
-            ? accumulationSimulation.Candidate is { } selectedCandidate
+            ? accumulationOptimization.BestCandidate is { } selectedCandidate
                 ? LPGuardians.Engine.AccumulationRangeViabilityEvaluator
                     .BuildMinimumTransitionCostDetail(
                         selectedCandidate.Simulation,

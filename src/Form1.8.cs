@@ -104,7 +104,8 @@ namespace LPGuardians
             list.Controls.Add(new Label { Text = "Activité récente", Dock = DockStyle.Fill, ForeColor = TextMain, Font = new Font("Segoe UI Semibold", 15f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft }, 0, 0);
             if (!snapshot.HasHistoryData)
             {
-                list.Controls.Add(new Label
+                // The message takes the five event rows under the title.
+                var unavailableLabel = new Label
                 {
                     Text = $"Historique reel indisponible.\n{isUnavailable}\n\nLP Guardians ne transforme pas cette absence de source en zero evenement observe.",
                     Dock = DockStyle.Fill,
@@ -112,7 +113,9 @@ namespace LPGuardians
                     ForeColor = TextMuted,
                     Font = new Font("Segoe UI", 10.5f),
                     Padding = new Padding(4, 12, 4, 12)
-                }, 0, 0);
+                };
+                list.Controls.Add(unavailableLabel, 0, 1);
+                list.SetRowSpan(unavailableLabel, 5);
             }
 
             // At most five recent events are shown. They fill rows 1 to 5, and row 0 keeps the
@@ -363,7 +366,7 @@ namespace LPGuardians
 
                     RunTrackedUiTask("Activation d’un compte wallet", async () =>
                     {
-                        var switched = await TrySwitchActiveWalletProfileAsync(profileId).ConfigureAwait(true);
+                        var switched = await ActivateWalletProfileFromPageAsync(profileId).ConfigureAwait(true);
                         if (!switched)
                         {
                             // If the switch failed, the selector is set back to the profile that
@@ -384,7 +387,6 @@ namespace LPGuardians
                         _appPreferences.MarkServiceFallback(
                             KrystalReadOnlyBalanceService.ProviderKey,
                             DateTimeOffset.MinValue);
-                        page.EnsureFastStart();
                         if (page.IsCurrentPage())
                         {
                             _ = page.LoadBalancesAsync();
@@ -524,6 +526,22 @@ namespace LPGuardians
             }
 
             return page;
+        }
+
+        /// <summary>
+        /// Runs a UI task while AppUiTaskCoordinator reports it, and shows its failure instead of
+        /// losing it.
+        /// </summary>
+        private async void RunTrackedUiTask(string description, Func<Task> task)
+        {
+            try
+            {
+                await AppUiTaskCoordinator.RunAsync(task).ConfigureAwait(true);
+            }
+            catch (Exception ex)
+            {
+                if (!IsDisposed) MessageBox.Show(this, $"{description} impossible : {ex.Message}", "LP Guardians", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
     }
 }

@@ -32,6 +32,9 @@ public partial class Form1 : Form
         dialog.ShowInTaskbar = false;
 
         string? selectedWalletName = null;
+        // A chosen card records its wallet name and closes the dialog with OK.
+        Control CreateWalletCard(string name, string logoFileName, bool available, string badgeText)
+            => WalletCard(name, badgeText, available, available ? Accent : TextMuted, logoFileName, (_, _) => { selectedWalletName = name; dialog.DialogResult = DialogResult.OK; });
 
         TableLayoutPanel root = new();
         root.Dock = DockStyle.Fill;
@@ -178,10 +181,10 @@ public partial class Form1 : Form
         grid.Controls.Add(CreateWalletCard("Ajouter un wallet", "", true, "AJOUTER UN WALLET"), 1, 3);
 
         // Settings open only when the dialog closes with OK and a non-blank wallet name was
-        // recorded. Closing or cancelling does nothing.
+        // recorded, then the wallet page is rebuilt. Closing or cancelling does nothing.
         if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(selectedWalletName))
         {
-            ShowGlobalSettingsEditor(selectedWalletName);
+            ShowWalletConnectionMessage(selectedWalletName!);
         }
     }
 
@@ -241,6 +244,9 @@ public partial class Form1 : Form
     }
 
     private void AddWalletCard(TableLayoutPanel host, int column, int row, string name, string badgeText, bool available, Color accent, string logoFileName)
+        => host.Controls.Add(WalletCard(name, badgeText, available, accent, logoFileName, (_, _) => ShowWalletConnectionMessage(name)), column, row);
+
+    private Control WalletCard(string name, string badgeText, bool available, Color accent, string logoFileName, EventHandler openSettings)
     {
         // Unavailable cards use a plain CardPanel, keep the default cursor and never get a click
         // handler, so they cannot open settings.
@@ -326,7 +332,6 @@ public partial class Form1 : Form
         {
             // Child controls receive their own clicks and do not pass them to the card, so the
             // same handler is attached to the card, its labels and each control inside logoHost.
-            EventHandler openSettings = (_, _) => ShowWalletConnectionMessage(name);
             card.Click += openSettings;
             logoHost.Click += openSettings;
             title.Click += openSettings;
@@ -339,7 +344,7 @@ public partial class Form1 : Form
             }
         }
 
-        host.Controls.Add(card, column, row);
+        return card;
     }
 
     private void ShowWalletConnectionMessage(string walletName)
