@@ -126,7 +126,7 @@ public partial class Form1 : Form
         };
         // En attendant la réponse API, on affiche uniquement le réseau enregistré
         // pour éviter toute faute de frappe ou fausse impression de réseau natif.
-        var initialNetworkLabel = selectedWalletChainId == 8453 ? "Base" : $"Réseau configuré (chain {selectedWalletChainId})";
+        var initialNetworkLabel = GetMonitoredNetworkLabel(selectedWalletChainId);
         // The combo holds exactly one entry at this point, so SelectedIndex 0 is always valid and
         // the id map holds one matching key.
         walletNetwork.Items.Add(initialNetworkLabel);
@@ -145,12 +145,12 @@ public partial class Form1 : Form
         // request runs.
         dialog.Shown += async (_, _) =>
         {
-            await LoadGlobalWalletNetworksAsync();
+            await LoadWalletNetworksAsync(dialog, walletNetwork, walletNetworkIds);
         };
-        walletAddress.TextChanged += (_, _) => RefreshWalletStatus();
+        walletAddress.TextChanged += (_, _) => UpdateWalletStatus(walletAddress, walletStatus);
         var verify = new Button { Text = "Vérifier l’adresse publique", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Margin = new(0, 10, 0, 4), Cursor = Cursors.Hand };
         verify.FlatAppearance.BorderSize = 0;
-        verify.Click += async (_, _) => await VerifyGlobalWalletAddressAsync();
+        verify.Click += (_, _) => VerifyWalletAddress(dialog, walletAddress);
         walletLayout.Controls.Add(verify);
         content.Controls.Add(walletPanel);
 
@@ -170,7 +170,7 @@ public partial class Form1 : Form
         var krystalButtons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, BackColor = Panel, Margin = new(0,4,0,0) };
         var testKrystalKey = new Button { Text = "Tester la liaison Krystal", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
         testKrystalKey.FlatAppearance.BorderSize = 0;
-        testKrystalKey.Click += async (_, _) => await TestKrystalConnectionAsync();
+        testKrystalKey.Click += async (_, _) => await TestKrystalConnectionAsync(dialog, krystalApiKey, removeKrystalApiKey, krystalStatus, testKrystalKey, walletAddress.Text, selectedWalletChainId);
         krystalButtons.Controls.Add(testKrystalKey);
         var clearKey = new Button { Text = "Supprimer la clé enregistrée", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Warning, Cursor = Cursors.Hand };
         clearKey.FlatAppearance.BorderSize = 0;
@@ -194,10 +194,10 @@ public partial class Form1 : Form
         var telegramBotToken = new TextBox { Dock = DockStyle.Fill, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = true, PlaceholderText = _telegramBotTokenStore.HasStoredKey ? "Token deja enregistre" : "Token du bot Telegram" };
         AddGlobalTextRow(telegramLayout, 3, "Token du bot", telegramBotToken);
         var telegramDetect = new Button { Text = "Detecter mon Chat ID", Width = 160, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
-        telegramDetect.Click += async (_, _) => await DetectTelegramChatIdAsync();
+        telegramDetect.Click += async (_, _) => await DetectTelegramChatIdAsync(dialog, telegramBotToken, telegramChatId);
         telegramLayout.Controls.Add(telegramDetect, 0, 4);
         var telegramTest = new Button { Text = "Tester Telegram", Width = 140, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
-        telegramTest.Click += async (_, _) => await TestTelegramAsync();
+        telegramTest.Click += async (_, _) => await TestTelegramAsync(dialog, telegramBotToken, telegramChatId);
         telegramLayout.Controls.Add(telegramTest, 1, 4);
         content.Controls.Add(telegramPanel);
 
@@ -215,12 +215,15 @@ public partial class Form1 : Form
         // RefreshAutomationFieldsVisibility.
         var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
-        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
-        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
         var marketConfidence = new NumericUpDown { Minimum = 60, Maximum = 95, Value = Math.Clamp(settings.MinimumMarketRegimeConfidence, 60, 95), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         // Clamped to 0.5..25 before the decimal cast for the same range reason; the up/down step
         // is 0.5.
         var marketRangeChange = new NumericUpDown { Minimum = .5M, Maximum = 25M, DecimalPlaces = 2, Increment = .5M, Value = (decimal)Math.Clamp(settings.MinimumMarketRangeChangePercent, .5, 25), Width = 90, BackColor = Panel2, ForeColor = TextMain };
+        // The market thresholds only apply while the market-range adjustment is on.
+        void RefreshAutomationFieldsVisibility() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
+        RefreshAutomationFieldsVisibility();
+        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
+        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
         // Always checked and disabled, so every value read from it at save is true.
         var holidaySimulationOnly = new CheckBox { Text = "Simulation uniquement - aucune transaction reelle", Checked = true, AutoSize = true, ForeColor = TextMuted, BackColor = Panel, Enabled = false };
         automationLayout.Controls.Add(autoRebalance, 0, 3); automationLayout.SetColumnSpan(autoRebalance, 2);
@@ -261,14 +264,13 @@ public partial class Form1 : Form
             editingWalletProfile = null;
             var allowHolidayAutomation = true;
             settings.WalletAddress = walletAddress.Text.Trim();
-            settings.WalletLabel = walletProfileName.Text.Trim();
             settings.WalletSyncEnabled = syncEnabled.Checked;
             settings.WalletSyncIntervalMinutes = (int)syncInterval.Value;
             // allowHolidayAutomation is always true here, so this equals autoRebalance.Checked.
             settings.AutoRebalanceEnabled = allowHolidayAutomation && autoRebalance.Checked;
             settings.AutoMarketRangeAdjustmentEnabled = autoMarketRange.Checked;
             // holidaySimulationOnly is always checked, so this equals autoMarketRange.Checked.
-            settings.AdaptiveMarketRangeSimulationOnly = autoMarketRange.Checked && holidaySimulationOnly.Checked;
+            settings.AutoMarketRangeSimulationOnly = autoMarketRange.Checked && holidaySimulationOnly.Checked;
             settings.MinimumMarketRegimeConfidence = (int)marketConfidence.Value;
             settings.MinimumMarketRangeChangePercent = (double)marketRangeChange.Value;
             settings.TelegramNotificationsEnabled = telegramEnabled.Checked;
@@ -337,10 +339,11 @@ public partial class Form1 : Form
                 // The key is deleted from the Windows credential store at save, not at the click,
                 // so Annuler keeps it.
                 _krystalApiKeyStore.Delete();
-                settings.KrystalApiKeyStored = false;
             }
+            // The name goes to the active wallet profile, which holds the address saved above.
+            if (settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
             // Closes only after a save with no error; a failed Save leaves the dialog open.
-            _globalSettingsStore.Save(settings); UpdateGlobalWalletStatusLabel(); Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
+            _globalSettingsStore.Save(settings); UpdateWalletStatus(walletAddress, walletStatus); Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
         };
         var cancel = new Button { Text = "Annuler", Width = 100, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain };
         cancel.FlatAppearance.BorderSize = 0; cancel.Click += (_, _) => dialog.Close();
@@ -365,6 +368,12 @@ public partial class Form1 : Form
                 }
             };
         }
+
+        static void Log(string message) => System.Diagnostics.Trace.WriteLine(message);
+        // Depth-first search of a label by its text, in the given control and its children.
+        static Label? FindLabelContaining(Control parent, string text)
+            => parent.Controls.OfType<Label>().FirstOrDefault(label => label.Text.Contains(text))
+                ?? parent.Controls.Cast<Control>().Select(child => FindLabelContaining(child, text)).FirstOrDefault(label => label is not null);
 
         // Modal, with this form as owner; the using declaration disposes the dialog when the
         // method returns.

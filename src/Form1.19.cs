@@ -19,14 +19,14 @@ public partial class Form1 : Form
     {
         // Token symbols are captured once here so the combo items and the symbols written back on
         // save come from the same loaded snapshot.
-        var current = _positionSettingsStore.Load();
+        var current = CurrentPositionStrategySettings;
         string token0Symbol = current.Token0Symbol;
         string token1Symbol = current.Token1Symbol;
         using var dialog = new Form
         {
             Text = "LP Guardians - Stratégie",
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false,
@@ -36,15 +36,15 @@ public partial class Form1 : Form
 
         var scroll = new Panel{Dock=DockStyle.Fill,AutoScroll=true,BackColor=Bg,Padding=new Padding(12)};
         var card = new Panel { Size = new Size(590,440), Location = new Point(18,14), BackColor = Bg, BorderStyle = BorderStyle.FixedSingle };
-        card.Controls.Add(new Label { Text="Objectif principal de ce Guardian", Font=new Font(Control.DefaultFont.FontFamily,13,FontStyle.Bold), ForeColor=Text, BackColor=Bg, Location=new Point(18,18), AutoSize=true });
+        card.Controls.Add(new Label { Text="Objectif principal de ce Guardian", Font=new Font(Control.DefaultFont.FontFamily,13,FontStyle.Bold), ForeColor=TextMain, BackColor=Bg, Location=new Point(18,18), AutoSize=true });
 
-        var strategyGoal = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 49), Width = 318 };
+        var strategyGoal = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 49), Width = 318 };
         strategyGoal.Items.AddRange(new object[] { "Maximiser les frais", "Accumuler un token", "Rester équilibré" });
         // Maps the stored goal to the combo order below; any goal other than the two named ones
         // falls back to index 0 (maximise fees).
         strategyGoal.SelectedIndex = current.StrategyGoal == PositionStrategyGoal.AccumulateToken ? 1 : current.StrategyGoal == PositionStrategyGoal.BalancedExposure ? 2 : 0;
 
-        var accumulationToken = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 79), Width = 318, Enabled = current.StrategyGoal == PositionStrategyGoal.AccumulateToken };
+        var accumulationToken = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 79), Width = 318, Enabled = current.StrategyGoal == PositionStrategyGoal.AccumulateToken };
         accumulationToken.Items.AddRange(new object[] { token0Symbol, token1Symbol });
         // Only an exact case-insensitive match on token1 selects index 1; an empty or unknown
         // symbol selects token0.
@@ -54,7 +54,7 @@ public partial class Form1 : Form
         void UpdateAccumulationTokenEnabled() => accumulationToken.Enabled = strategyGoal.SelectedIndex == 1;
         strategyGoal.SelectedIndexChanged += (_, _) => UpdateAccumulationTokenEnabled();
 
-        var feeTargetToken = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 109), Width = 318 };
+        var feeTargetToken = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 109), Width = 318 };
         feeTargetToken.Items.AddRange(new object[] { "Aucune préférence", token0Symbol, token1Symbol });
         // Index 0 means no preference; a stored symbol matching neither token falls back to it and
         // is saved back as an empty string.
@@ -62,8 +62,8 @@ public partial class Form1 : Form
 
         // NumericUpDown throws ArgumentOutOfRangeException when Value is set outside
         // Minimum..Maximum, so stored percentages must already lie within 0..100.
-        var token0Allocation = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 100, Value = current.TargetToken0AllocationPercent, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 139), Width = 90 };
-        var token1Allocation = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 100, Value = current.TargetToken1AllocationPercent, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 169), Width = 90 };
+        var token0Allocation = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 100, Value = current.TargetToken0AllocationPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 139), Width = 90 };
+        var token1Allocation = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 100, Value = current.TargetToken1AllocationPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 169), Width = 90 };
         // Keeps the two targets summing to 100 when token0 changes, e.g. 70 gives 30. Editing
         // token1 directly does not update token0, so the saved pair can differ from 100.
         token0Allocation.ValueChanged += (_, _) =>
@@ -72,8 +72,8 @@ public partial class Form1 : Form
             token1Allocation.Value = Math.Clamp(value, token1Allocation.Minimum, token1Allocation.Maximum);
         };
 
-        var rangeWidth = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 80, Value = current.TargetRangeWidthPercent, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 199), Width = 120};
-        var alertThreshold = new NumericUpDown { DecimalPlaces = 0, Minimum = 10, Maximum = 100, Value = current.RangeAlertThresholdPercent, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 229), Width = 90};
+        var rangeWidth = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 80, Value = current.TargetRangeWidthPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 199), Width = 120};
+        var alertThreshold = new NumericUpDown { DecimalPlaces = 0, Minimum = 10, Maximum = 100, Value = current.RangeAlertThresholdPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 229), Width = 90};
         card.Controls.Add(FieldLabel("Objectif", 54)); card.Controls.Add(strategyGoal);
         card.Controls.Add(FieldLabel("Token à accumuler", 84)); card.Controls.Add(accumulationToken);
         card.Controls.Add(FieldLabel("Token préféré pour frais/retraits", 114)); card.Controls.Add(feeTargetToken);
@@ -84,13 +84,13 @@ public partial class Form1 : Form
 
         // Stored delays are turned into whole hours with the given default; the result must still
         // lie within this control's 6..168 range or setting Value throws.
-        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = NuinHours(current.SafetyDelay, 24), BackColor = Panel2, ForeColor = Text, Location = new Point(238, 259), Width = 120 };
-        var rebalanceCheck = new CheckBox { Text = "Autoriser Guardian à recentrer le range (simulation)", Checked = current.RebalanceWhenOutOfRange, BackColor = Bg, ForeColor = Text, Location = new Point(18, 292), Width = 500};
+        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = NuinHours(current.SafetyDelay, 24), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 259), Width = 120 };
+        var rebalanceCheck = new CheckBox { Text = "Autoriser Guardian à recentrer le range (simulation)", Checked = current.RebalanceWhenOutOfRange, BackColor = Bg, ForeColor = TextMain, Location = new Point(18, 292), Width = 500};
         // Same conversion for the out-of-range confirmation delay, with a default of 15 and an
         // allowed range of 5..120 hours.
-        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = NuinHours(current.OutOfRangeConfirmationDelay, 15), BackColor = Panel2, ForeColor = Text, Location = new Point(238, 322), Width = 120};
-        var maxCost = new NumericUpDown { DecimalPlaces = 2, Minimum = 0, Maximum = 100000, Value = current.MaxEstimatedTransitionCostUsd, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 352), Width = 120};
-        var maxSlippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0, Maximum = 5, Value = current.MaxSlippagePercent, BackColor = Panel2, ForeColor = Text, Location = new Point(238, 382), Width = 120};
+        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = NuinHours(current.OutOfRangeConfirmationDelay, 15), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 322), Width = 120};
+        var maxCost = new NumericUpDown { DecimalPlaces = 2, Minimum = 0, Maximum = 100000, Value = current.MaxEstimatedTransitionCostUsd, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 352), Width = 120};
+        var maxSlippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0, Maximum = 5, Value = current.MaxSlippagePercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 382), Width = 120};
         card.Controls.Add(FieldLabel("Délai avant de penser au prochain repositionnement (h)", 264)); card.Controls.Add(safetyDelayHours);
         card.Controls.Add(rebalanceCheck);
         card.Controls.Add(FieldLabel("Hors range depuis au moins (h)", 327)); card.Controls.Add(confirmationDelayHours);
@@ -183,7 +183,7 @@ public partial class Form1 : Form
         {
             Text = "LP Guardians - Configuration",
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             StartPosition = FormStartPosition.CenterParent,
             FormBorderStyle = FormBorderStyle.FixedDialog,
             MaximizeBox = false,
@@ -199,7 +199,7 @@ public partial class Form1 : Form
             Text = "Notifications Telegram",
             Checked = settings.TelegramNotificationsEnabled,
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(18, 18),
             Width = 500
         };
@@ -210,7 +210,7 @@ public partial class Form1 : Form
         {
             PasswordChar = '*',
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(338, 42),
             Width = 220
         };
@@ -219,7 +219,7 @@ public partial class Form1 : Form
         {
             Text = settings.TelegramChatId,
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(338, 71),
             Width = 220
         };
@@ -228,7 +228,7 @@ public partial class Form1 : Form
         {
             Text = "Détecter",
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             FlatStyle = FlatStyle.Flat,
             Location = new Point(338, 100),
             Width = 95
@@ -239,7 +239,7 @@ public partial class Form1 : Form
         {
             Text = "Tester",
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             FlatStyle = FlatStyle.Flat,
             Location = new Point(463, 100),
             Width = 95
@@ -251,7 +251,7 @@ public partial class Form1 : Form
         card.Controls.Add(FieldLabel("Chat ID", 74)); card.Controls.Add(telegramChatId);
         card.Controls.Add(FieldLabel("Connexion Telegram", 103)); card.Controls.Add(detectTelegramChatId); card.Controls.Add(testTelegram);
 
-        var confirmation = new CheckBox { Text = "Confirmation obligatoire avant action future", BackColor = Bg, Checked = settings.RequireOutOfRangeConfirmation, ForeColor = Text, Location = new Point(18,137), Width=520};
+        var confirmation = new CheckBox { Text = "Confirmation obligatoire avant action future", BackColor = Bg, Checked = settings.RequireOutOfRangeConfirmation, ForeColor = TextMain, Location = new Point(18,137), Width=520};
         card.Controls.Add(confirmation);
 
         var walletSyncGroup = new GroupBox
@@ -268,7 +268,7 @@ public partial class Form1 : Form
         {
             Text = settings.BetaTesterId,
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(210, 23),
             Width = 315,
         };
@@ -281,7 +281,7 @@ public partial class Form1 : Form
             Text = editingWalletProfile?.Name ?? string.Empty,
             MaxLength = GuardianWalletProfile.MaximumNameLength,
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(210, 52),
             Width = 315
         };
@@ -290,7 +290,7 @@ public partial class Form1 : Form
         {
             Text = editingWalletProfile?.Address ?? string.Empty,
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(210, 81),
             Width = 315,
         };
@@ -302,7 +302,7 @@ public partial class Form1 : Form
         {
             Text = GetMonitoredNetworkLabel(selectedWalletChainId),
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             FlatStyle = FlatStyle.Flat,
             Location = new Point(210, 110),
             Width = 315,
@@ -339,7 +339,7 @@ public partial class Form1 : Form
             Text = "Synchroniser automatiquement le wallet",
             Checked = settings.WalletSyncEnabled,
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(18, 332),
             Width = 520
         };
@@ -352,7 +352,7 @@ public partial class Form1 : Form
             Maximum = 1440,
             Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 1, 1440),
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(338, 359),
             Width = 220
         };
@@ -366,7 +366,7 @@ public partial class Form1 : Form
         {
             Text = "Source de données Krystal",
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             FlatStyle = FlatStyle.Flat,
             Location = new Point(18, 752),
             Width = 220
@@ -379,7 +379,7 @@ public partial class Form1 : Form
             Text = "Activer le mode vacances (simulation)",
             Checked = settings.AutoRebalanceEnabled,
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(18, 395),
             Width = 320
         };
@@ -392,7 +392,7 @@ public partial class Form1 : Form
             Text = "Activer le range marche auto (simulation)",
             Checked = settings.AutoMarketRangeAdjustmentEnabled,
             BackColor = Bg,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(18, 420),
             Width = 320
         };
@@ -407,7 +407,7 @@ public partial class Form1 : Form
             Maximum = 100,
             Value = settings.MinimumMarketRegimeConfidence,
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(338, 452),
             Width = 220
         };
@@ -421,7 +421,7 @@ public partial class Form1 : Form
             Maximum = 50,
             Value = Convert.ToDecimal(settings.MinimumMarketRangeChangePercent),
             BackColor = Panel2,
-            ForeColor = Text,
+            ForeColor = TextMain,
             Location = new Point(338, 482),
             Width = 220
         };
@@ -430,23 +430,23 @@ public partial class Form1 : Form
 
         // These casts and the Math.Min on delay only protect the upper bound; a stored value below
         // a control's Minimum, such as a score under 50, still throws when Value is set.
-        var score = new NumericUpDown { DecimalPlaces = 0, Minimum = 50, Maximum = 100, Value = (decimal)settings.MinimumGuardianScore, BackColor = Panel2, ForeColor = Text, Location = new Point(338, 512), Width = 220 };
-        var cost = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 1000000, Value = (decimal)settings.MaximumTransitionCostUsd, BackColor = Panel2, ForeColor = Text, Location = new Point(338, 542), Width = 220 };
-        var delay = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 168, Value = Math.Min(168, settings.SafetyDelayHours), BackColor = Panel2, ForeColor = Text, Location = new Point(338, 572), Width = 220 };
-        var slippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 10, Value = (decimal)settings.MaximumSlippagePercent, BackColor = Panel2, ForeColor = Text, Location = new Point(338, 602), Width = 220 };
+        var score = new NumericUpDown { DecimalPlaces = 0, Minimum = 50, Maximum = 100, Value = (decimal)settings.MinimumGuardianScore, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 512), Width = 220 };
+        var cost = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 1000000, Value = (decimal)settings.MaximumTransitionCostUsd, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 542), Width = 220 };
+        var delay = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 168, Value = Math.Min(168, settings.SafetyDelayHours), BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 572), Width = 220 };
+        var slippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 10, Value = (decimal)settings.MaximumSlippagePercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 602), Width = 220 };
         card.Controls.Add(FieldLabel("Score Guardian minimal (%)", 515)); card.Controls.Add(score);
         card.Controls.Add(FieldLabel("Coût transition max (USD)", 545)); card.Controls.Add(cost);
         card.Controls.Add(FieldLabel("Délai de sécurité (h)", 575)); card.Controls.Add(delay);
         card.Controls.Add(FieldLabel("Slippage max (%)", 605)); card.Controls.Add(slippage);
 
         var krystalTitle = new Label { Text = "Connexion Krystal", BackColor = Bg, ForeColor = TextMuted, Location = new Point(18, 645), AutoSize = true };
-        var krystalApiKey = new TextBox { PasswordChar = '*', BackColor = Panel2, ForeColor = Text, Location = new Point(338, 670), Width = 220 };
+        var krystalApiKey = new TextBox { PasswordChar = '*', BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 670), Width = 220 };
         var krystalStatus = new Label
         {
             Text = _krystalApiKeyStore.Load().Length > 0 ? "Clé enregistrée de manière sécurisée - laissez le champ vide pour la conserver" : "Aucune clé enregistrée",
             BackColor = Bg, ForeColor = TextMuted, Location = new Point(18, 733), AutoSize = false, Width = 540, Height = 44
         };
-        var testKrystalKey = new Button { Text = "Tester", BackColor = Panel2, ForeColor = Text, FlatStyle = FlatStyle.Flat, Location = new Point(338, 699), Width = 100 };
+        var testKrystalKey = new Button { Text = "Tester", BackColor = Panel2, ForeColor = TextMain, FlatStyle = FlatStyle.Flat, Location = new Point(338, 699), Width = 100 };
         testKrystalKey.FlatAppearance.BorderColor = Border;
         var removeKrystal = new Button { Text = "Supprimer", BackColor = Panel2, ForeColor = Warning, FlatStyle = FlatStyle.Flat, Location = new Point(458, 699), Width = 100 };
         removeKrystal.FlatAppearance.BorderColor = Border;
@@ -467,46 +467,7 @@ public partial class Form1 : Form
         // Pending removal flag. The credential store is only changed when Save is clicked, so
         // Cancel leaves the stored key as it was.
         bool removeKrystalApiKey = false;
-        testKrystalKey.Click += async (_, _) =>
-        {
-            string typed = krystalApiKey.Text.Trim();
-            // An empty field tests the key currently in use, unless removal is pending, in which
-            // case there is nothing to test.
-            if (typed.Length == 0 && !removeKrystalApiKey) typed = _krystalConfiguration.ApiKey;
-            if (string.IsNullOrWhiteSpace(typed))
-            {
-                krystalStatus.Text = "Entrez d'abord une clé API Krystal.";
-                krystalStatus.ForeColor = Warning;
-                return;
-            }
-
-            testKrystalKey.Enabled = false;
-            krystalStatus.Text = "Vérification de la liaison Krystal...";
-            krystalStatus.ForeColor = TextMuted;
-            try
-            {
-                var key = typed;
-                var source = new KrystalPoolDiscoveryReadOnlySource(new KrystalReadOnlyConfiguration
-                {
-                    ApiKey = key,
-                    WalletAddress = NormalizeInteractiveWalletAddress(walletAddress.Text),
-                    ChainId = selectedWalletChainId
-                });
-                var chains = await source.GetSupportedChainsAsync();
-                // An empty chain list counts as a rejected key even when the call itself succeeds.
-                bool verified = chains.Count > 0;
-                krystalStatus.Text = verified
-                    ? $"Liaison Krystal valide - {chains.Count} réseau(x) disponible(s)"
-                    : "Krystal n'a pas validé la liaison avec cette clé.";
-                krystalStatus.ForeColor = verified ? Accent : Warning;
-            }
-            catch
-            {
-                krystalStatus.Text = "Impossible de valider la liaison Krystal avec cette clé.";
-                krystalStatus.ForeColor = Warning;
-            }
-            finally { if (!dialog.IsDisposed && !dialog.Disposing) testKrystalKey.Enabled = true; }
-        };
+        testKrystalKey.Click += async (_, _) => await TestKrystalConnectionAsync(dialog, krystalApiKey, removeKrystalApiKey, krystalStatus, testKrystalKey, walletAddress.Text, selectedWalletChainId);
         removeKrystal.Click += (_, _) =>
         {
             removeKrystalApiKey = true;
@@ -526,52 +487,9 @@ public partial class Form1 : Form
             }
         };
 
-        detectTelegramChatId.Click += async (_, _) =>
-        {
-            // A typed token wins over the stored one, so detection works before the first save.
-            string token = telegramBotToken.TextLength > 0 ? telegramBotToken.Text.Trim() : _telegramBotTokenStore.Load();
-            if (string.IsNullOrWhiteSpace(token))
-            {
-                System.Windows.Forms.MessageBox.Show(dialog, "Saisissez d abord le token du bot Telegram.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                return;
-            }
-            try
-            {
-                string? chatId = await _telegramNotificationService.DiscoverChatIdAsync(token);
-                if (!string.IsNullOrWhiteSpace(chatId))
-                {
-                    telegramChatId.Text = chatId;
-                    System.Windows.Forms.MessageBox.Show(dialog, "Chat ID detecte automatiquement.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
-                }
-                else
-                {
-                    // An empty result is treated as the bot having no incoming message to take a
-                    // chat id from, hence the hint to message the bot first.
-                    System.Windows.Forms.MessageBox.Show(dialog, "Aucun Chat ID detecte. Envoyez d abord un message au bot depuis Telegram puis reessayez.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
-                }
-            }
-            catch
-            {
-                System.Windows.Forms.MessageBox.Show(dialog, "Detection impossible : verifiez le token et la connexion Internet.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
-            }
-        };
+        detectTelegramChatId.Click += async (_, _) => await DetectTelegramChatIdAsync(dialog, telegramBotToken, telegramChatId);
 
-        testTelegram.Click += async (_, _) =>
-        {
-            string token = telegramBotToken.TextLength > 0 ? telegramBotToken.Text.Trim() : _telegramBotTokenStore.Load();
-            bool sent = false;
-            try
-            {
-                sent = await _telegramNotificationService.SendAsync(token, telegramChatId.Text.Trim(), "LP Guardians - test Telegram OK. Surveillance read-only active, aucune transaction.");
-            }
-            catch
-            {
-                // Any exception is reported exactly like a failed send, so one message box covers
-                // both cases.
-                sent = false;
-            }
-            System.Windows.Forms.MessageBox.Show(dialog, sent ? "Message Telegram envoye." : "Echec Telegram : verifiez le token, le Chat ID et la connexion Internet.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, sent ? System.Windows.Forms.MessageBoxIcon.Information : System.Windows.Forms.MessageBoxIcon.Warning);
-        };
+        testTelegram.Click += async (_, _) => await TestTelegramAsync(dialog, telegramBotToken, telegramChatId);
 
         autoRebalanceHint.Click += (_, _) =>
         {
@@ -609,31 +527,9 @@ public partial class Form1 : Form
                     System.Windows.Forms.MessageBoxIcon.Warning);
                 return;
             }
-            string typedKrystalKey = krystalApiKey.Text.Trim();
-            try
-            {
-                // The key is handled before the gate so a failure in the credential store aborts
-                // the save before any other setting changes.
-                if (removeKrystalApiKey)
-                {
-                    _krystalApiKeyStore.Delete();
-                    _krystalConfiguration.ApiKey = string.Empty;
-                }
-                else if (typedKrystalKey.Length > 0)
-                {
-                    _krystalApiKeyStore.Save(typedKrystalKey);
-                    _krystalConfiguration.ApiKey = typedKrystalKey;
-                }
-            }
-            catch (Exception ex)
-            {
-                System.Windows.Forms.MessageBox.Show(dialog,
-                    "La clé API Krystal n'a pas pu être enregistrée de façon sécurisée : " + ex.Message,
-                    "Configuration Krystal",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Warning);
-                return;
-            }
+            // The secrets are stored before the gate so a failure in a credential store aborts
+            // the save before any other setting changes.
+            if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
 
             ReadOnlyRefreshSnapshot walletRefresh;
             // The sync timer is stopped and the gate awaited so a scheduled refresh cannot run
@@ -650,7 +546,7 @@ public partial class Form1 : Form
                 {
                     editingWalletProfile = settings.UpsertWalletProfile(editingWalletProfile?.Id,
                         walletProfileName.Text, selectedWalletType, selectedWalletAddress,
-                        selectedWalletChainId, makeActive: true);
+                        selectedWalletChainId, activate: true);
                 }
                 else if (editingWalletProfile is not null)
                 {
@@ -665,13 +561,6 @@ public partial class Form1 : Form
                 settings.BetaTesterId = betaTesterId.Text.Trim();
                 settings.TelegramNotificationsEnabled = telegramEnabled.Checked;
                 settings.TelegramChatId = telegramChatId.Text.Trim();
-                // An empty token field keeps the stored token; if the credential store fails, the
-                // settings are not saved either.
-                if (telegramBotToken.TextLength > 0)
-                {
-                    try { _telegramBotTokenStore.Save(telegramBotToken.Text.Trim()); }
-                    catch { System.Windows.Forms.MessageBox.Show(dialog, "Impossible d enregistrer le token Telegram dans le Gestionnaire d informations d identification Windows.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return; }
-                }
                 settings.WalletSyncEnabled = syncEnabled.Checked;
                 settings.WalletSyncIntervalMinutes = (int)syncInterval.Value;
                 settings.AutoRebalanceEnabled = autoRebalance.Checked;
@@ -755,5 +644,169 @@ public partial class Form1 : Form
         save.Location = new Point(dialog.ClientSize.Width - 250, dialog.ClientSize.Height - 52); cancel.Location = new Point(dialog.ClientSize.Width - 116, dialog.ClientSize.Height - 52); openReadOnlyDisclosure.Location=new Point(20,save.Top-7);
 
         dialog.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Tests a Krystal key through a discovery source bound to it, for every configuration dialog;
+    /// an empty box tests the key in use, unless its removal is pending.
+    /// </summary>
+    private async Task TestKrystalConnectionAsync(Form dialog, TextBox krystalApiKey, bool removeKrystalApiKey, Label krystalStatus, Button testKrystalKey, string walletAddress, int selectedWalletChainId)
+    {
+        string typed = krystalApiKey.Text.Trim();
+        // An empty field tests the key currently in use, unless removal is pending, in which
+        // case there is nothing to test.
+        if (typed.Length == 0 && !removeKrystalApiKey) typed = _krystalConfiguration.ApiKey;
+        if (string.IsNullOrWhiteSpace(typed))
+        {
+            krystalStatus.Text = "Entrez d'abord une clé API Krystal.";
+            krystalStatus.ForeColor = Warning;
+            return;
+        }
+
+        testKrystalKey.Enabled = false;
+        krystalStatus.Text = "Vérification de la liaison Krystal...";
+        krystalStatus.ForeColor = TextMuted;
+        try
+        {
+            var key = typed;
+            var source = new KrystalPoolDiscoveryReadOnlySource(new KrystalReadOnlyConfiguration
+            {
+                ApiKey = key,
+                WalletAddress = NormalizeInteractiveWalletAddress(walletAddress),
+                ChainId = selectedWalletChainId
+            });
+            var chains = await source.GetSupportedChainsAsync();
+            // An empty chain list counts as a rejected key even when the call itself succeeds.
+            bool verified = chains.Count > 0;
+            krystalStatus.Text = verified
+                ? $"Liaison Krystal valide - {chains.Count} réseau(x) disponible(s)"
+                : "Krystal n'a pas validé la liaison avec cette clé.";
+            krystalStatus.ForeColor = verified ? Accent : Warning;
+        }
+        catch
+        {
+            krystalStatus.Text = "Impossible de valider la liaison Krystal avec cette clé.";
+            krystalStatus.ForeColor = Warning;
+        }
+        finally { if (!dialog.IsDisposed && !dialog.Disposing) testKrystalKey.Enabled = true; }
+    }
+
+    private async Task DetectTelegramChatIdAsync(Form dialog, TextBox telegramBotToken, TextBox telegramChatId)
+    {
+        // A typed token wins over the stored one, so detection works before the first save.
+        string token = telegramBotToken.TextLength > 0 ? telegramBotToken.Text.Trim() : _telegramBotTokenStore.Load();
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            System.Windows.Forms.MessageBox.Show(dialog, "Saisissez d abord le token du bot Telegram.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            return;
+        }
+        try
+        {
+            string? chatId = await _telegramNotificationService.DiscoverChatIdAsync(token);
+            if (!string.IsNullOrWhiteSpace(chatId))
+            {
+                telegramChatId.Text = chatId;
+                System.Windows.Forms.MessageBox.Show(dialog, "Chat ID detecte automatiquement.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            }
+            else
+            {
+                // An empty result is treated as the bot having no incoming message to take a
+                // chat id from, hence the hint to message the bot first.
+                System.Windows.Forms.MessageBox.Show(dialog, "Aucun Chat ID detecte. Envoyez d abord un message au bot depuis Telegram puis reessayez.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+            }
+        }
+        catch
+        {
+            System.Windows.Forms.MessageBox.Show(dialog, "Detection impossible : verifiez le token et la connexion Internet.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning);
+        }
+    }
+
+    private async Task TestTelegramAsync(Form dialog, TextBox telegramBotToken, TextBox telegramChatId)
+    {
+        string token = telegramBotToken.TextLength > 0 ? telegramBotToken.Text.Trim() : _telegramBotTokenStore.Load();
+        bool sent = false;
+        try
+        {
+            sent = await _telegramNotificationService.SendAsync(token, telegramChatId.Text.Trim(), "LP Guardians - test Telegram OK. Surveillance read-only active, aucune transaction.");
+        }
+        catch
+        {
+            // Any exception is reported exactly like a failed send, so one message box covers
+            // both cases.
+            sent = false;
+        }
+        System.Windows.Forms.MessageBox.Show(dialog, sent ? "Message Telegram envoye." : "Echec Telegram : verifiez le token, le Chat ID et la connexion Internet.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, sent ? System.Windows.Forms.MessageBoxIcon.Information : System.Windows.Forms.MessageBoxIcon.Warning);
+    }
+
+    private Label FieldLabel(string text, int y)
+        => new() { Text = text, Location = new Point(18, y), AutoSize = true, MaximumSize = new Size(210, 0), BackColor = Bg, ForeColor = TextMuted };
+
+    /// <summary>
+    /// A stored delay in whole hours; a zero or negative delay gives the default.
+    /// </summary>
+    private static decimal NuinHours(TimeSpan delay, decimal defaultHours)
+        => delay > TimeSpan.Zero ? Math.Round((decimal)delay.TotalHours) : defaultHours;
+
+    /// <summary>
+    /// Label of a saved network until the chain names of the discovery source are known.
+    /// </summary>
+    private static string GetMonitoredNetworkLabel(int chainId)
+        => chainId == 8453 ? "Base" : $"Réseau configuré (chain {chainId})";
+
+    /// <summary>
+    /// Small modal list of the networks, filled as in the global configuration; closing it
+    /// without OK keeps the given chain.
+    /// </summary>
+    private int ShowMonitoredNetworkPickerDialog(Form owner, int chainId)
+    {
+        using var picker = new Form { Text = "Réseau observé", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Size = new Size(390, 170), BackColor = Bg, ForeColor = TextMain };
+        var networks = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, Location = new Point(18, 18), Width = 340 };
+        var networkIds = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase) { [GetMonitoredNetworkLabel(chainId)] = chainId };
+        networks.Items.Add(GetMonitoredNetworkLabel(chainId));
+        networks.SelectedIndex = 0;
+        picker.Shown += async (_, _) => await LoadWalletNetworksAsync(picker, networks, networkIds);
+        var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, BackColor = Accent, ForeColor = AccentText, FlatStyle = FlatStyle.Flat, Location = new Point(258, 70), Size = new Size(100, 34) };
+        picker.Controls.Add(networks); picker.Controls.Add(ok); picker.AcceptButton = ok;
+        return picker.ShowDialog(owner) == DialogResult.OK && networks.SelectedItem is string label && networkIds.TryGetValue(label, out int picked) ? picked : chainId;
+    }
+
+    private void ShowReadOnlyDisclosure()
+        => System.Windows.Forms.MessageBox.Show(this, "Les positions LP, les balances publiques et les pools sont lus sur Krystal Cloud avec votre propre clé API, en lecture seule. LP Guardians ne demande jamais de seed phrase ni de clé privée et n'exécute aucune transaction, approbation ou swap.", "Source de données Krystal", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+
+    /// <summary>
+    /// Stores a typed Krystal key or Telegram token in its credential store, never in the settings
+    /// file, and hands the key to the shared Krystal configuration; an empty field keeps the stored
+    /// secret. False, after a message, when a credential store fails.
+    /// </summary>
+    private bool TryStoreTypedSecrets(Form dialog, string typedKrystalKey, bool removeKrystalApiKey, string typedTelegramToken)
+    {
+        try
+        {
+            if (removeKrystalApiKey)
+            {
+                _krystalApiKeyStore.Delete();
+                _krystalConfiguration.ApiKey = string.Empty;
+            }
+            else if (typedKrystalKey.Length > 0)
+            {
+                _krystalApiKeyStore.Save(typedKrystalKey);
+                _krystalConfiguration.ApiKey = typedKrystalKey;
+            }
+        }
+        catch (Exception ex)
+        {
+            System.Windows.Forms.MessageBox.Show(dialog,
+                "La clé API Krystal n'a pas pu être enregistrée de façon sécurisée : " + ex.Message,
+                "Configuration Krystal",
+                System.Windows.Forms.MessageBoxButtons.OK,
+                System.Windows.Forms.MessageBoxIcon.Warning);
+            return false;
+        }
+        if (typedTelegramToken.Length > 0)
+        {
+            try { _telegramBotTokenStore.Save(typedTelegramToken); }
+            catch { System.Windows.Forms.MessageBox.Show(dialog, "Impossible d enregistrer le token Telegram dans le Gestionnaire d informations d identification Windows.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return false; }
+        }
+        return true;
     }
 }

@@ -16,42 +16,30 @@ namespace LPGuardians
         /// </summary>
         private void ShowSettingsDialog()
         {
-            GuardianGlobalSettings settings = _settingsStore.Load();
-            string selectedWalletType = settings.NormalizedWalletType;
+            GuardianGlobalSettings settings = _globalSettingsStore.Load();
+            string selectedWalletType = settings.GetActiveWalletProfile()?.WalletType ?? "Wallet";
             // The profile edited here is the first one whose wallet type matches, ignoring case;
             // it stays null until Save creates one.
             GuardianWalletProfile? editingWalletProfile = settings.WalletProfiles.FirstOrDefault(p => string.Equals(p.WalletType, selectedWalletType, StringComparison.OrdinalIgnoreCase));
-            var dialog = new Form { Text = "Guardian Wallet • Profil", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Width = 560, Height = 690, BackColor = Background };
+            var dialog = new Form { Text = "Guardian Wallet • Profil", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Width = 560, Height = 690, BackColor = Bg };
             Label Title(string text, int y) => new() { Text = text, Left = 24, Top = y, Width = 500, Height = 24, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold), ForeColor = TextMain };
-            var walletProfileName = new TextBox { Left = 24, Top = 76, Width = 500, Text = settings.WalletProfileName, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
+            var walletProfileName = new TextBox { Left = 24, Top = 76, Width = 500, Text = editingWalletProfile?.Name ?? string.Empty, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
             var betaTesterId = new TextBox { Left = 24, Top = 136, Width = 500, Text = settings.BetaTesterId, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
 
             var walletNetwork = new ComboBox { Left = 24, Top = 210, Width = 500, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel, ForeColor = TextMain };
             var walletNetworkIds = new Dictionary<string, int>();
-            foreach (SupportedChainSnapshot chain in _chainFilters)
+            if (settings.WalletChainId > 0)
             {
-                if (chain.ChainId <= 0 || string.IsNullOrWhiteSpace(chain.Name))
-                    continue;
-                string label = chain.Name.Trim();
-                // Duplicate chain names get the chain id appended, because the dictionary maps one
-                // label to one chain id.
-                if (walletNetworkIds.ContainsKey(label))
-                    label = $"{chain.Name.Trim()} (chain {chain.ChainId})";
-                walletNetwork.Items.Add(label);
-                walletNetworkIds[label] = chain.ChainId;
-            }
-            if (settings.WalletDefaultChainId > 0)
-            {
-                string preservedLabel = $"Réseau configuré (chain {settings.WalletDefaultChainId})";
-                // A saved chain that is not in the known filters still gets an entry, so that
+                string preservedLabel = $"Réseau configuré (chain {settings.WalletChainId})";
+                // The saved chain gets an entry until the discovery source names it, so that
                 // opening and saving the dialog does not silently change the stored chain.
-                if (!walletNetworkIds.ContainsValue(settings.WalletDefaultChainId))
+                if (!walletNetworkIds.ContainsValue(settings.WalletChainId))
                 {
                     walletNetwork.Items.Add(preservedLabel);
-                    walletNetworkIds[preservedLabel] = settings.WalletDefaultChainId;
+                    walletNetworkIds[preservedLabel] = settings.WalletChainId;
                 }
             }
-            int selectedWalletChainId = settings.WalletDefaultChainId;
+            int selectedWalletChainId = settings.WalletChainId;
             foreach (KeyValuePair<string, int> network in walletNetworkIds)
             {
                 if (network.Value != selectedWalletChainId)
@@ -61,7 +49,7 @@ namespace LPGuardians
             }
             // When the stored chain is 0 or not listed, the first entry is shown;
             // selectedWalletChainId keeps the stored value until the user changes the selection.
-            if (walletNetwork.SelectedIndex < 0)
+            if (walletNetwork.SelectedIndex < 0 && walletNetwork.Items.Count > 0)
                 walletNetwork.SelectedIndex = 0;
             // Only a user change or a relabel updates the chain that Save will write; labels
             // missing from the map are ignored.
@@ -73,82 +61,17 @@ namespace LPGuardians
             };
             // After the dialog opens, chains from the discovery source are merged into the list;
             // every failure is swallowed, so the dialog still works offline.
-            dialog.Shown += async (_, __) =>
-            {
-                try
-                {
-                    IReadOnlyList<SupportedChainSnapshot> supportedChains =
-                        await _poolDiscoverySource.GetSupportedChainsAsync(CancellationToken.None);
+            dialog.Shown += async (_, __) => await LoadWalletNetworksAsync(dialog, walletNetwork, walletNetworkIds);
 
-                    // The await can finish after the dialog has closed, so the combo box is
-                    // checked before each change.
-                    if (dialog.IsDisposed || dialog.Disposing || walletNetwork.IsDisposed)
-                        return;
-
-                    foreach (SupportedChainSnapshot chain in supportedChains)
-                    {
-                        if (dialog.IsDisposed || dialog.Disposing || walletNetwork.IsDisposed)
-                            return;
-                        if (chain.ChainId <= 0 || string.IsNullOrWhiteSpace(chain.Name))
-                            continue;
-
-                        string label = chain.Name.Trim();
-                        // A chain already listed is not added again; only the placeholder entry
-                        // for the saved chain is replaced by its real name.
-                        if (walletNetworkIds.Values.Contains(chain.ChainId))
-                        {
-                            if (chain.ChainId == selectedWalletChainId &&
-                                walletNetwork.SelectedItem is string selectedLabel &&
-                                selectedLabel.StartsWith("Réseau configuré", StringComparison.Ordinal))
-                            {
-                                // The item is replaced at the same index, so it stays selected;
-                                // the map entry is moved so the new label still resolves to the
-                                // same chain id.
-                                int selectedIndex = walletNetwork.SelectedIndex;
-                                walletNetworkIds.Remove(selectedLabel);
-                                walletNetwork.Items[selectedIndex] = label;
-                                walletNetworkIds[label] = chain.ChainId;
-                            }
-                            continue;
-                        }
-
-                        string duplicateAwareLabel = label;
-                        if (walletNetworkIds.ContainsKey(duplicateAwareLabel))
-                            duplicateAwareLabel = $"{label} (chain {chain.ChainId})";
-
-                        walletNetwork.Items.Add(duplicateAwareLabel);
-                        walletNetworkIds[duplicateAwareLabel] = chain.ChainId;
-                    }
-                }
-                catch
-                {
-                }
-            };
-
-            var walletAddress = new TextBox { Left = 24, Top = 278, Width = 500, MaxLength = 42, Text = settings.WalletDefaultAddress, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
+            var walletAddress = new TextBox { Left = 24, Top = 278, Width = 500, MaxLength = 42, Text = settings.WalletAddress, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
             var walletStatus = new Label { Left = 24, Top = 310, Width = 320, Height = 20, ForeColor = TextMuted };
-            void UpdateWalletStatus()
-            {
-                // Both the live status and the check button validate the normalised text, and
-                // neither contacts the wallet.
-                bool valid = EvmAddressValidator.IsValid(NormalizeInteractiveWalletAddress(walletAddress.Text));
-                walletStatus.Text = valid ? "Adresse valide • observation read-only" : "Adresse EVM invalide ou incomplète";
-                walletStatus.ForeColor = valid ? Accent : Warning;
-            }
-            walletAddress.TextChanged += (_, __) => UpdateWalletStatus();
+            walletAddress.TextChanged += (_, __) => UpdateWalletStatus(walletAddress, walletStatus);
             var checkWalletAddress = new Button { Left = 350, Top = 306, Width = 174, Height = 26, Text = "Vérifier l'adresse", FlatStyle = FlatStyle.Flat, ForeColor = TextMain, BackColor = Panel };
             checkWalletAddress.FlatAppearance.BorderColor = Border;
-            checkWalletAddress.Click += (_, __) =>
-            {
-                bool valid = EvmAddressValidator.IsValid(NormalizeInteractiveWalletAddress(walletAddress.Text));
-                MessageBox.Show(dialog, valid
-                    ? "Adresse publique EVM valide. Cette vérification est locale et ne contacte pas le wallet. Cliquez sur Enregistrer pour appliquer l’adresse et lancer ensuite l’actualisation read-only des positions LP et balances publiques."
-                    : "Adresse EVM invalide. Utilisez une adresse publique 0x... de 42 caractères. Aucune connexion au wallet n’est effectuée.",
-                    "Wallet Guardian", MessageBoxButtons.OK, valid ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
-            };
+            checkWalletAddress.Click += (_, __) => VerifyWalletAddress(dialog, walletAddress);
 
-            var krystalApiKey = new TextBox { Left = 24, Top = 370, Width = 500, MaxLength = 256, UseSystemPasswordChar = true, PlaceholderText = string.IsNullOrWhiteSpace(settings.KrystalApiKey) ? "Aucune clé personnelle enregistrée" : "Clé Krystal enregistrée — saisissez une nouvelle clé pour remplacer", BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
-            var krystalStatus = new Label { Left = 24, Top = 400, Width = 320, Height = 22, ForeColor = string.IsNullOrWhiteSpace(settings.KrystalApiKey) ? TextMuted : Accent, Text = string.IsNullOrWhiteSpace(settings.KrystalApiKey) ? "Aucune clé Krystal configurée" : "Clé Krystal enregistrée" };
+            var krystalApiKey = new TextBox { Left = 24, Top = 370, Width = 500, MaxLength = 256, UseSystemPasswordChar = true, PlaceholderText = !_krystalApiKeyStore.HasStoredKey ? "Aucune clé personnelle enregistrée" : "Clé Krystal enregistrée — saisissez une nouvelle clé pour remplacer", BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
+            var krystalStatus = new Label { Left = 24, Top = 400, Width = 320, Height = 22, ForeColor = !_krystalApiKeyStore.HasStoredKey ? TextMuted : Accent, Text = !_krystalApiKeyStore.HasStoredKey ? "Aucune clé Krystal configurée" : "Clé Krystal enregistrée" };
             var testKrystalKey = new Button { Left = 350, Top = 366, Width = 174, Height = 32, Text = "Tester la clé", FlatStyle = FlatStyle.Flat, ForeColor = TextMain, BackColor = Panel };
             testKrystalKey.FlatAppearance.BorderColor = Border;
             // Removal is only a flag until Save; typing a new key cancels it, see TextChanged
@@ -179,69 +102,45 @@ namespace LPGuardians
 
                 bool hasValue = !string.IsNullOrWhiteSpace(krystalApiKey.Text);
                 testKrystalKey.Enabled = hasValue;
-                krystalStatus.Text = hasValue ? "Clé non testée • cliquez sur Tester la clé" : string.IsNullOrWhiteSpace(settings.KrystalApiKey) ? "Aucune clé Krystal configurée" : "Clé Krystal enregistrée";
+                krystalStatus.Text = hasValue ? "Clé non testée • cliquez sur Tester la clé" : !_krystalApiKeyStore.HasStoredKey ? "Aucune clé Krystal configurée" : "Clé Krystal enregistrée";
                 // The accent colour is used only when a key is stored and the box is empty,
                 // meaning the stored key is kept.
-                krystalStatus.ForeColor = string.IsNullOrWhiteSpace(settings.KrystalApiKey) || hasValue ? TextMuted : Accent;
+                krystalStatus.ForeColor = !_krystalApiKeyStore.HasStoredKey || hasValue ? TextMuted : Accent;
             };
             // Starts disabled because the box always starts empty; the stored key is never loaded
             // back into it.
             testKrystalKey.Enabled = false;
-            testKrystalKey.Click += async (_, __) =>
-            {
-                string candidateKey = krystalApiKey.Text.Trim();
-                if (string.IsNullOrWhiteSpace(candidateKey))
-                {
-                    krystalStatus.Text = "Saisissez une clé pour la tester";
-                    krystalStatus.ForeColor = Warning;
-                    return;
-                }
-                testKrystalKey.Enabled = false;
-                krystalStatus.Text = "Test read-only en cours...";
-                krystalStatus.ForeColor = TextMuted;
-                // The test uses a temporary client bound to the typed key, so the saved key and
-                // the shared discovery source are never involved.
-                using var client = new KrystalPoolDiscoveryClient(() => candidateKey);
-                PoolDiscoveryHealthSnapshot health = await client.TestCredentialsAsync();
-                krystalStatus.Text = health.Message + " • " + health.CheckedAt.ToLocalTime().ToString("g");
-                krystalStatus.ForeColor = health.CredentialsValid ? Accent : Warning;
-                // Re-enabled only if the box still holds text, since the user may have cleared it
-                // during the test.
-                testKrystalKey.Enabled = !string.IsNullOrWhiteSpace(krystalApiKey.Text);
-            };
+            testKrystalKey.Click += async (_, __) => await TestKrystalConnectionAsync(dialog, krystalApiKey, removeKrystalApiKey, krystalStatus, testKrystalKey, walletAddress.Text, selectedWalletChainId);
 
-            var telegramBotToken = new TextBox { Left = 24, Top = 466, Width = 500, MaxLength = 256, Text = settings.TelegramBotToken, UseSystemPasswordChar = true, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
+            var telegramBotToken = new TextBox { Left = 24, Top = 466, Width = 500, MaxLength = 256, UseSystemPasswordChar = true, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
             var telegramChatId = new TextBox { Left = 24, Top = 516, Width = 500, MaxLength = 64, Text = settings.TelegramChatId, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
             // Starts checked only when both a bot token and a chat id are stored; Save does not
-            // read this box, only the Telegram test path does.
-            var telegramEnabled = new CheckBox { Left = 24, Top = 1150, Width = 500, Height = 24, Checked = !string.IsNullOrWhiteSpace(settings.TelegramBotToken) && !string.IsNullOrWhiteSpace(settings.TelegramChatId), Text = "Alertes Telegram activées", ForeColor = TextMain, BackColor = Card };
+            // read this box.
+            var telegramEnabled = new CheckBox { Left = 24, Top = 1150, Width = 500, Height = 24, Checked = _telegramBotTokenStore.HasStoredKey && !string.IsNullOrWhiteSpace(settings.TelegramChatId), Text = "Alertes Telegram activées", ForeColor = TextMain, BackColor = Panel };
             // Clamped to the control's 60 to 1440 minute range, because NumericUpDown throws on a
             // value outside its bounds.
-            var syncInterval = new NumericUpDown { Left = 24, Top = 1190, Width = 500, Minimum = 60, Maximum = 1440, Value = Math.Clamp(editingWalletProfile?.SyncIntervalMinutes ?? GuardianWalletProfile.DefaultSyncIntervalMinutes, 60, 1440), BackColor = Panel, ForeColor = TextMain };
-            var autoRebalance = new CheckBox { Left = 24, Top = 566, Width = 500, Height = 24, Checked = settings.AutomaticRebalance, Text = "Auto-rebalance (execution CLMM future seulement)", ForeColor = settings.AutomaticRebalance ? Warning : TextMain, BackColor = Card };
-            var autoMarketRange = new CheckBox { Left = 24, Top = 598, Width = 500, Height = 24, Checked = settings.AutomaticMarketRangeAdjustment, Text = "Ajustement auto range par confirmation marché complet", ForeColor = settings.AutomaticMarketRangeAdjustment ? Warning : TextMain, BackColor = Card };
+            var syncInterval = new NumericUpDown { Left = 24, Top = 1190, Width = 500, Minimum = 60, Maximum = 1440, Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 60, 1440), BackColor = Panel, ForeColor = TextMain };
+            var autoRebalance = new CheckBox { Left = 24, Top = 566, Width = 500, Height = 24, Checked = settings.AutoRebalanceEnabled, Text = "Auto-rebalance (execution CLMM future seulement)", ForeColor = settings.AutoRebalanceEnabled ? Warning : TextMain, BackColor = Panel };
+            var autoMarketRange = new CheckBox { Left = 24, Top = 598, Width = 500, Height = 24, Checked = settings.AutoMarketRangeAdjustmentEnabled, Text = "Ajustement auto range par confirmation marché complet", ForeColor = settings.AutoMarketRangeAdjustmentEnabled ? Warning : TextMain, BackColor = Panel };
             var save = new Button { Left = 24, Top = 632, Width = 210, Height = 34, Text = "Enregistrer", FlatStyle = FlatStyle.Flat, BackColor = Accent, ForeColor = System.Drawing.Color.Black, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold) };
             save.FlatAppearance.BorderSize = 0;
-            UpdateWalletStatus();
+            UpdateWalletStatus(walletAddress, walletStatus);
             save.Click += (_, __) =>
             {
                 // Values are copied into settings before validation, so a rejected save still
                 // leaves them in the in-memory object; only Save writes them to the store.
-                settings.WalletDefaultAddress = walletAddress.Text;
-                settings.WalletDefaultChainId = selectedWalletChainId;
-                settings.WalletProfileName = walletProfileName.Text;
+                settings.WalletAddress = walletAddress.Text;
+                settings.WalletChainId = selectedWalletChainId;
                 settings.BetaTesterId = betaTesterId.Text;
-                settings.RemoveKrystalApiKey = removeKrystalApiKey;
-                bool validWalletAddress = EvmAddressValidator.IsInteractiveInputValid(settings.WalletDefaultAddress);
+                bool validWalletAddress = EvmAddressValidator.IsInteractiveInputValid(settings.WalletAddress);
                 if (!validWalletAddress)
                 {
                     MessageBox.Show(dialog, "L’adresse wallet par défaut doit être vide ou une adresse publique EVM valide de 42 caractères commençant par 0x.", "Wallet Guardian", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                // An empty key box is written as-is; RemoveKrystalApiKey, set above, is what asks
-                // the store to drop a saved key.
-                settings.KrystalApiKey = krystalApiKey.Text;
-                settings.TelegramBotToken = telegramBotToken.Text;
+                // The Krystal key and the Telegram token go to their credential stores, never to
+                // the settings file; an empty box keeps the stored one.
+                if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
                 settings.TelegramChatId = telegramChatId.Text;
                 if (editingWalletProfile == null)
                 {
@@ -249,50 +148,11 @@ namespace LPGuardians
                     settings.WalletProfiles.Add(editingWalletProfile);
                 }
 
-                // Computed before the profile is overwritten: any change of type, chain, address,
-                // name or tester id resets the cost and price-impact limits to their defaults.
-                bool identityChanged =
-                    !string.Equals(editingWalletProfile.WalletType, selectedWalletType, StringComparison.OrdinalIgnoreCase) ||
-                    editingWalletProfile.ChainId != settings.WalletDefaultChainId ||
-                    !string.Equals(editingWalletProfile.Address, settings.WalletDefaultAddress, StringComparison.OrdinalIgnoreCase) ||
-                    !string.Equals(editingWalletProfile.ProfileName, settings.WalletProfileName.Trim(), StringComparison.Ordinal) ||
-                    !string.Equals(editingWalletProfile.BetaTesterId, settings.BetaTesterId.Trim(), StringComparison.Ordinal);
                 editingWalletProfile.WalletType = selectedWalletType;
-                editingWalletProfile.ChainId = settings.WalletDefaultChainId;
-                editingWalletProfile.Address = settings.WalletDefaultAddress.Trim();
-                editingWalletProfile.ProfileName = settings.WalletProfileName.Trim();
-                editingWalletProfile.BetaTesterId = settings.BetaTesterId.Trim();
-                // Each save turns sync off and resets the interval to the default, whatever the
-                // syncInterval control shows.
-                editingWalletProfile.SyncEnabled = false;
-                editingWalletProfile.SyncIntervalMinutes = GuardianWalletProfile.DefaultSyncIntervalMinutes;
-                // Price impact falls back to the default when the identity changed or when it is
-                // outside the default-to-hard-maximum range.
-                if (identityChanged || settings.MaxPriceImpactPercent < FirstPositionSettings.DefaultMaxPriceImpactPercent || settings.MaxPriceImpactPercent > FirstPositionSettings.HardMaxPriceImpactPercent)
-                    settings.MaxPriceImpactPercent = FirstPositionSettings.DefaultMaxPriceImpactPercent;
-
-                decimal rememberedMaxCostPercentOfCapital = identityChanged ? FirstPositionSettings.DefaultMaxTotalCostPercentOfCapital : settings.MaxTotalCostPercentOfCapital;
-                // capital is the search panel's amount, not a control of this dialog; the
-                // guardrail helper may adjust the remembered percentage through ref.
-                if (!FirstPositionSettings.TryGetGlobalExecutionGuardrails(capital.Value, editingWalletProfile.Portfolio.MaxTotalAllocationUsd, ref rememberedMaxCostPercentOfCapital, editingWalletProfile.CustomRules.MaxTotalCostUsd, out decimal effectiveMaxTotalCostPercentOfCapital, out decimal _))
-                {
-                    MessageBox.Show(dialog, "Capital par position ou allocation maximale du wallet invalide. Vérifiez les montants avant de sauvegarder.", "Wallet Guardian", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-                // The larger of the computed minimum and the remembered percentage is kept, so the
-                // saved cost limit is never below the one the guardrails require.
-                settings.MaxTotalCostPercentOfCapital = effectiveMaxTotalCostPercentOfCapital > rememberedMaxCostPercentOfCapital ? effectiveMaxTotalCostPercentOfCapital : rememberedMaxCostPercentOfCapital;
-                if (!FirstPositionSettings.TryValidateGlobalExecutionGuardrailSettings(settings))
-                {
-                    MessageBox.Show(dialog, "Garde-fous d’exécution invalides. Vérifiez Delay Maximum, Capital total maximum et Slippage maximum avant d’enregistrer.", "Wallet Guardian", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                    return;
-                }
-
-                // Slippage outside the default-to-hard-maximum range falls back to the default
-                // rather than blocking the save.
-                if (settings.MaxSlippagePercent < FirstPositionSettings.DefaultMaxSlippagePercent || settings.MaxSlippagePercent > FirstPositionSettings.HardMaxSlippagePercent)
-                    settings.MaxSlippagePercent = FirstPositionSettings.DefaultMaxSlippagePercent;
-                _settingsStore.Save(settings); dialog.DialogResult = DialogResult.OK; dialog.Close();
+                editingWalletProfile.ChainId = settings.WalletChainId;
+                editingWalletProfile.Address = settings.WalletAddress.Trim();
+                editingWalletProfile.Name = walletProfileName.Text.Trim();
+                _globalSettingsStore.Save(settings); dialog.DialogResult = DialogResult.OK; dialog.Close();
             };
             // Values are stored as scaled integers: with scale 10, a value of 150 is shown and
             // saved as 15.0.
@@ -306,58 +166,101 @@ namespace LPGuardians
                 control = slider;
             }
             // The delay is set in whole units; the label says "min" while the settings field is
-            // named in seconds.
-            AddSlider("Délai de confirmation maximum", 752, 3, 10, settings.MaxConfirmationDelaySeconds, 1, "min", v => settings.MaxConfirmationDelaySeconds = (int)v.Value, out var delay);
-            AddSlider("Score minimum observation", 832, 40, 55, settings.MinimumObservationScore, 1, "/100", v => settings.MinimumObservationScore = (int)v.Value, out var score);
-            AddSlider("Coût total maximum du wallet", 912, 150, 1_000, (int)settings.MaxTotalCostPercentOfCapital, 10, "% du capital", v => settings.MaxTotalCostPercentOfCapital = v.Value / 10m, out var cost);
+            // in hours. Stored values are clamped into each slider's range.
+            AddSlider("Délai de confirmation maximum", 752, 3, 10, Math.Clamp(settings.SafetyDelayHours, 3, 10), 1, "min", v => settings.SafetyDelayHours = (int)v.Value, out var delay);
+            AddSlider("Score minimum observation", 832, 40, 55, (int)Math.Clamp(settings.MinimumGuardianScore, 40, 55), 1, "/100", v => settings.MinimumGuardianScore = (double)v.Value, out var score);
             // Slippage uses scale 100: 50 to 200 means 0.5 % to 2 %, and 1.5 % is stored as 150.
-            AddSlider("Slippage maximum", 992, 50, 200, (int)(settings.MaxSlippagePercent * 10), 100, "%", v => settings.MaxSlippagePercent = v.Value / 100m, out var slippage);
-            var confirmation = new CheckBox { Left = 24, Top = 1072, Width = 500, ForeColor = TextMain, BackColor = Card, Text = "Confirmation de transaction obligatoire", Checked = settings.RequiresUserConfirmation, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold) };
-            AddSlider("Confirmation change seuil +/- %", 1032, 4, 20, (int)(settings.MarketConfidenceRangeChangeThresholdPercent * 10), 10, "%", v => settings.MarketConfidenceRangeChangeThresholdPercent = v.Value / 10m, out var marketConfidence);
-            AddSlider("Range change seuil +/- %", 1100, 5, 30, (int)(settings.MarketRangeChangeThresholdPercent * 10), 10, "%", v => settings.MarketRangeChangeThresholdPercent = v.Value / 10m, out var marketRangeChange);
+            AddSlider("Slippage maximum", 992, 50, 200, (int)Math.Clamp(settings.MaximumSlippagePercent * 100, 50, 200), 100, "%", v => settings.MaximumSlippagePercent = (double)(v.Value / 100m), out var slippage);
+            var confirmation = new CheckBox { Left = 24, Top = 1072, Width = 500, ForeColor = TextMain, BackColor = Panel, Text = "Confirmation de transaction obligatoire", Checked = settings.RequireOutOfRangeConfirmation, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold) };
+            AddSlider("Confirmation change seuil +/- %", 1032, 4, 20, Math.Clamp(settings.MinimumMarketRegimeConfidence * 10, 4, 20), 10, "%", v => settings.MinimumMarketRegimeConfidence = (int)(v.Value / 10m), out var marketConfidence);
+            AddSlider("Range change seuil +/- %", 1100, 5, 30, (int)Math.Clamp(settings.MinimumMarketRangeChangePercent * 10, 5, 30), 10, "%", v => settings.MinimumMarketRangeChangePercent = (double)(v.Value / 10m), out var marketRangeChange);
             autoRebalance.CheckedChanged += (_, __) => autoRebalance.ForeColor = autoRebalance.Checked ? Warning : TextMain;
             autoMarketRange.CheckedChanged += (_, __) => autoMarketRange.ForeColor = autoMarketRange.Checked ? Warning : TextMain;
 
-            // Used only by the Telegram test: it saves through another path that reads the combo
-            // box and the slider values directly.
-            Func<bool> applySettings = () => SaveSettingsFromInterface(settings,
-                walletProfileName.Text, betaTesterId.Text, telegramEnabled.Checked, false, selectedWalletType, walletNetworkIds.TryGetValue(walletNetwork.SelectedItem as string ?? string.Empty, out int selectedChainId) ? selectedChainId : settings.WalletDefaultChainId, walletAddress.Text,
-                removeKrystalApiKey, krystalApiKey.Text, telegramBotToken.Text, telegramChatId.Text,
-                autoRebalance.Checked, autoMarketRange.Checked, (int)syncInterval.Value,
-                marketConfidence.Value / 10m, marketRangeChange.Value / 10m,
-                (int)delay.Value, (int)score.Value, cost.Value / 10m, slippage.Value / 100m, confirmation.Checked);
             var actions = new FlowLayoutPanel { Left = 24, Top = 1240, Width = 500, Height = 42, FlowDirection = FlowDirection.RightToLeft };
             actions.Controls.Add(save);
             var testTelegram = new Button { Left = 8, Top = 4, Width = 126, Height = 34, Text = "Tester Telegram", FlatStyle = FlatStyle.Flat, ForeColor = TextMain, BackColor = Panel };
             testTelegram.FlatAppearance.BorderColor = Border;
             actions.Controls.Add(testTelegram);
-            testTelegram.Click += async (_, __) =>
-            {
-                // Settings are applied before the test because the notifier reads them back from
-                // the store; if applying fails, nothing is sent.
-                if (!applySettings()) return;
-                try
-                {
-                    using var notifier = new GuardianNotificationService(_settingsStore);
-                    testTelegram.Enabled = false;
-                    testTelegram.Text = "Envoi...";
-                    await notifier.TestTelegramAsync();
-                    MessageBox.Show(dialog, "Message de test Telegram envoyé.", "Wallet Guardian", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }
-                catch (Exception failure)
-                {
-                    MessageBox.Show(dialog, "Test Telegram impossible : " + failure.Message, "Wallet Guardian", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                }
-                finally
-                {
-                    testTelegram.Enabled = true;
-                    testTelegram.Text = "Tester Telegram";
-                }
-            };
+            testTelegram.Click += async (_, __) => await TestTelegramAsync(dialog, telegramBotToken, telegramChatId);
             // Several controls are placed far below the dialog height of 690; they are added all
             // the same, and AddRange follows the listed order.
-            dialog.Controls.AddRange(new Control[] { Title("Nom du profil", 54), walletProfileName, Title("Testeur bêta", 114), betaTesterId, Title("Réseau wallet par défaut", 188), walletNetwork, Title("Adresse wallet par défaut (publique, read-only)", 256), walletAddress, walletStatus, checkWalletAddress, Title("Clé Krystal personnelle (optionnelle, jamais journalisée)", 348), krystalApiKey, krystalStatus, testKrystalKey, removeKeyButton, new Label { Left = 24, Top = 420, Width = 500, Height = 38, Text = "Alerte proactive : actualise à la réouverture puis au premier plan (60–1440 min) sans ajouter d’appel automatique.", ForeColor = TextMuted }, Title("Telegram optionnel (destinataire public, jamais journalisé)", 448), telegramBotToken, telegramChatId, autoRebalance, autoMarketRange, delay, score, cost, slippage, confirmation, marketConfidence, marketRangeChange, telegramEnabled, syncInterval, actions });
+            dialog.Controls.AddRange(new Control[] { Title("Nom du profil", 54), walletProfileName, Title("Testeur bêta", 114), betaTesterId, Title("Réseau wallet par défaut", 188), walletNetwork, Title("Adresse wallet par défaut (publique, read-only)", 256), walletAddress, walletStatus, checkWalletAddress, Title("Clé Krystal personnelle (optionnelle, jamais journalisée)", 348), krystalApiKey, krystalStatus, testKrystalKey, removeKeyButton, new Label { Left = 24, Top = 420, Width = 500, Height = 38, Text = "Alerte proactive : actualise à la réouverture puis au premier plan (60–1440 min) sans ajouter d’appel automatique.", ForeColor = TextMuted }, Title("Telegram optionnel (destinataire public, jamais journalisé)", 448), telegramBotToken, telegramChatId, autoRebalance, autoMarketRange, delay, score, slippage, confirmation, marketConfidence, marketRangeChange, telegramEnabled, syncInterval, actions });
             dialog.ShowDialog(this);
+        }
+
+        /// <summary>
+        /// After a configuration dialog opens, chains from the discovery source are merged into its
+        /// network list; every failure is swallowed, so the dialog still works offline.
+        /// </summary>
+        private async Task LoadWalletNetworksAsync(Form dialog, ComboBox walletNetwork, Dictionary<string, int> walletNetworkIds)
+        {
+            try
+            {
+                IReadOnlyList<SupportedChainSnapshot> supportedChains =
+                    await _poolDiscoverySource.GetSupportedChainsAsync(CancellationToken.None);
+
+                // The await can finish after the dialog has closed, so the combo box is
+                // checked before each change.
+                if (dialog.IsDisposed || dialog.Disposing || walletNetwork.IsDisposed)
+                    return;
+
+                foreach (SupportedChainSnapshot chain in supportedChains)
+                {
+                    if (dialog.IsDisposed || dialog.Disposing || walletNetwork.IsDisposed)
+                        return;
+                    if (chain.ChainId <= 0 || string.IsNullOrWhiteSpace(chain.Name))
+                        continue;
+
+                    string label = chain.Name.Trim();
+                    // A chain already listed is not added again; only the placeholder entry
+                    // for the saved chain is replaced by its real name.
+                    if (walletNetworkIds.Values.Contains(chain.ChainId))
+                    {
+                        if (walletNetwork.SelectedItem is string selectedLabel &&
+                            selectedLabel.StartsWith("Réseau configuré", StringComparison.Ordinal) &&
+                            walletNetworkIds.TryGetValue(selectedLabel, out int selectedChainId) && selectedChainId == chain.ChainId)
+                        {
+                            // The item is replaced at the same index, so it stays selected;
+                            // the map entry is moved so the new label still resolves to the
+                            // same chain id.
+                            int selectedIndex = walletNetwork.SelectedIndex;
+                            walletNetworkIds.Remove(selectedLabel);
+                            walletNetwork.Items[selectedIndex] = label;
+                            walletNetworkIds[label] = chain.ChainId;
+                        }
+                        continue;
+                    }
+
+                    string duplicateAwareLabel = label;
+                    if (walletNetworkIds.ContainsKey(duplicateAwareLabel))
+                        duplicateAwareLabel = $"{label} (chain {chain.ChainId})";
+
+                    walletNetwork.Items.Add(duplicateAwareLabel);
+                    walletNetworkIds[duplicateAwareLabel] = chain.ChainId;
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private void UpdateWalletStatus(TextBox walletAddress, Label walletStatus)
+        {
+            // Both the live status and the check button validate the normalised text, and
+            // neither contacts the wallet.
+            bool valid = EvmAddressValidator.IsValid(NormalizeInteractiveWalletAddress(walletAddress.Text));
+            walletStatus.Text = valid ? "Adresse valide • observation read-only" : "Adresse EVM invalide ou incomplète";
+            walletStatus.ForeColor = valid ? Accent : Warning;
+        }
+
+        private void VerifyWalletAddress(Form dialog, TextBox walletAddress)
+        {
+            bool valid = EvmAddressValidator.IsValid(NormalizeInteractiveWalletAddress(walletAddress.Text));
+            MessageBox.Show(dialog, valid
+                ? "Adresse publique EVM valide. Cette vérification est locale et ne contacte pas le wallet. Cliquez sur Enregistrer pour appliquer l’adresse et lancer ensuite l’actualisation read-only des positions LP et balances publiques."
+                : "Adresse EVM invalide. Utilisez une adresse publique 0x... de 42 caractères. Aucune connexion au wallet n’est effectuée.",
+                "Wallet Guardian", MessageBoxButtons.OK, valid ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
         }
     }
 }

@@ -21,6 +21,8 @@ namespace LPGuardians
         readonly Color TextMuted = Color.FromArgb(148, 163, 184);
         readonly Color Accent = Color.FromArgb(55, 214, 122);
         readonly Color Warning = Color.FromArgb(245, 181, 58);
+        readonly Color Border = Color.FromArgb(42, 49, 59);
+        readonly Color AccentText = Color.FromArgb(8, 18, 12);
 
         private Control BuildSubscriptionPage()
         {

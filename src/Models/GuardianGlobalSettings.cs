@@ -35,6 +35,7 @@ public sealed class GuardianGlobalSettings
     public bool RealTransactionsEnabled { get; set; } = false;
     public string OperatingMode { get; set; } = "Observation";
     public string BetaTesterId { get; set; } = string.Empty;
+    public List<GuardianPositionRule> PositionRules { get; set; } = new();
 
     public bool HasWalletAddress => EvmAddressValidator.IsValid(WalletAddress);
 

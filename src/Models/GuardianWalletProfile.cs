@@ -6,6 +6,8 @@ namespace LPGuardians.Models;
 /// </summary>
 public sealed class GuardianWalletProfile
 {
+    public const int MaximumNameLength = 64;
+
     public string Id { get; set; } = string.Empty;
 
     public string Name { get; set; } = "Wallet";
