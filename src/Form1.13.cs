@@ -109,7 +109,7 @@ public partial class Form1 : Form
         walletLayout.Controls.Add(walletAddress);
         var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(walletName) ? Accent : Warning, Text = EvmAddressValidator.IsValid(walletName) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
         walletLayout.Controls.Add(walletStatus);
-        // Un wallet existant ne peut plus changer de chaîne depuis ce formulaire.
+        // The saved chain, until another network is picked in the list below.
         var selectedWalletChainId = editingWalletProfile?.ChainId > 0
             ? editingWalletProfile.ChainId
             : (!watchOnlyWalletView && settings.WalletChainId > 0 ? settings.WalletChainId : 8453);
@@ -137,9 +137,13 @@ public partial class Form1 : Form
         var walletNetworkLabel = new Label { Text = "Réseau observé en lecture seule", AutoSize = true, ForeColor = TextMuted, Margin = new(0, 8, 0, 0) };
         walletLayout.Controls.Add(walletNetworkLabel);
         walletLayout.Controls.Add(walletNetwork);
-        // Whatever entry is picked, the label text is reset to the same read-only wording.
+        // Whatever entry is picked, the label text is reset to the same read-only wording; the
+        // picked network is the one saved.
         walletNetwork.SelectedIndexChanged += (_, _) =>
+        {
             walletNetworkLabel.Text = "Réseau observé en lecture seule";
+            if (walletNetwork.SelectedItem is string label && walletNetworkIds.TryGetValue(label, out int chainId)) selectedWalletChainId = chainId;
+        };
 
         // Network loading waits until the dialog is visible so the window is not blocked while the
         // request runs.
@@ -211,10 +215,9 @@ public partial class Form1 : Form
         var syncInterval = new NumericUpDown { Minimum = 1, Maximum = 60, Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 1, 60), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         automationLayout.Controls.Add(syncEnabled, 0, 1); automationLayout.Controls.Add(syncInterval, 1, 1);
         var intervalLabel = new Label { Text = "Intervalle (minutes)", AutoSize = true, ForeColor = TextMuted }; automationLayout.Controls.Add(intervalLabel, 0, 2); automationLayout.SetColumnSpan(intervalLabel, 2);
-        // AutoCheck is false, so a click does not toggle the box by itself; its Click handler runs
-        // RefreshAutomationFieldsVisibility.
-        var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
-        var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
+        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsVisibility.
+        var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
+        var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var marketConfidence = new NumericUpDown { Minimum = 60, Maximum = 95, Value = Math.Clamp(settings.MinimumMarketRegimeConfidence, 60, 95), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         // Clamped to 0.5..25 before the decimal cast for the same range reason; the up/down step
         // is 0.5.
@@ -258,7 +261,7 @@ public partial class Form1 : Form
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Bg };
         var save = new Button { Text = "Enregistrer", Width = 120, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Accent, ForeColor = Color.Black, Cursor = Cursors.Hand };
         save.FlatAppearance.BorderSize = 0;
-        save.Click += (_, _) =>
+        save.Click += async (_, _) =>
         {
             // Every save writes to the global wallet fields, in both edit and watch-only views.
             editingWalletProfile = null;
@@ -281,10 +284,6 @@ public partial class Form1 : Form
             settings.MaximumTransitionCostUsd = (double)cost.Value;
             settings.MaximumSlippagePercent = (double)slippage.Value;
             settings.WalletChainId = selectedWalletChainId;
-            // When the address matches the Krystal configuration address (any case), the Krystal
-            // chain id overrides the selected one if it is positive.
-            if (string.Equals(settings.WalletAddress, _krystalConfiguration.WalletAddress, StringComparison.OrdinalIgnoreCase))
-                settings.WalletChainId = _krystalConfiguration.ChainId > 0 ? _krystalConfiguration.ChainId : settings.WalletChainId;
             // Refuses the save only when sync is on and a non-empty address fails validation.
             // Returns before Save so nothing is persisted, though settings fields set above are
             // already changed in memory.
@@ -306,9 +305,9 @@ public partial class Form1 : Form
             }
             if (allowHolidayAutomation && settings.AutoRebalanceEnabled)
             {
-                // Reads rules from GlobalSettings, the same object as settings, so accepted
-                // changes are kept by the Save below. A null list counts as empty.
-                var unsafeManagedPositions = (GlobalSettings.PositionRules ?? [])
+                // Reads the rules of the settings being edited, so accepted changes are kept by the
+                // Save below. A null list counts as empty.
+                var unsafeManagedPositions = (settings.PositionRules ?? [])
                     .Where(rule => rule.EnableRangeGuardian && rule.AllowSimulatedRangeAdjustments
                         && (rule.MaximumTransitionCostUsd <= 2 || rule.MaximumSlippagePercent < .5))
                     .ToList();
@@ -323,27 +322,28 @@ public partial class Form1 : Form
                             rule.MaximumTransitionCostUsd = 2;
                             rule.MaximumSlippagePercent = .5;
                         }
-                        // Raises the global defaults to at least 2 USD and 0.5%. This reads
-                        // GlobalSettings, the same object that already holds this form's values,
-                        // so it works on what the user just entered.
-                        if (GlobalSettings.MaximumTransitionCostUsd <= 2 || GlobalSettings.MaximumSlippagePercent < .5)
+                        // Raises the global defaults to at least 2 USD and 0.5%, from the values the
+                        // user just entered in this form.
+                        if (settings.MaximumTransitionCostUsd <= 2 || settings.MaximumSlippagePercent < .5)
                         {
-                            settings.MaximumTransitionCostUsd = Math.Max(2, GlobalSettings.MaximumTransitionCostUsd);
-                            settings.MaximumSlippagePercent = Math.Max(.5, GlobalSettings.MaximumSlippagePercent);
+                            settings.MaximumTransitionCostUsd = Math.Max(2, settings.MaximumTransitionCostUsd);
+                            settings.MaximumSlippagePercent = Math.Max(.5, settings.MaximumSlippagePercent);
                         }
                     }
                 }
             }
-            if (removeKrystalApiKey)
+            // A typed Krystal key or Telegram token goes to its credential store, never to the
+            // settings file. The key is deleted at save, not at the click, so Annuler keeps it.
+            if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
+            // Saved as ShowGuardianSettings saves: the shared Krystal configuration, the data and
+            // the sync timer follow the saved settings. The name goes to the active wallet
+            // profile, which holds the address saved above. Closes only after a save with no
+            // error; a failed Save leaves the dialog open.
+            if (!await SaveGlobalSettingsAndRefreshAsync(dialog, save, settings, selectedWalletChainId, () =>
             {
-                // The key is deleted from the Windows credential store at save, not at the click,
-                // so Annuler keeps it.
-                _krystalApiKeyStore.Delete();
-            }
-            // The name goes to the active wallet profile, which holds the address saved above.
-            if (settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
-            // Closes only after a save with no error; a failed Save leaves the dialog open.
-            _globalSettingsStore.Save(settings); UpdateWalletStatus(walletAddress, walletStatus); Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
+                if (settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
+            })) return;
+            Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
         };
         var cancel = new Button { Text = "Annuler", Width = 100, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain };
         cancel.FlatAppearance.BorderSize = 0; cancel.Click += (_, _) => dialog.Close();

@@ -531,17 +531,9 @@ public partial class Form1 : Form
             // the save before any other setting changes.
             if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
 
-            ReadOnlyRefreshSnapshot walletRefresh;
-            // The sync timer is stopped and the gate awaited so a scheduled refresh cannot run
-            // concurrently with this save; the finally block always restarts the timer and
-            // releases the gate.
-            _walletSyncTimer.Stop();
-            save.Enabled = false;
-            await _refreshGate.WaitAsync();
-            try
+            // The edits are applied under the refresh gate, then saved and refreshed.
+            if (!await SaveGlobalSettingsAndRefreshAsync(dialog, save, settings, selectedWalletChainId, () =>
             {
-                // The dialog or main form may have been closed while waiting on the gate.
-                if (dialog.IsDisposed || dialog.Disposing || IsDisposed || Disposing) return;
                 if (selectedWalletAddress.Length > 0)
                 {
                     editingWalletProfile = settings.UpsertWalletProfile(editingWalletProfile?.Id,
@@ -584,54 +576,7 @@ public partial class Form1 : Form
                     : autoMarketRange.Checked ? "Range marche auto (simulation)"
                     : autoRebalance.Checked ? "Mode vacances (simulation)" : "Observation";
 
-                // The live Krystal configuration follows the active profile after the upsert or
-                // removal; if no profile remains, the address is blanked.
-                var activeWalletProfile = settings.GetActiveWalletProfile();
-                _krystalConfiguration.WalletAddress = activeWalletProfile?.Address ?? string.Empty;
-                _krystalConfiguration.ChainId = activeWalletProfile?.ChainId ?? selectedWalletChainId;
-                _globalSettingsStore.Save(settings);
-                // Cached wallet balances are dropped so figures from the old wallet cannot be
-                // shown against the new one.
-                _lastWalletBalanceSnapshot = null;
-                _lastWalletBalanceWalletAddress = null;
-                _lastWalletBalanceReadUtc = null;
-                walletRefresh = await ReadOnlyRefreshCoordinator.RefreshAsync(
-                    () => _dataProvider.RefreshData(),
-                    cancellationToken => _dataProvider.GetWalletBalancesAsync(settings.WalletChainId, cancellationToken),
-                    settings.HasWalletAddress);
-                RememberWalletBalanceSnapshot(walletRefresh.WalletBalances, settings.WalletAddress);
-            }
-            finally
-            {
-                _refreshGate.Release();
-                if (!IsDisposed && !Disposing)
-                {
-                    ConfigureWalletSyncTimer();
-                    if (!dialog.IsDisposed && !dialog.Disposing) save.Enabled = true;
-                }
-            }
-
-            if (dialog.IsDisposed || dialog.Disposing || IsDisposed || Disposing) return;
-            // A failed balance read only counts when a balance read was attempted at all.
-            bool walletValueUnavailable = walletRefresh.WalletBalanceAttempted
-                && !walletRefresh.WalletBalanceSucceeded;
-            // The configuration is already saved at this point; this warning is informational and
-            // the dialog still closes afterwards.
-            if (settings.HasWalletAddress && (!walletRefresh.PositionRefreshSucceeded || walletValueUnavailable))
-            {
-                string issue = !walletRefresh.PositionRefreshSucceeded && walletValueUnavailable
-                    ? "La lecture des positions LP et des balances publiques est actuellement partielle ou indisponible."
-                    : !walletRefresh.PositionRefreshSucceeded
-                    ? "La lecture des positions LP n'a pas pu être actualisée."
-                    : "La lecture des balances publiques n'a pas pu être actualisée.";
-                System.Windows.Forms.MessageBox.Show(
-                    dialog,
-                    // Save the configuration first, then surface the wallet-specific issue clearly.
-                    $"La configuration du wallet a bien été enregistrée. {issue} Les données précédemment valides restent conservées lorsque la source le permet.",
-                    "Synchronisation Guardian",
-                    System.Windows.Forms.MessageBoxButtons.OK,
-                    System.Windows.Forms.MessageBoxIcon.Warning);
-            }
+            })) return;
             dialog.DialogResult = DialogResult.OK; dialog.Close();
         };
         cancel.Click += (_, _) => dialog.Close();
@@ -806,6 +751,74 @@ public partial class Form1 : Form
         {
             try { _telegramBotTokenStore.Save(typedTelegramToken); }
             catch { System.Windows.Forms.MessageBox.Show(dialog, "Impossible d enregistrer le token Telegram dans le Gestionnaire d informations d identification Windows.", "Telegram", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Warning); return false; }
+        }
+        return true;
+    }
+
+    /// <summary>
+    /// Saves the global settings of a configuration dialog: the edits are applied while the sync
+    /// timer is stopped and the refresh gate held, so a scheduled refresh cannot run concurrently;
+    /// then the shared Krystal configuration follows the saved wallet, the data is refreshed and
+    /// the timer re-armed. False when the dialog or this form closed meanwhile.
+    /// </summary>
+    private async Task<bool> SaveGlobalSettingsAndRefreshAsync(Form dialog, Button save, GuardianGlobalSettings settings, int selectedWalletChainId, Action applyEdits)
+    {
+        ReadOnlyRefreshSnapshot walletRefresh;
+        _walletSyncTimer.Stop();
+        save.Enabled = false;
+        await _refreshGate.WaitAsync();
+        try
+        {
+            // The dialog or main form may have been closed while waiting on the gate.
+            if (dialog.IsDisposed || dialog.Disposing || IsDisposed || Disposing) return false;
+            applyEdits();
+            // The live Krystal configuration follows the active profile after the upsert or
+            // removal; if no profile remains, the address is blanked.
+            var activeWalletProfile = settings.GetActiveWalletProfile();
+            _krystalConfiguration.WalletAddress = activeWalletProfile?.Address ?? string.Empty;
+            _krystalConfiguration.ChainId = activeWalletProfile?.ChainId ?? selectedWalletChainId;
+            _globalSettingsStore.Save(settings);
+            // Cached wallet balances are dropped so figures from the old wallet cannot be
+            // shown against the new one.
+            _lastWalletBalanceSnapshot = null;
+            _lastWalletBalanceWalletAddress = null;
+            _lastWalletBalanceReadUtc = null;
+            walletRefresh = await ReadOnlyRefreshCoordinator.RefreshAsync(
+                () => _dataProvider.RefreshData(),
+                cancellationToken => _dataProvider.GetWalletBalancesAsync(settings.WalletChainId, cancellationToken),
+                settings.HasWalletAddress);
+            RememberWalletBalanceSnapshot(walletRefresh.WalletBalances, settings.WalletAddress);
+        }
+        finally
+        {
+            _refreshGate.Release();
+            if (!IsDisposed && !Disposing)
+            {
+                ConfigureWalletSyncTimer();
+                if (!dialog.IsDisposed && !dialog.Disposing) save.Enabled = true;
+            }
+        }
+
+        if (dialog.IsDisposed || dialog.Disposing || IsDisposed || Disposing) return false;
+        // A failed balance read only counts when a balance read was attempted at all.
+        bool walletValueUnavailable = walletRefresh.WalletBalanceAttempted
+            && !walletRefresh.WalletBalanceSucceeded;
+        // The configuration is already saved at this point; this warning is informational and
+        // the dialog still closes afterwards.
+        if (settings.HasWalletAddress && (!walletRefresh.PositionRefreshSucceeded || walletValueUnavailable))
+        {
+            string issue = !walletRefresh.PositionRefreshSucceeded && walletValueUnavailable
+                ? "La lecture des positions LP et des balances publiques est actuellement partielle ou indisponible."
+                : !walletRefresh.PositionRefreshSucceeded
+                ? "La lecture des positions LP n'a pas pu être actualisée."
+                : "La lecture des balances publiques n'a pas pu être actualisée.";
+            System.Windows.Forms.MessageBox.Show(
+                dialog,
+                // Save the configuration first, then surface the wallet-specific issue clearly.
+                $"La configuration du wallet a bien été enregistrée. {issue} Les données précédemment valides restent conservées lorsque la source le permet.",
+                "Synchronisation Guardian",
+                System.Windows.Forms.MessageBoxButtons.OK,
+                System.Windows.Forms.MessageBoxIcon.Warning);
         }
         return true;
     }
