@@ -109,7 +109,7 @@ public partial class Form1 : Form
         walletLayout.Controls.Add(walletAddress);
         var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(walletName) ? Accent : Warning, Text = EvmAddressValidator.IsValid(walletName) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
         walletLayout.Controls.Add(walletStatus);
-        // Un wallet existant ne peut plus changer de chaîne depuis ce formulaire.
+        // The saved chain, until another network is picked in the list below.
         var selectedWalletChainId = editingWalletProfile?.ChainId > 0
             ? editingWalletProfile.ChainId
             : (!watchOnlyWalletView && settings.WalletChainId > 0 ? settings.WalletChainId : 8453);
@@ -126,7 +126,7 @@ public partial class Form1 : Form
         };
         // En attendant la réponse API, on affiche uniquement le réseau enregistré
         // pour éviter toute faute de frappe ou fausse impression de réseau natif.
-        var initialNetworkLabel = selectedWalletChainId == 8453 ? "Base" : $"Réseau configuré (chain {selectedWalletChainId})";
+        var initialNetworkLabel = GetMonitoredNetworkLabel(selectedWalletChainId);
         // The combo holds exactly one entry at this point, so SelectedIndex 0 is always valid and
         // the id map holds one matching key.
         walletNetwork.Items.Add(initialNetworkLabel);
@@ -137,20 +137,24 @@ public partial class Form1 : Form
         var walletNetworkLabel = new Label { Text = "Réseau observé en lecture seule", AutoSize = true, ForeColor = TextMuted, Margin = new(0, 8, 0, 0) };
         walletLayout.Controls.Add(walletNetworkLabel);
         walletLayout.Controls.Add(walletNetwork);
-        // Whatever entry is picked, the label text is reset to the same read-only wording.
+        // Whatever entry is picked, the label text is reset to the same read-only wording; the
+        // picked network is the one saved.
         walletNetwork.SelectedIndexChanged += (_, _) =>
+        {
             walletNetworkLabel.Text = "Réseau observé en lecture seule";
+            if (walletNetwork.SelectedItem is string label && walletNetworkIds.TryGetValue(label, out int chainId)) selectedWalletChainId = chainId;
+        };
 
         // Network loading waits until the dialog is visible so the window is not blocked while the
         // request runs.
         dialog.Shown += async (_, _) =>
         {
-            await LoadGlobalWalletNetworksAsync();
+            await LoadWalletNetworksAsync(dialog, walletNetwork, walletNetworkIds);
         };
-        walletAddress.TextChanged += (_, _) => RefreshWalletStatus();
+        walletAddress.TextChanged += (_, _) => UpdateWalletStatus(walletAddress, walletStatus);
         var verify = new Button { Text = "Vérifier l’adresse publique", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Margin = new(0, 10, 0, 4), Cursor = Cursors.Hand };
         verify.FlatAppearance.BorderSize = 0;
-        verify.Click += async (_, _) => await VerifyGlobalWalletAddressAsync();
+        verify.Click += (_, _) => VerifyWalletAddress(dialog, walletAddress);
         walletLayout.Controls.Add(verify);
         content.Controls.Add(walletPanel);
 
@@ -170,7 +174,7 @@ public partial class Form1 : Form
         var krystalButtons = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, BackColor = Panel, Margin = new(0,4,0,0) };
         var testKrystalKey = new Button { Text = "Tester la liaison Krystal", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
         testKrystalKey.FlatAppearance.BorderSize = 0;
-        testKrystalKey.Click += async (_, _) => await TestKrystalConnectionAsync();
+        testKrystalKey.Click += async (_, _) => await TestKrystalConnectionAsync(dialog, krystalApiKey, removeKrystalApiKey, krystalStatus, testKrystalKey, walletAddress.Text, selectedWalletChainId);
         krystalButtons.Controls.Add(testKrystalKey);
         var clearKey = new Button { Text = "Supprimer la clé enregistrée", AutoSize = true, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = Warning, Cursor = Cursors.Hand };
         clearKey.FlatAppearance.BorderSize = 0;
@@ -194,10 +198,10 @@ public partial class Form1 : Form
         var telegramBotToken = new TextBox { Dock = DockStyle.Fill, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, UseSystemPasswordChar = true, PlaceholderText = _telegramBotTokenStore.HasStoredKey ? "Token deja enregistre" : "Token du bot Telegram" };
         AddGlobalTextRow(telegramLayout, 3, "Token du bot", telegramBotToken);
         var telegramDetect = new Button { Text = "Detecter mon Chat ID", Width = 160, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
-        telegramDetect.Click += async (_, _) => await DetectTelegramChatIdAsync();
+        telegramDetect.Click += async (_, _) => await DetectTelegramChatIdAsync(dialog, telegramBotToken, telegramChatId);
         telegramLayout.Controls.Add(telegramDetect, 0, 4);
         var telegramTest = new Button { Text = "Tester Telegram", Width = 140, Height = 32, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain, Cursor = Cursors.Hand };
-        telegramTest.Click += async (_, _) => await TestTelegramAsync();
+        telegramTest.Click += async (_, _) => await TestTelegramAsync(dialog, telegramBotToken, telegramChatId);
         telegramLayout.Controls.Add(telegramTest, 1, 4);
         content.Controls.Add(telegramPanel);
 
@@ -211,16 +215,18 @@ public partial class Form1 : Form
         var syncInterval = new NumericUpDown { Minimum = 1, Maximum = 60, Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 1, 60), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         automationLayout.Controls.Add(syncEnabled, 0, 1); automationLayout.Controls.Add(syncInterval, 1, 1);
         var intervalLabel = new Label { Text = "Intervalle (minutes)", AutoSize = true, ForeColor = TextMuted }; automationLayout.Controls.Add(intervalLabel, 0, 2); automationLayout.SetColumnSpan(intervalLabel, 2);
-        // AutoCheck is false, so a click does not toggle the box by itself; its Click handler runs
-        // RefreshAutomationFieldsVisibility.
-        var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
-        var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, AutoCheck = false, ThreeState = false, FlatStyle = FlatStyle.Standard };
-        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
-        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
+        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsVisibility.
+        var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
+        var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var marketConfidence = new NumericUpDown { Minimum = 60, Maximum = 95, Value = Math.Clamp(settings.MinimumMarketRegimeConfidence, 60, 95), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         // Clamped to 0.5..25 before the decimal cast for the same range reason; the up/down step
         // is 0.5.
         var marketRangeChange = new NumericUpDown { Minimum = .5M, Maximum = 25M, DecimalPlaces = 2, Increment = .5M, Value = (decimal)Math.Clamp(settings.MinimumMarketRangeChangePercent, .5, 25), Width = 90, BackColor = Panel2, ForeColor = TextMain };
+        // The market thresholds only apply while the market-range adjustment is on.
+        void RefreshAutomationFieldsVisibility() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
+        RefreshAutomationFieldsVisibility();
+        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
+        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
         // Always checked and disabled, so every value read from it at save is true.
         var holidaySimulationOnly = new CheckBox { Text = "Simulation uniquement - aucune transaction reelle", Checked = true, AutoSize = true, ForeColor = TextMuted, BackColor = Panel, Enabled = false };
         automationLayout.Controls.Add(autoRebalance, 0, 3); automationLayout.SetColumnSpan(autoRebalance, 2);
@@ -255,20 +261,19 @@ public partial class Form1 : Form
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, WrapContents = false, BackColor = Bg };
         var save = new Button { Text = "Enregistrer", Width = 120, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Accent, ForeColor = Color.Black, Cursor = Cursors.Hand };
         save.FlatAppearance.BorderSize = 0;
-        save.Click += (_, _) =>
+        save.Click += async (_, _) =>
         {
             // Every save writes to the global wallet fields, in both edit and watch-only views.
             editingWalletProfile = null;
             var allowHolidayAutomation = true;
             settings.WalletAddress = walletAddress.Text.Trim();
-            settings.WalletLabel = walletProfileName.Text.Trim();
             settings.WalletSyncEnabled = syncEnabled.Checked;
             settings.WalletSyncIntervalMinutes = (int)syncInterval.Value;
             // allowHolidayAutomation is always true here, so this equals autoRebalance.Checked.
             settings.AutoRebalanceEnabled = allowHolidayAutomation && autoRebalance.Checked;
             settings.AutoMarketRangeAdjustmentEnabled = autoMarketRange.Checked;
             // holidaySimulationOnly is always checked, so this equals autoMarketRange.Checked.
-            settings.AdaptiveMarketRangeSimulationOnly = autoMarketRange.Checked && holidaySimulationOnly.Checked;
+            settings.AutoMarketRangeSimulationOnly = autoMarketRange.Checked && holidaySimulationOnly.Checked;
             settings.MinimumMarketRegimeConfidence = (int)marketConfidence.Value;
             settings.MinimumMarketRangeChangePercent = (double)marketRangeChange.Value;
             settings.TelegramNotificationsEnabled = telegramEnabled.Checked;
@@ -279,10 +284,6 @@ public partial class Form1 : Form
             settings.MaximumTransitionCostUsd = (double)cost.Value;
             settings.MaximumSlippagePercent = (double)slippage.Value;
             settings.WalletChainId = selectedWalletChainId;
-            // When the address matches the Krystal configuration address (any case), the Krystal
-            // chain id overrides the selected one if it is positive.
-            if (string.Equals(settings.WalletAddress, _krystalConfiguration.WalletAddress, StringComparison.OrdinalIgnoreCase))
-                settings.WalletChainId = _krystalConfiguration.ChainId > 0 ? _krystalConfiguration.ChainId : settings.WalletChainId;
             // Refuses the save only when sync is on and a non-empty address fails validation.
             // Returns before Save so nothing is persisted, though settings fields set above are
             // already changed in memory.
@@ -304,9 +305,9 @@ public partial class Form1 : Form
             }
             if (allowHolidayAutomation && settings.AutoRebalanceEnabled)
             {
-                // Reads rules from GlobalSettings, the same object as settings, so accepted
-                // changes are kept by the Save below. A null list counts as empty.
-                var unsafeManagedPositions = (GlobalSettings.PositionRules ?? [])
+                // Reads the rules of the settings being edited, so accepted changes are kept by the
+                // Save below. A null list counts as empty.
+                var unsafeManagedPositions = (settings.PositionRules ?? [])
                     .Where(rule => rule.EnableRangeGuardian && rule.AllowSimulatedRangeAdjustments
                         && (rule.MaximumTransitionCostUsd <= 2 || rule.MaximumSlippagePercent < .5))
                     .ToList();
@@ -321,26 +322,28 @@ public partial class Form1 : Form
                             rule.MaximumTransitionCostUsd = 2;
                             rule.MaximumSlippagePercent = .5;
                         }
-                        // Raises the global defaults to at least 2 USD and 0.5%. This reads
-                        // GlobalSettings, the same object that already holds this form's values,
-                        // so it works on what the user just entered.
-                        if (GlobalSettings.MaximumTransitionCostUsd <= 2 || GlobalSettings.MaximumSlippagePercent < .5)
+                        // Raises the global defaults to at least 2 USD and 0.5%, from the values the
+                        // user just entered in this form.
+                        if (settings.MaximumTransitionCostUsd <= 2 || settings.MaximumSlippagePercent < .5)
                         {
-                            settings.MaximumTransitionCostUsd = Math.Max(2, GlobalSettings.MaximumTransitionCostUsd);
-                            settings.MaximumSlippagePercent = Math.Max(.5, GlobalSettings.MaximumSlippagePercent);
+                            settings.MaximumTransitionCostUsd = Math.Max(2, settings.MaximumTransitionCostUsd);
+                            settings.MaximumSlippagePercent = Math.Max(.5, settings.MaximumSlippagePercent);
                         }
                     }
                 }
             }
-            if (removeKrystalApiKey)
+            // A typed Krystal key or Telegram token goes to its credential store, never to the
+            // settings file. The key is deleted at save, not at the click, so Annuler keeps it.
+            if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
+            // Saved as ShowGuardianSettings saves: the shared Krystal configuration, the data and
+            // the sync timer follow the saved settings. The name goes to the active wallet
+            // profile, which holds the address saved above. Closes only after a save with no
+            // error; a failed Save leaves the dialog open.
+            if (!await SaveGlobalSettingsAndRefreshAsync(dialog, save, settings, selectedWalletChainId, () =>
             {
-                // The key is deleted from the Windows credential store at save, not at the click,
-                // so Annuler keeps it.
-                _krystalApiKeyStore.Delete();
-                settings.KrystalApiKeyStored = false;
-            }
-            // Closes only after a save with no error; a failed Save leaves the dialog open.
-            _globalSettingsStore.Save(settings); UpdateGlobalWalletStatusLabel(); Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
+                if (settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
+            })) return;
+            Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
         };
         var cancel = new Button { Text = "Annuler", Width = 100, Height = 36, FlatStyle = FlatStyle.Flat, BackColor = Panel2, ForeColor = TextMain };
         cancel.FlatAppearance.BorderSize = 0; cancel.Click += (_, _) => dialog.Close();
@@ -365,6 +368,12 @@ public partial class Form1 : Form
                 }
             };
         }
+
+        static void Log(string message) => System.Diagnostics.Trace.WriteLine(message);
+        // Depth-first search of a label by its text, in the given control and its children.
+        static Label? FindLabelContaining(Control parent, string text)
+            => parent.Controls.OfType<Label>().FirstOrDefault(label => label.Text.Contains(text))
+                ?? parent.Controls.Cast<Control>().Select(child => FindLabelContaining(child, text)).FirstOrDefault(label => label is not null);
 
         // Modal, with this form as owner; the using declaration disposes the dialog when the
         // method returns.
