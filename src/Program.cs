@@ -8,7 +8,14 @@ static class Program
     static void Main()
     {
         ApplicationConfiguration.Initialize();
+        Application.Run(CreateMainForm());
+    }
 
+    /// <summary>
+    /// Builds the stores and sources and the main form over them.
+    /// </summary>
+    internal static Form1 CreateMainForm()
+    {
         // Only the exact value "ReadOnly" of LP_GUARDIANS_DATA_MODE (ignoring case) selects live
         // data; anything else, including unset, runs in Demo mode.
         LPGuardiansDataMode dataMode = ResolveDataMode();
@@ -44,11 +51,11 @@ static class Program
         IGuardianGlobalSettingsStore guardianGlobalSettingsStore = new JsonGuardianGlobalSettingsStore();
         CommercialApiConfiguration commercialApiConfiguration = CommercialApiConfiguration.FromEnvironment();
         ICommercialApiClient commercialApiClient = CommercialApiClientFactory.Create(commercialApiConfiguration);
-        Application.Run(new Form1(dataProvider, settingsStore, poolDiscoveryReadOnlySource,
+        return new Form1(dataProvider, settingsStore, poolDiscoveryReadOnlySource,
             poolHistoricalReadOnlySource, liquidityPositionOperationQuoteReadOnlySource,
             guardianGlobalSettingsStore, krystalConfiguration, krystalApiKeyStore,
             telegramBotTokenStore, commercialApiConfiguration,
-            commercialApiClient));
+            commercialApiClient);
     }
 
     private static LPGuardiansDataMode ResolveDataMode()
