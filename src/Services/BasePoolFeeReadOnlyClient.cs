@@ -12,7 +12,7 @@ namespace LPGuardians.Services;
 /// </summary>
 public sealed class BasePoolFeeReadOnlyClient
 {
-    private const string RpcUrl = "https://mainnet.base.org";
+    private static string RpcUrl => Environment.GetEnvironmentVariable("LP_GUARDIANS_BASE_RPC_URL") ?? "https://mainnet.base.org";
     private const string FactorySelector = "0xc45a0155"; // factory()
     private const string GetSwapFeeSelector = "0x35458dcc"; // getSwapFee(address)
 

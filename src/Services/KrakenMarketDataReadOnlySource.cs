@@ -13,6 +13,7 @@ public sealed class KrakenMarketDataReadOnlySource : IMarketHistoryReadOnlySourc
 {
     private static readonly HttpClient Http = CreateHttpClient();
     private static readonly TimeSpan CacheDuration = TimeSpan.FromMinutes(5);
+    private static string BaseUrl => Environment.GetEnvironmentVariable("LP_GUARDIANS_KRAKEN_API_URL") ?? "https://api.kraken.com";
     private readonly object _sync = new();
     private readonly Dictionary<string, CacheEntry> _cache = new(StringComparer.OrdinalIgnoreCase);
     private DataSourceStatus _status = new()
@@ -133,7 +134,7 @@ public sealed class KrakenMarketDataReadOnlySource : IMarketHistoryReadOnlySourc
 
     private static decimal FetchTickerPrice(string pair)
     {
-        var url = "https://api.kraken.com/0/public/Ticker?pair="
+        var url = BaseUrl + "/0/public/Ticker?pair="
             + Uri.EscapeDataString(pair);
         // Blocks on the async call. The shared client's 6-second timeout bounds each of the two
         // requests made while the lock is held.
@@ -156,7 +157,7 @@ public sealed class KrakenMarketDataReadOnlySource : IMarketHistoryReadOnlySourc
 
     private static List<decimal> FetchCompletedDailyCloses(string pair)
     {
-        var url = "https://api.kraken.com/0/public/OHLC?pair="
+        var url = BaseUrl + "/0/public/OHLC?pair="
             + Uri.EscapeDataString(pair)
             + "&interval=1440";
         using var response = Http.GetAsync(url).GetAwaiter().GetResult();

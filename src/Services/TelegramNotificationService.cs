@@ -9,6 +9,7 @@ namespace LPGuardians.Services;
 /// </summary>
 public sealed class TelegramNotificationService
 {
+    private static string ApiUrl => Environment.GetEnvironmentVariable("LP_GUARDIANS_TELEGRAM_API_URL") ?? "https://api.telegram.org";
     private readonly HttpClient _httpClient = new();
 
     public async Task<bool> SendAsync(
@@ -26,7 +27,7 @@ public sealed class TelegramNotificationService
             return false;
         }
 
-        var url = $"https://api.telegram.org/bot{botToken.Trim()}/sendMessage";
+        var url = $"{ApiUrl}/bot{botToken.Trim()}/sendMessage";
         // A non-success status gives false, but network failures and cancellation still throw to
         // the caller.
         using var response = await _httpClient.PostAsJsonAsync(
@@ -53,7 +54,7 @@ public sealed class TelegramNotificationService
 
         // The allowed_updates value is the URL-encoded JSON array ["message"], so only message
         // updates are asked for.
-        var url = $"https://api.telegram.org/bot{botToken.Trim()}/getUpdates?limit=100&allowed_updates=%5B%22message%22%5D";
+        var url = $"{ApiUrl}/bot{botToken.Trim()}/getUpdates?limit=100&allowed_updates=%5B%22message%22%5D";
         using var response = await _httpClient.GetAsync(url, cancellationToken);
         if (!response.IsSuccessStatusCode)
         {
