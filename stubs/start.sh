@@ -19,7 +19,7 @@ _lpg_stubs_start() {
     mkdir -p "$state"
     dotnet build "$root/LPGuardians.Stubs" -c Release -o "$state/bin" --nologo >"$state/build.log" 2>&1 \
       || { cat "$state/build.log"; return 1; }
-    (cd "$state" && nohup dotnet bin/LPGuardians.Stubs.dll --DataDir="$root/data" --KrystalApiKey="$KRYSTAL_API_KEY" \
+    (cd "$state" || exit 1; nohup dotnet bin/LPGuardians.Stubs.dll --DataDir="$root/data" --KrystalApiKey="$KRYSTAL_API_KEY" \
       --TelegramToken="$LP_GUARDIANS_STUB_TELEGRAM_TOKEN" --CertPemFile="$state/cert.pem" >"$state/stubs.log" 2>&1 &
       echo $! >"$state/pid")
     for i in $(seq 120); do

@@ -20,12 +20,14 @@ var kraken = JsonSerializer.Deserialize<KrakenPair[]>(File.ReadAllText(Path.Comb
 var commercial = JsonSerializer.Deserialize<CommercialData>(File.ReadAllText(Path.Combine(dataDir, "commercial.json")), web)!;
 var inv = CultureInfo.InvariantCulture;
 
-// Self-signed certificate for 127.0.0.1; its public PEM is written for `cert-sync --user` (Mono's trust store).
+// Self-signed certificate for 127.0.0.1; its public PEM is written for `cert-sync --user` (Mono's trust store), which
+// files certificates by subject: each start's has its own name, so that the new one replaces the last.
 using var rsa = RSA.Create(2048);
-var request = new CertificateRequest("CN=LP Guardians stand-in", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+var request = new CertificateRequest($"CN=LP Guardians stand-in {DateTime.UtcNow:yyyyMMddHHmmss}", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 var san = new SubjectAlternativeNameBuilder();
 san.AddIpAddress(IPAddress.Loopback);
 san.AddDnsName("localhost");
+san.AddDnsName("127.0.0.1"); // Mono's TLS checks the host name against DNS names only
 request.CertificateExtensions.Add(san.Build());
 request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
 request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment | X509KeyUsageFlags.KeyCertSign, true));

@@ -1,0 +1,30 @@
+namespace LPGuardians.Tests;
+
+// Kraken market data and the Base pool fee against the stand-in that `. stubs/start.sh` starts and points them at.
+public class HostsMarketTests
+{
+    [Fact]
+    public void Kraken_ticker_and_daily_closes_give_price_and_history_metrics()
+    {
+        var kraken = new KrakenMarketDataReadOnlySource();
+
+        Assert.Equal(3000m, kraken.GetReferencePrice("WETH/USDC"));
+        var bitcoin = kraken.GetHistoryMetrics("cbBTC/USDC");
+        Assert.True(bitcoin is { IsComplete: true, Volatility7dPercent: > 0m });
+        Assert.NotEqual(0m, bitcoin!.Change30dPercent);
+        Assert.True(kraken.IsLive);
+        Assert.Null(kraken.GetReferencePrice("AERO/USDC"));
+        Assert.Equal(DataSourceAvailability.Unavailable, kraken.Status.Availability);
+    }
+
+    [Fact]
+    public void Base_pool_fee_is_read_from_the_Aerodrome_factory_and_null_elsewhere()
+    {
+        var client = new BasePoolFeeReadOnlyClient();
+
+        Assert.Equal(0.04m, client.TryGetCurrentSwapFeePercent("0xba5e000000000000000000000000000000000002"));
+        // A Uniswap factory has no getSwapFee (the call reverts); an address that is no pool answers "0x".
+        Assert.Null(client.TryGetCurrentSwapFeePercent("0xba5e000000000000000000000000000000000001"));
+        Assert.Null(client.TryGetCurrentSwapFeePercent("0x0000000000000000000000000000000000000009"));
+    }
+}
