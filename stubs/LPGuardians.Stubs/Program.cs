@@ -51,6 +51,7 @@ double Human(string raw, int decimals) => (double)BigInteger.Parse(raw, inv) / M
 object TokenJson(Token t) => new { address = t.Address, symbol = t.Symbol, name = t.Name, decimals = t.Decimals, logo = t.Logo };
 object ChainJson(int id) => new { id, name = krystal.Chains.FirstOrDefault(c => c.Id == id)?.Name ?? "" };
 int? Int(string? s) => int.TryParse(s, NumberStyles.Integer, inv, out var v) ? v : null;
+double? Num(string? s) => double.TryParse(s, NumberStyles.Float, inv, out var v) ? v : null;
 PoolSeed? FindPool(int chainId, string address) =>
     krystal.Pools.FirstOrDefault(p => p.ChainId == chainId && p.Address.Equals(address, StringComparison.OrdinalIgnoreCase));
 
@@ -163,20 +164,21 @@ krystalApi.MapGet("/balances/{wallet}", (string wallet, string? chainIds, string
     }));
 });
 
-krystalApi.MapGet("/pools", (int? chainId, string? token, double? tvlFrom, double? volume24hFrom, int? limit, int? offset) =>
+// Query values are read leniently: an empty or unreadable one applies no filter.
+krystalApi.MapGet("/pools", (string? chainId, string? token, string? tvlFrom, string? volume24hFrom, string? limit, string? offset) =>
     krystal.Pools
-        .Where(p => chainId is null || p.ChainId == chainId)
+        .Where(p => Int(chainId) is not { } chain || p.ChainId == chain)
         .Where(p => string.IsNullOrEmpty(token) || new[] { Tok(p.Token0), Tok(p.Token1) }.Any(t =>
             t.Address.Equals(token, StringComparison.OrdinalIgnoreCase) || t.Symbol.Equals(token, StringComparison.OrdinalIgnoreCase)))
         .Select(p => (Pool: p, History: History(p)))
-        .Where(x => x.History[^1].TvlUsd >= (tvlFrom ?? 0) && x.History[^1].Volume24h >= (volume24hFrom ?? 0))
+        .Where(x => x.History[^1].TvlUsd >= (Num(tvlFrom) ?? 0) && x.History[^1].Volume24h >= (Num(volume24hFrom) ?? 0))
         .OrderByDescending(x => x.History[^1].TvlUsd)
-        .Skip(offset ?? 0).Take(Math.Clamp(limit ?? 50, 1, 100))
+        .Skip(Int(offset) ?? 0).Take(Math.Clamp(Int(limit) ?? 50, 1, 100))
         .Select(x => PoolJson(x.Pool)));
 
-krystalApi.MapGet("/pools/{chainId:int}/{pool}/historical", (int chainId, string pool, long? startTime, long? endTime) =>
+krystalApi.MapGet("/pools/{chainId:int}/{pool}/historical", (int chainId, string pool, string? startTime, string? endTime) =>
     FindPool(chainId, pool) is { } p
-        ? Results.Json(History(p).Where(h => h.Timestamp >= (startTime ?? 0) && h.Timestamp <= (endTime ?? long.MaxValue)))
+        ? Results.Json(History(p).Where(h => h.Timestamp >= (Num(startTime) ?? 0) && h.Timestamp <= (Num(endTime) ?? double.MaxValue)))
         : Results.Json(new { error = "pool not found" }, statusCode: 404));
 
 // Krystal swap rates: one route per pool of the chain that holds both tokens, priced from the pool's price, fee and depth.
