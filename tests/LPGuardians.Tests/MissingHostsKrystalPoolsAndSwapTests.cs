@@ -49,10 +49,10 @@ public class MissingHostsKrystalPoolsAndSwapTests
         DateTimeOffset end = DateTimeOffset.UtcNow, start = end.AddDays(-30);
 
         // The window the pool detail asks for (Form1.18.cs); the stand-in's daily points run from midnight 30 days
-        // ago to yesterday, so the first one falls before the window.
+        // ago to yesterday, so the first one falls before the window (unless the day turns during the test).
         var history = await source.GetHistoryAsync(8453, UniswapPool, start, end);
         Assert.True(history.IsAvailable, history.UnavailableReason);
-        Assert.Equal(29, history.PointCount);
+        Assert.InRange(history.PointCount, 29, 30);
         Assert.All(history.Points, p => Assert.InRange(p.TimestampUtc, start, end));
         var last = history.Points[history.Points.Count - 1];
         Assert.Equal(3000m, last.PoolPrice);
