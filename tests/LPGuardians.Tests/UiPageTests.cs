@@ -1,0 +1,177 @@
+using System.Windows.Forms;
+
+namespace LPGuardians.Tests;
+
+// Each sidebar page through the program's own wiring (Program.CreateMainForm, Demo provider).
+[Collection("Ui")]
+public class UiPageTests
+{
+    internal const string Wallet = "0x1234567890abcdef1234567890abcdef12345678";
+
+    /// <summary>A user's global settings, saved through the program's store before the form starts.</summary>
+    internal static void StoreGlobalSettings()
+    {
+        var settings = new GuardianGlobalSettings
+        {
+            TelegramChatId = "424242",
+            WalletSyncIntervalMinutes = 15,
+            SafetyDelayHours = 6,
+            MaximumTransitionCostUsd = 25,
+            BetaTesterId = "TORLATOR-UITEST01",
+        };
+        settings.UpsertWalletProfile(null, "Mon Rabby", "Rabby", Wallet, 8453);
+        new JsonGuardianGlobalSettingsStore().Save(settings);
+    }
+
+    /// <summary>The demo position's strategy, saved as the strategy dialog saves it.</summary>
+    internal static void StoreStrategy()
+    {
+        var provider = new DemoLPGuardiansDataProvider(new JsonPositionStrategySettingsStore());
+        Assert.Null(provider.SavePositionStrategySettings(new PositionStrategySettingsSnapshot
+        {
+            PositionId = provider.GetPositionStrategySettingsSnapshot().PositionId,
+            StrategyGoal = PositionStrategyGoal.AccumulateToken,
+            AccumulationTokenSymbol = "cbBTC",
+            TargetRangeWidthPercent = 24m,
+            RangeAlertThresholdPercent = 5m,
+            TargetToken0AllocationPercent = 40m,
+            TargetToken1AllocationPercent = 60m,
+            MaxEstimatedTransitionCostUsd = 7m,
+            MaxSlippagePercent = 1m
+        }));
+    }
+
+    [Fact]
+    public void DashboardShowsTheDemoPositionAtStartAndAgainFromTheSidebar()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Settle();
+            string start = UiRunner.Texts(form);
+            await UiRunner.Open(form, "Positions");
+            await UiRunner.Open(form, "Tableau de bord");
+            foreach (string shown in new[] { start, UiRunner.Texts(form) })
+            {
+                Assert.Contains("VALEUR DU PORTEFEUILLE\n$3,020.00", shown);
+                Assert.Contains("FRAIS NON RÉCLAMÉS\n$15.26", shown);
+                Assert.Contains("PNL DE LA LP\n-$98.33", shown);
+                Assert.Contains("Score Guardian\n82 / 100", shown);
+                Assert.Contains("CONSERVER LA POSITION", shown);
+            }
+        });
+    }
+
+    [Fact]
+    public void PositionsShowsFiguresAndTheOperationsThePlannerOffers()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Positions");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("1 POSITION ACTIVE", shown);
+            Assert.Contains("VALEUR POSITION\n$3,020.00", shown);
+            Assert.Contains("USDC                               78 %", shown);
+            // Demo mode reads no wallet: adding is offered but unavailable, removing is available.
+            Assert.Contains("indisponible", UiRunner.Find<Button>(form, "＋ Ajouter").AccessibleName);
+            Assert.Contains("simulation disponible", UiRunner.Find<Button>(form, "− Retirer").AccessibleName);
+        });
+    }
+
+    [Fact]
+    public void AnalysesComparesTheLpWithHodl()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Analyses");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("PERFORMANCE LP\n+24.14%", shown);
+            Assert.Contains("PERFORMANCE HODL\n+27.39%", shown);
+            Assert.Contains("ÉCART LP / HODL\n-3.25%", shown);
+            Assert.Contains("HODL estimé                $3,118.33", shown);
+        });
+    }
+
+    [Fact]
+    public void RebalancingLabComparesTheRangesWithTheStoredStrategy()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Laboratoire de rééquilibrage");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("SCORE ACTUEL\n82 / 100", shown);
+            Assert.Contains("SCORE SIMULÉ\n86 / 100", shown);
+            Assert.Contains("Allocation cible              USDC 40% / cbBTC 60%", shown);
+            Assert.Contains("$7.00 coût max", shown);
+            // The recalculation reports in a message box.
+            await UiRunner.Close(await UiRunner.OpenDialog(form, UiRunner.Find<Button>(form, "Recalculer la simulation")));
+        }, StoreStrategy);
+    }
+
+    [Fact]
+    public void HistoryShowsTheJournalCounts()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Historique");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("DÉCISIONS\n12", shown);
+            Assert.Contains("SIMULATIONS\n4", shown);
+            Assert.Contains("Activité récente", shown);
+        });
+    }
+
+    [Fact]
+    public void WalletShowsTheStoredProfile()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Wallet");
+            Assert.Contains("Mon Rabby | Rabby | 0x1234...5678", UiRunner.All(form).OfType<ComboBox>().Select(c => c.Text));
+            UiRunner.Find<Button>(form, "Ajouter une adresse");
+        }, StoreGlobalSettings);
+    }
+
+    [Fact]
+    public void SettingsShowsTheStoredStrategy()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Paramètres");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("Largeur de range cible\nLargeur des scénarios.\n24%", shown);
+            Assert.Contains("USDC 40% / cbBTC 60%", shown);
+            Assert.Contains("$7.00 max • 1.00% slippage", shown);
+        }, StoreStrategy);
+    }
+
+    [Fact]
+    public void SubscriptionShowsThePaymentMeansWithoutAnInvoice()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Abonnement");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("Abonnement et activation", shown);
+            Assert.Contains("Aucune facture active.", shown);
+            UiRunner.Find<Button>(form, "Payer avec USDC");
+            UiRunner.Find<Button>(form, "Payer avec Bitcoin Lightning");
+        });
+    }
+
+    [Fact]
+    public void FirstPositionFromThePositionsPageRanksPoolsOfTheStandIn()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Positions");
+            UiRunner.Find<Button>(form, "Parcours guide").PerformClick();
+            await UiRunner.Settle();
+            Assert.Equal(2000m, UiRunner.All(form).OfType<NumericUpDown>().Single().Value);
+            UiRunner.Find<Button>(form, "Guardian analyse pour moi").PerformClick();
+            await UiRunner.Until(() => UiRunner.Texts(form).Contains("ANALYSE READ-ONLY TERMINÉE"), "the pool search");
+            string shown = UiRunner.Texts(form);
+            Assert.Contains("4 pools observées", shown);
+            Assert.Contains("WETH/USDC • Aerodrome Slipstream • Guardian 65/100", shown);
+        }, () => new WindowsCredentialKrystalApiKeyStore().Save(Environment.GetEnvironmentVariable("KRYSTAL_API_KEY") ?? ""));
+    }
+}
