@@ -100,12 +100,6 @@ public class UiDialogTests
             await UiRunner.Until(() => UiRunner.Texts(dialog).Contains("route(s) Krystal"), "the swap rates");
             Assert.Contains("2 route(s) Krystal observee(s) pour 100 WETH → USDC", UiRunner.Texts(dialog));
             Assert.Contains("taux 1 WETH = 2962.86273282 USDC", UiRunner.Texts(dialog));
-        }, () =>
-        {
-            new WindowsCredentialKrystalApiKeyStore().Save(Environment.GetEnvironmentVariable("KRYSTAL_API_KEY") ?? "");
-            var settings = new GuardianGlobalSettings();
-            settings.UpsertWalletProfile(null, "Stand-in", "Rabby", "0xa11ce00000000000000000000000000000000001", 8453);
-            new JsonGuardianGlobalSettingsStore().Save(settings);
-        }, readOnly: true);
+        }, UiPageTests.StoreStandInAccess, readOnly: true);
     }
 }

@@ -159,6 +159,36 @@ public class UiPageTests
     }
 
     [Fact]
+    public void EveryPageOpensInReadOnlyModeOverTheStandIns()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Until(() => UiRunner.Texts(form).Contains("Mode lecture seule • Krystal actif"), "the Krystal read");
+            Assert.Contains("WETH / USDC", UiRunner.Texts(form));
+            foreach (var (page, shows) in new[]
+            {
+                ("Positions", "Position #1001"), ("Analyses", "Performance de la LP, comparaison HODL"),
+                ("Laboratoire de rééquilibrage", "Comparer une nouvelle range"), ("Historique", "Journal des décisions"),
+                ("Wallet", "Stand-in | Rabby | 0xa11c...0001"), ("Paramètres", "Configuration du moteur Guardian"),
+                ("Abonnement", "Abonnement et activation"), ("Tableau de bord", "Vue d’ensemble du portefeuille"),
+            })
+            {
+                await UiRunner.Open(form, page);
+                Assert.Contains(shows, UiRunner.Texts(form));
+            }
+        }, StoreStandInAccess, readOnly: true);
+    }
+
+    /// <summary>The stand-in's Krystal key and wallet, entered as a user enters them.</summary>
+    internal static void StoreStandInAccess()
+    {
+        new WindowsCredentialKrystalApiKeyStore().Save(Environment.GetEnvironmentVariable("KRYSTAL_API_KEY") ?? "");
+        var settings = new GuardianGlobalSettings();
+        settings.UpsertWalletProfile(null, "Stand-in", "Rabby", "0xa11ce00000000000000000000000000000000001", 8453);
+        new JsonGuardianGlobalSettingsStore().Save(settings);
+    }
+
+    [Fact]
     public void FirstPositionFromThePositionsPageRanksPoolsOfTheStandIn()
     {
         UiRunner.Run(async form =>
