@@ -10,8 +10,9 @@ public class UiCollection
 }
 
 /// <summary>
-/// Runs the program's main form (Program.CreateMainForm, Demo mode) on its own STA thread over fresh
-/// data and credential files, and drives a script on the UI thread once the form is shown.
+/// Runs the program's main form (Program.CreateMainForm; Demo mode, or ReadOnly against the stand-ins)
+/// over fresh data and credential files, and drives a script on the UI thread once the form is shown.
+/// Failures of the script and exceptions the UI thread reports fail the test.
 /// </summary>
 internal static class UiRunner
 {
