@@ -11,10 +11,26 @@ namespace LPGuardians.Services;
 /// </summary>
 public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
 {
-    private const string TargetName = "LPGuardians/KrystalApiKey";
-    internal const uint CredTypeGeneric = 1;
-    internal const uint CredPersistLocalMachine = 2;
-    internal const int ErrorNotFound = 1168;
+    private readonly string TargetName;
+    private readonly string _secretName;
+    private const uint CredTypeGeneric = 1;
+    private const uint CredPersistLocalMachine = 2;
+    private const int ErrorNotFound = 1168;
+
+    public WindowsCredentialKrystalApiKeyStore()
+        : this("LPGuardians/KrystalApiKey", "la cle API Krystal")
+    {
+    }
+
+    /// <summary>
+    /// The same vault calls for another secret (the Telegram bot token), under its own target name;
+    /// the name of the secret goes into the error messages.
+    /// </summary>
+    internal WindowsCredentialKrystalApiKeyStore(string targetName, string secretName)
+    {
+        TargetName = targetName;
+        _secretName = secretName;
+    }
 
     /// <summary>
     /// Performs a full vault read on each access, and can throw on vault errors other than
@@ -33,7 +49,7 @@ public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
                 return string.Empty;
             }
 
-            throw new Win32Exception(win32Error, "Impossible de lire la cle API Krystal dans le Gestionnaire d'identifiants Windows.");
+            throw new Win32Exception(win32Error, $"Impossible de lire {_secretName} dans le Gestionnaire d'identifiants Windows.");
         }
 
         try
@@ -68,7 +84,7 @@ public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
     {
         if (string.IsNullOrWhiteSpace(apiKey))
         {
-            throw new ArgumentException("La cle API Krystal ne peut pas etre vide.", nameof(apiKey));
+            throw new ArgumentException($"{char.ToUpperInvariant(_secretName[0])}{_secretName.Substring(1)} ne peut pas etre vide.", nameof(apiKey));
         }
 
         // The key is trimmed before storing, so Load returns the trimmed value. CredWrite replaces
@@ -91,7 +107,7 @@ public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
 
             if (!CredWrite(ref credential, 0))
             {
-                throw new Win32Exception(Marshal.GetLastWin32Error(), "Impossible d'enregistrer la cle API Krystal dans le Gestionnaire d'identifiants Windows.");
+                throw new Win32Exception(Marshal.GetLastWin32Error(), $"Impossible d'enregistrer {_secretName} dans le Gestionnaire d'identifiants Windows.");
             }
         }
         finally
@@ -113,33 +129,33 @@ public sealed class WindowsCredentialKrystalApiKeyStore : IKrystalApiKeyStore
         // Deleting a key that is absent is treated as success, so Delete can be called repeatedly.
         if (win32Error is not ErrorNotFound)
         {
-            throw new Win32Exception(win32Error, "Impossible de supprimer la cle API Krystal du Gestionnaire d'identifiants Windows.");
+            throw new Win32Exception(win32Error, $"Impossible de supprimer {_secretName} du Gestionnaire d'identifiants Windows.");
         }
     }
 
     [DllImport("advapi32.dll", EntryPoint = "CredReadW", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern bool CredRead(
+    private static extern bool CredRead(
         string target,
         uint type,
         int reservedFlag,
         out IntPtr credentialPtr);
 
     [DllImport("advapi32.dll", EntryPoint = "CredWriteW", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern bool CredWrite(
+    private static extern bool CredWrite(
         ref CREDENTIAL credential,
         uint flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredDeleteW", CharSet = CharSet.Unicode, SetLastError = true)]
-    internal static extern bool CredDelete(
+    private static extern bool CredDelete(
         string target,
         uint type,
         uint flags);
 
     [DllImport("advapi32.dll", EntryPoint = "CredFree")]
-    internal static extern void CredFree(IntPtr credentialPtr);
+    private static extern void CredFree(IntPtr credentialPtr);
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    internal struct CREDENTIAL
+    private struct CREDENTIAL
     {
         public uint Flags;
         public uint Type;
