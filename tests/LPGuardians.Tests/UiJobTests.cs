@@ -128,7 +128,8 @@ public class UiJobTests
             // ReadOnly mode has no history source: the notice takes the rows under the title.
             await UiRunner.Open(form, "Historique");
             Label unavailable = UiRunner.All(form).OfType<Label>().Single(l => l.Text.StartsWith("Historique reel indisponible"));
-            Assert.Equal(new TableLayoutPanelCellPosition(0, 1), ((TableLayoutPanel)unavailable.Parent).GetPositionFromControl(unavailable));
+            var table = (TableLayoutPanel)unavailable.Parent;
+            Assert.Equal((1, 5), (table.GetRow(unavailable), table.GetRowSpan(unavailable)));
 
             await UiRunner.Open(form, "Wallet");
             ComboBox accounts = UiRunner.All(form).OfType<ComboBox>().Single(c => c.AccessibleName == "Compte wallet actif");
