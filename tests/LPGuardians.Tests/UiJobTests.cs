@@ -68,7 +68,7 @@ public class UiJobTests
             Assert.Equal(token, new WindowsCredentialTelegramBotTokenStore().Load());
             string dataDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             foreach (string file in Directory.GetFiles(dataDir, "*.json", SearchOption.AllDirectories))
-                Assert.DoesNotContain(token, File.ReadAllText(file));
+                Assert.False(File.ReadAllText(file).Contains(key) || File.ReadAllText(file).Contains(token), file);
             Assert.True(new JsonGuardianGlobalSettingsStore().Load().AutoRebalanceEnabled);
             await UiRunner.Open(form, "Positions");
             await UiRunner.Until(() => UiRunner.Texts(form).Contains("Position #1001"), "the stand-in's positions read with the typed key");
@@ -80,7 +80,8 @@ public class UiJobTests
             await UiRunner.Until(() => network.Items.Contains("Ethereum"), "the network list");
             network.SelectedItem = "Ethereum";
             await Save(form, dialog);
-            Assert.Equal((1, StandIn), (new JsonGuardianGlobalSettingsStore().Load().WalletChainId, new JsonGuardianGlobalSettingsStore().Load().WalletAddress));
+            GuardianGlobalSettings saved = new JsonGuardianGlobalSettingsStore().Load();
+            Assert.Equal((1, StandIn), (saved.WalletChainId, saved.WalletAddress));
         }, () => StoreWallets(false, StandIn), readOnly: true);
     }
 
