@@ -197,11 +197,18 @@ public class UiPageTests
             UiRunner.Find<Button>(form, "Parcours guide").PerformClick();
             await UiRunner.Settle();
             Assert.Equal(2000m, UiRunner.All(form).OfType<NumericUpDown>().Single().Value);
+            // The network list is the stand-in's chain list.
+            await UiRunner.Until(() => UiRunner.All(form).OfType<ComboBox>().Any(c => c.Items.Cast<object>().Any(i => $"{i}" == "Ethereum")), "the network list");
             UiRunner.Find<Button>(form, "Guardian analyse pour moi").PerformClick();
             await UiRunner.Until(() => UiRunner.Texts(form).Contains("ANALYSE READ-ONLY TERMINÉE"), "the pool search");
             string shown = UiRunner.Texts(form);
             Assert.Contains("4 pools observées", shown);
             Assert.Contains("WETH/USDC • Aerodrome Slipstream • Guardian 65/100", shown);
+            // The first row's study: 30-day pool history, range, entry costs and wallet balances.
+            await UiRunner.Until(() => UiRunner.Texts(form).Contains("30 j"), "the 30-day pool study");
+            shown = UiRunner.Texts(form);
+            foreach (string part in new[] { "RANGE GUARDIAN", "COÛTS D'ENTRÉE", "AVOIRS WALLET" })
+                Assert.Contains(part, shown);
         }, () => new WindowsCredentialKrystalApiKeyStore().Save(Environment.GetEnvironmentVariable("KRYSTAL_API_KEY") ?? ""));
     }
 }
