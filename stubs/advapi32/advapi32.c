@@ -151,6 +151,22 @@ static int find(record *records, int count, unsigned type, const char *target)
     return -1;
 }
 
+/* The record of a target name given as UTF-16, or -1. */
+static int find_target(record *records, int count, unsigned type, const wchar16 *target)
+{
+    char *key = hex_of((const uint8_t *)target, wlen(target) * 2);
+    int i = find(records, count, type, key);
+    free(key);
+    return i;
+}
+
+/* The records of the user's credentials file, whose path goes into path (4096 bytes); -1 on error. */
+static int load_all(char *path, record **records)
+{
+    path_of(path, 4096);
+    return load(path, records);
+}
+
 /* Decodes hex (or "-") into out; returns the byte count. */
 static size_t unhex(const char *text, uint8_t *out)
 {
@@ -176,15 +192,12 @@ int CredReadW(const wchar16 *target, uint32_t type, uint32_t flags, CREDENTIALW 
         return fail(ERROR_INVALID_PARAMETER);
     }
     char path[4096];
-    path_of(path, sizeof path);
     record *records;
-    int count = load(path, &records);
+    int count = load_all(path, &records);
     if (count < 0) {
         return fail(errno);
     }
-    char *key = hex_of((const uint8_t *)target, wlen(target) * 2);
-    int i = find(records, count, type, key);
-    free(key);
+    int i = find_target(records, count, type, target);
     if (i < 0) {
         release(records, count);
         return fail(ERROR_NOT_FOUND);
@@ -214,9 +227,8 @@ int CredWriteW(const CREDENTIALW *credential, uint32_t flags)
         return fail(ERROR_INVALID_PARAMETER);
     }
     char path[4096];
-    path_of(path, sizeof path);
     record *records;
-    int count = load(path, &records);
+    int count = load_all(path, &records);
     if (count < 0) {
         return fail(errno);
     }
@@ -249,15 +261,12 @@ int CredDeleteW(const wchar16 *target, uint32_t type, uint32_t flags)
         return fail(ERROR_INVALID_PARAMETER);
     }
     char path[4096];
-    path_of(path, sizeof path);
     record *records;
-    int count = load(path, &records);
+    int count = load_all(path, &records);
     if (count < 0) {
         return fail(errno);
     }
-    char *key = hex_of((const uint8_t *)target, wlen(target) * 2);
-    int i = find(records, count, type, key);
-    free(key);
+    int i = find_target(records, count, type, target);
     int result = i < 0 ? -1 : store(path, records, count, i);
     int error = i < 0 ? ERROR_NOT_FOUND : errno;
     release(records, count);
