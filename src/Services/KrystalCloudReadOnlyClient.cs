@@ -88,13 +88,7 @@ public sealed class KrystalCloudReadOnlyClient
                 };
             }
 
-            var message = response.StatusCode switch
-            {
-                HttpStatusCode.BadRequest => "Krystal a refuse les parametres de lecture.",
-                HttpStatusCode.Unauthorized => "La cle KRYSTAL_API_KEY est absente ou invalide.",
-                HttpStatusCode.PaymentRequired => "Le compte Krystal Cloud n'a plus de credits API disponibles.",
-                _ => $"Krystal Cloud a repondu avec le statut HTTP {(int)response.StatusCode}."
-            };
+            var message = FailureMessage(response.StatusCode);
 
             return new KrystalApiResult
             {
@@ -121,6 +115,15 @@ public sealed class KrystalCloudReadOnlyClient
                 requestedWalletAddress);
         }
     }
+
+    /// <summary>The message of a Krystal Cloud error status, for every Krystal read.</summary>
+    internal static string FailureMessage(HttpStatusCode statusCode) => statusCode switch
+    {
+        HttpStatusCode.BadRequest => "Krystal a refuse les parametres de lecture.",
+        HttpStatusCode.Unauthorized => "La cle KRYSTAL_API_KEY est absente ou invalide.",
+        HttpStatusCode.PaymentRequired => "Le compte Krystal Cloud n'a plus de credits API disponibles.",
+        _ => $"Krystal Cloud a repondu avec le statut HTTP {(int)statusCode}."
+    };
 }
 
 public sealed class KrystalApiResult

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Net;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using LPGuardians.Models;
@@ -152,14 +151,9 @@ public sealed class KrystalPoolDiscoveryReadOnlySource : IPoolDiscoveryReadOnlyS
                 IsSuccess = response.IsSuccessStatusCode,
                 StatusCode = (int)response.StatusCode,
                 Json = json,
-                Message = response.StatusCode switch
-                {
-                    _ when response.IsSuccessStatusCode => "Donnees Krystal recues en lecture seule.",
-                    HttpStatusCode.BadRequest => "Krystal a refuse les parametres de lecture.",
-                    HttpStatusCode.Unauthorized => "La cle KRYSTAL_API_KEY est absente ou invalide.",
-                    HttpStatusCode.PaymentRequired => "Le compte Krystal Cloud n'a plus de credits API disponibles.",
-                    _ => $"Krystal Cloud a repondu avec le statut HTTP {(int)response.StatusCode}."
-                }
+                Message = response.IsSuccessStatusCode
+                    ? "Donnees Krystal recues en lecture seule."
+                    : KrystalCloudReadOnlyClient.FailureMessage(response.StatusCode)
             };
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
