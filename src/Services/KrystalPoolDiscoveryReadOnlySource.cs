@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using LPGuardians.Models;
+using static LPGuardians.Services.KrystalWalletBalanceReadOnlySource;
 
 namespace LPGuardians.Services;
 
@@ -213,23 +214,6 @@ public sealed class KrystalPoolDiscoveryReadOnlySource : IPoolDiscoveryReadOnlyS
     private static JsonElement Child(JsonElement parent, string name) =>
         parent.ValueKind == JsonValueKind.Object && parent.TryGetProperty(name, out JsonElement child) ? child : default;
 
-    internal static string ReadString(JsonElement parent, string name)
-    {
-        if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement property)) return string.Empty;
-        return property.ValueKind switch
-        {
-            JsonValueKind.String => property.GetString() ?? string.Empty,
-            JsonValueKind.Null or JsonValueKind.Undefined => string.Empty,
-            _ => property.ToString()
-        };
-    }
-
-    private static int? ReadInt32(JsonElement parent, string name)
-    {
-        long? value = ReadInt64(parent, name);
-        return value is >= int.MinValue and <= int.MaxValue ? (int)value.Value : null;
-    }
-
     /// <summary>
     /// Numbers sent as strings, such as "18", are read too.
     /// </summary>
@@ -239,16 +223,6 @@ public sealed class KrystalPoolDiscoveryReadOnlySource : IPoolDiscoveryReadOnlyS
         if (property.ValueKind == JsonValueKind.Number && property.TryGetInt64(out long number)) return number;
         return property.ValueKind == JsonValueKind.String &&
                long.TryParse(property.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsed)
-            ? parsed
-            : null;
-    }
-
-    internal static decimal? ReadDecimal(JsonElement parent, string name)
-    {
-        if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement property)) return null;
-        if (property.ValueKind == JsonValueKind.Number && property.TryGetDecimal(out decimal number)) return number;
-        return property.ValueKind == JsonValueKind.String &&
-               decimal.TryParse(property.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal parsed)
             ? parsed
             : null;
     }

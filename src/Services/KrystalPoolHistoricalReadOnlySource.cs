@@ -62,10 +62,10 @@ public sealed class KrystalPoolHistoricalReadOnlySource : IPoolHistoricalReadOnl
             .Select(entry => new PoolHistoricalPricePointSnapshot
             {
                 TimestampUtc = DateTimeOffset.FromUnixTimeSeconds(entry.Time!.Value),
-                PoolPrice = KrystalPoolDiscoveryReadOnlySource.ReadDecimal(entry.Item, "poolPrice"),
-                Volume24hUsd = KrystalPoolDiscoveryReadOnlySource.ReadDecimal(entry.Item, "volume24h"),
-                Fee24hUsd = KrystalPoolDiscoveryReadOnlySource.ReadDecimal(entry.Item, "fee24h"),
-                TvlUsd = KrystalPoolDiscoveryReadOnlySource.ReadDecimal(entry.Item, "tvlUsd")
+                PoolPrice = KrystalWalletBalanceReadOnlySource.ReadDecimal(entry.Item, "poolPrice"),
+                Volume24hUsd = KrystalWalletBalanceReadOnlySource.ReadDecimal(entry.Item, "volume24h"),
+                Fee24hUsd = KrystalWalletBalanceReadOnlySource.ReadDecimal(entry.Item, "fee24h"),
+                TvlUsd = KrystalWalletBalanceReadOnlySource.ReadDecimal(entry.Item, "tvlUsd")
             })
             .OrderBy(point => point.TimestampUtc)
             .ToArray();

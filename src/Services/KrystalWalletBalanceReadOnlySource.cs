@@ -300,13 +300,13 @@ public sealed class KrystalWalletBalanceReadOnlySource : IWalletBalanceReadOnlyS
         return divisor > 0 ? raw.Value / divisor : null;
     }
 
-    private static string ReadString(JsonElement parent, string name)
+    internal static string ReadString(JsonElement parent, string name)
     {
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement property)) return string.Empty;
         return property.ValueKind == JsonValueKind.String ? (property.GetString() ?? string.Empty) : property.ToString();
     }
 
-    private static int? ReadInt32(JsonElement parent, string name)
+    internal static int? ReadInt32(JsonElement parent, string name)
     {
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement property)) return null;
         if (property.ValueKind == JsonValueKind.Number && property.TryGetInt32(out int number)) return number;
@@ -314,7 +314,7 @@ public sealed class KrystalWalletBalanceReadOnlySource : IWalletBalanceReadOnlyS
         return int.TryParse(property.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out int parsed) ? parsed : null;
     }
 
-    private static decimal? ReadDecimal(JsonElement parent, string name)
+    internal static decimal? ReadDecimal(JsonElement parent, string name)
     {
         if (parent.ValueKind != JsonValueKind.Object || !parent.TryGetProperty(name, out JsonElement property)) return null;
         if (property.ValueKind == JsonValueKind.Number && property.TryGetDecimal(out decimal number)) return number;
