@@ -73,26 +73,10 @@ public partial class Form1 : Form
         host.HandleCreated += async (_, _) => await LoadSupportedChainsAsync();
         async Task LoadSupportedChainsAsync()
         {
-            // Loads once; a failed read keeps Base and lets a recreated handle retry. Chains
-            // already listed keep their item, so the selection never moves.
+            // Loads once; chains already listed keep their item, so the selection never moves.
             if (supportedChainsLoaded) return;
             supportedChainsLoaded = true;
-            try
-            {
-                var chains = await _poolDiscoverySource.GetSupportedChainsAsync(CancellationToken.None);
-                if (network.IsDisposed) return;
-                foreach (var chain in chains)
-                {
-                    if (chain.ChainId <= 0 || string.IsNullOrWhiteSpace(chain.Name) || networkIds.ContainsValue(chain.ChainId)) continue;
-                    var name = networkIds.ContainsKey(chain.Name.Trim()) ? $"{chain.Name.Trim()} (chain {chain.ChainId})" : chain.Name.Trim();
-                    networkIds[name] = chain.ChainId;
-                    network.Items.Add(name);
-                }
-            }
-            catch
-            {
-                supportedChainsLoaded = false;
-            }
+            await LoadWalletNetworksAsync(host, network, networkIds);
         }
         var objective = new ComboBox { Dock = DockStyle.Fill, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Panel2, ForeColor = TextMain, FlatStyle = FlatStyle.Flat, Font = new WinFont("Segoe UI", 10.5F), Margin = new Padding(0, 8, 0, 8) };
         objective.Items.AddRange(["Je ne sais pas — Guardian me guide", "Générer des frais", "Accumuler un actif", "Rester équilibré"]);

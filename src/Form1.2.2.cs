@@ -193,7 +193,7 @@ namespace LPGuardians
         /// After a configuration dialog opens, chains from the discovery source are merged into its
         /// network list; every failure is swallowed, so the dialog still works offline.
         /// </summary>
-        private async Task LoadWalletNetworksAsync(Form dialog, ComboBox walletNetwork, Dictionary<string, int> walletNetworkIds)
+        private async Task LoadWalletNetworksAsync(Control dialog, ComboBox walletNetwork, Dictionary<string, int> walletNetworkIds)
         {
             try
             {
