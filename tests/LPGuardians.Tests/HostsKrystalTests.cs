@@ -11,7 +11,7 @@ public class HostsKrystalTests
     }
 
     [Fact]
-    public async Task Open_positions_with_range_state_Aerodrome_fee_and_balances_are_read()
+    public async Task OpenPositionsWithRangeStateAerodromeFeeAndBalancesAreRead()
     {
         var configuration = Configuration();
         var positions = new KrystalLiquidityPositionReadOnlySource(new KrystalCloudReadOnlyClient(configuration));
@@ -37,7 +37,7 @@ public class HostsKrystalTests
     }
 
     [Fact]
-    public async Task A_refused_key_keeps_the_last_positions_and_gives_no_balances()
+    public async Task ARefusedKeyKeepsTheLastPositionsAndGivesNoBalances()
     {
         var configuration = Configuration();
         var positions = new KrystalLiquidityPositionReadOnlySource(new KrystalCloudReadOnlyClient(configuration));
@@ -54,7 +54,7 @@ public class HostsKrystalTests
     }
 
     [Fact]
-    public async Task A_malformed_answer_is_reported_not_thrown()
+    public async Task AMalformedAnswerIsReportedNotThrown()
     {
         // The stand-in relays this wallet's data file, cut short, as it is.
         var configuration = Configuration("0xbad0000000000000000000000000000000000001");

@@ -4,7 +4,7 @@ namespace LPGuardians.Tests;
 public class HostsMarketTests
 {
     [Fact]
-    public void Kraken_ticker_and_daily_closes_give_price_and_history_metrics()
+    public void KrakenTickerAndDailyClosesGivePriceAndHistoryMetrics()
     {
         var kraken = new KrakenMarketDataReadOnlySource();
 
@@ -18,7 +18,7 @@ public class HostsMarketTests
     }
 
     [Fact]
-    public void Base_pool_fee_is_read_from_the_Aerodrome_factory_and_null_elsewhere()
+    public void BasePoolFeeIsReadFromTheAerodromeFactoryAndNullElsewhere()
     {
         var client = new BasePoolFeeReadOnlyClient();
 

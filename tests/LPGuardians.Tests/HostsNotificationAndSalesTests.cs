@@ -11,7 +11,7 @@ public class HostsNotificationAndSalesTests
         (await Http.PostAsync(url, new StringContent(json, Encoding.UTF8, "application/json"))).EnsureSuccessStatusCode();
 
     [Fact]
-    public async Task Telegram_finds_the_private_chat_sends_to_it_and_refuses_an_unknown_token()
+    public async Task TelegramFindsThePrivateChatSendsToItAndRefusesAnUnknownToken()
     {
         var api = Environment.GetEnvironmentVariable("LP_GUARDIANS_TELEGRAM_API_URL");
         var token = Environment.GetEnvironmentVariable("LP_GUARDIANS_STUB_TELEGRAM_TOKEN")!;
@@ -29,7 +29,7 @@ public class HostsNotificationAndSalesTests
     }
 
     [Fact]
-    public async Task Invoice_stays_pending_until_settled_and_activation_is_refused()
+    public async Task InvoiceStaysPendingUntilSettledAndActivationIsRefused()
     {
         var configuration = CommercialApiConfiguration.FromEnvironment();
         using var client = new HttpCommercialApiClient(configuration);

@@ -14,7 +14,7 @@ public class MissingHostsKrystalPoolsAndSwapTests
     };
 
     [Fact]
-    public async Task Pool_discovery_reads_chains_and_filtered_pools_and_a_refused_key_gives_no_chains()
+    public async Task PoolDiscoveryReadsChainsAndFilteredPoolsAndARefusedKeyGivesNoChains()
     {
         var configuration = Configuration();
         var source = new KrystalPoolDiscoveryReadOnlySource(configuration);
@@ -42,7 +42,7 @@ public class MissingHostsKrystalPoolsAndSwapTests
     }
 
     [Fact]
-    public async Task Pool_history_reads_the_30_day_window_and_reports_a_refused_key()
+    public async Task PoolHistoryReadsThe30DayWindowAndReportsARefusedKey()
     {
         var configuration = Configuration();
         var source = new KrystalPoolHistoricalReadOnlySource(configuration);
@@ -69,7 +69,7 @@ public class MissingHostsKrystalPoolsAndSwapTests
     }
 
     [Fact]
-    public async Task Swap_observation_of_a_planned_operation_reads_the_routes_and_names_the_best_one()
+    public async Task SwapObservationOfAPlannedOperationReadsTheRoutesAndNamesTheBestOne()
     {
         // As the program does: the Krystal position, then the planner's operation on it.
         var positions = new KrystalLiquidityPositionReadOnlySource(new KrystalCloudReadOnlyClient(Configuration()));
