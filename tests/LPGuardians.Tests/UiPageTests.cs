@@ -159,6 +159,28 @@ public class UiPageTests
     }
 
     [Fact]
+    public void WithTheLicenceEnforcedOnlyTheSubscriptionOpensAndAnInvoiceStaysPending()
+    {
+        Environment.SetEnvironmentVariable("LP_GUARDIANS_COMMERCIAL_ENFORCEMENT", "1");
+        try
+        {
+            UiRunner.Run(async form =>
+            {
+                // No product page, not even the dashboard asked for at start, without a verified licence.
+                Assert.Contains("Abonnement et activation", UiRunner.Texts(form));
+                Assert.DoesNotContain(UiRunner.All(form).OfType<Button>(), b => b.Text == "Tableau de bord");
+                UiRunner.Find<Button>(form, "Payer avec USDC").PerformClick();
+                await UiRunner.Until(() => UiRunner.Texts(form).Contains("EN ATTENTE DU PAIEMENT"), "the invoice of the commercial stand-in");
+                Assert.DoesNotContain(UiRunner.All(form).OfType<Button>(), b => b.Text == "Tableau de bord");
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("LP_GUARDIANS_COMMERCIAL_ENFORCEMENT", null);
+        }
+    }
+
+    [Fact]
     public void EveryPageOpensInReadOnlyModeOverTheStandIns()
     {
         UiRunner.Run(async form =>
