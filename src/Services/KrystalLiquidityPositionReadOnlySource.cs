@@ -463,8 +463,7 @@ public sealed class KrystalLiquidityPositionReadOnlySource : ILiquidityPositionR
         var hasCurrentAllocationData = hasCompleteValuations && hasMatchedToken && componentValue > decimal.Zero;
         var token0AllocationPercent = hasCurrentAllocationData ? token0Value / componentValue * 100m : decimal.Zero;
         var token1AllocationPercent = hasCurrentAllocationData ? token1Value / componentValue * 100m : decimal.Zero;
-        // Only "IN_RANGE" is recognised, so any other status, including an out-of-range one,
-        // leaves the range state marked as unknown.
+        // "IN_RANGE" and "OUT_RANGE" give a known range state; any other status leaves it unknown.
         var hasRangeStateData = TryParseRangeState(GetString(position, "status"), out var isInRange);
 
         var pool = GetProperty(position, "pool");
@@ -548,7 +547,7 @@ public sealed class KrystalLiquidityPositionReadOnlySource : ILiquidityPositionR
         }
 
         isInRange = false;
-        return false;
+        return string.Equals(statusText, "OUT_RANGE", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             evaluatedSettings);
         operations.Add(Create(
             LiquidityPositionOperationType.EnterLiquidityPosition,
-            lp,
+            position,
             t0,
             t1,
             walletAvailable && hasToken0InWallet && hasToken1InWallet,
@@ -94,7 +94,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         var increaseLiquidityAvailable = hasPosition && walletAvailable && (hasToken0InWallet || hasToken1InWallet);
         operations.Add(Create(
             LiquidityPositionOperationType.AddLiquidity,
-            lp,
+            position,
             t0,
             t1,
             increaseLiquidityAvailable,
@@ -119,7 +119,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : null;
         operations.Add(Create(
             LiquidityPositionOperationType.RemoveLiquidity,
-            lp,
+            position,
             t0,
             t1,
             hasPosition,
@@ -147,7 +147,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             knownMinimumTransitionCostUsd: plannedSwapFeeUsd);
         operations.Add(Create(
             LiquidityPositionOperationType.RebalanceLiquidityPosition,
-            lp,
+            position,
             t0,
             t1,
             hasPosition,
@@ -170,7 +170,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         var hasCollectableFees = position.HasUnclaimedFeesData && position.UnclaimedFees > 0;
         operations.Add(Create(
             LiquidityPositionOperationType.ClaimFees,
-            lp,
+            position,
             t0,
             t1,
             hasCollectableFees,
@@ -190,7 +190,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : null;
         operations.Add(Create(
             LiquidityPositionOperationType.ExitLiquidityPosition,
-            lp,
+            position,
             t0,
             t1,
             hasPosition,
@@ -206,7 +206,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         // Both migrations are always unavailable and skip guardrail evaluation.
         operations.Add(Create(
             LiquidityPositionOperationType.DepositToVault,
-            lp,
+            position,
             t0,
             t1,
             false,
@@ -215,7 +215,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
         operations.Add(Create(
             LiquidityPositionOperationType.WithdrawFromVault,
-            lp,
+            position,
             t0,
             t1,
             false,
@@ -233,7 +233,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
     /// </summary>
     private static LiquidityPositionOperationSnapshot Create(
         LiquidityPositionOperationType operationType,
-        LiquidityPosition lp,
+        LiquidityPositionDataSnapshot position,
         string token0,
         string token1,
         bool available,
@@ -254,8 +254,10 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         LiquidityPositionOperationGuardrailStatus guardrailStatus =
             LiquidityPositionOperationGuardrailStatus.Unresolved,
         string guardrailSummary = "",
-        bool simulationOnly = true) =>
-        new()
+        bool simulationOnly = true)
+    {
+        var lp = position.Position;
+        return new()
         {
             OperationType = operationType,
             IsAvailable = available,
@@ -271,6 +273,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             Token1Address = lp.Token1Address,
             Token0Decimals = lp.Token0Decimals,
             Token1Decimals = lp.Token1Decimals,
+            Token0Amount = position.Token0Amount,
+            Token1Amount = position.Token1Amount,
             RequestedAmountUsd = requestedAmountUsd,
             RequestedToken0Amount = requestedToken0Amount,
             RequestedToken1Amount = requestedToken1Amount,
@@ -293,4 +297,5 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             IsNonCustodial = true,
             Summary = message
         };
+    }
 }

@@ -18,12 +18,12 @@ public class HostsKrystalTests
 
         Assert.Equal(DataSourceAvailability.Available, positions.Status.Availability);
         Assert.Equal(2, positions.GetSnapshots().Count);
-        var inRange = Assert.Single(positions.GetSnapshots(), s => s.HasRangeStateData);
-        Assert.True(inRange.Position.IsInRange);
+        Assert.All(positions.GetSnapshots(), s => Assert.True(s.HasRangeStateData));
+        var inRange = Assert.Single(positions.GetSnapshots(), s => s.Position.IsInRange);
         Assert.Equal(("WETH / USDC", "Uniswap V3", 8900m, 1.5m), (inRange.Position.Pair, inRange.Position.Protocol, inRange.PortfolioValue, inRange.Token0Amount));
         Assert.Null(inRange.PoolSwapFeePercent);
         Assert.Equal(9000m, inRange.HodlEstimatedValue);
-        var outOfRange = Assert.Single(positions.GetSnapshots(), s => !s.HasRangeStateData);
+        var outOfRange = Assert.Single(positions.GetSnapshots(), s => !s.Position.IsInRange);
         // The Aerodrome pool's fee comes from the Base JSON-RPC stand-in (factory(), then getSwapFee(pool)).
         Assert.Equal(0.04m, outOfRange.PoolSwapFeePercent);
 

@@ -76,6 +76,14 @@ public class ServicesOperationPlannerTests
     }
 
     [Fact]
+    public void EveryOperationCarriesThePositionsObservedAmounts()
+    {
+        var position = new LiquidityPositionDataSnapshot { Position = new LiquidityPosition { Id = "1001" }, Token0Amount = 1.5m, Token1Amount = 4400m };
+
+        Assert.All(Planner.GetAvailableOperations(position), o => Assert.Equal((1.5m, 4400m), (o.Token0Amount, o.Token1Amount)));
+    }
+
+    [Fact]
     public void ClaimFeesNeedsStrictlyPositiveKnownFees()
     {
         var positive = Op(Planner.GetAvailableOperations(Position(fees: 5m)), LiquidityPositionOperationType.ClaimFees);
