@@ -201,7 +201,8 @@ public sealed class KrystalPoolDiscoveryReadOnlySource : IPoolDiscoveryReadOnlyS
         Symbol = ReadString(token, "symbol"),
         Name = ReadString(token, "name"),
         Decimals = ReadInt32(token, "decimals") ?? 0,
-        LogoUrl = ReadString(token, "logo")
+        LogoUrl = ReadString(token, "logo"),
+        PriceUsd = ReadDecimal(token, "price")
     };
 
     private static PoolPeriodStatsSnapshot ReadStats(JsonElement stats) => new()

@@ -48,22 +48,23 @@ long Now() => DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 long Midnight() => Now() / 86400 * 86400;
 Token Tok(string address) => krystal.Tokens.First(t => t.Address.Equals(address, StringComparison.OrdinalIgnoreCase));
 double Human(string raw, int decimals) => (double)BigInteger.Parse(raw, inv) / Math.Pow(10, decimals);
-object TokenJson(Token t) => new { address = t.Address, symbol = t.Symbol, name = t.Name, decimals = t.Decimals, logo = t.Logo };
+object TokenJson(Token t) => new { address = t.Address, symbol = t.Symbol, name = t.Name, decimals = t.Decimals, logo = t.Logo, price = t.Price };
 object ChainJson(int id) => new { id, name = krystal.Chains.FirstOrDefault(c => c.Id == id)?.Name ?? "" };
 int? Int(string? s) => int.TryParse(s, NumberStyles.Integer, inv, out var v) ? v : null;
 double? Num(string? s) => double.TryParse(s, NumberStyles.Float, inv, out var v) ? v : null;
 PoolSeed? FindPool(int chainId, string address) =>
     krystal.Pools.FirstOrDefault(p => p.ChainId == chainId && p.Address.Equals(address, StringComparison.OrdinalIgnoreCase));
 
-// 30 daily points ending yesterday, generated from the pool's seed; the last point carries the seed's price.
-List<HistoryPoint> History(PoolSeed p)
+// 31 daily points over the 30 days that end at the asked time (now by default), generated from the pool's seed; the
+// last point carries the seed's price.
+List<HistoryPoint> History(PoolSeed p, long? end = null)
 {
     int phase = Array.IndexOf(krystal.Pools, p);
-    return Enumerable.Range(0, 30).Select(k =>
+    return Enumerable.Range(-1, 31).Select(k =>
     {
         double volume = p.Volume * (1 + 0.3 * Math.Sin(k * 1.1 + phase)), tvl = p.Tvl * (1 + 0.04 * Math.Sin(k * 0.4 + phase));
         double price = p.Price * (1 + p.Drift * (k - 29) / 29 + 0.015 * (Math.Sin(k * 0.8 + phase) - Math.Sin(29 * 0.8 + phase)));
-        return new HistoryPoint(Midnight() - (30 - k) * 86400L, Math.Round(volume, 2), Math.Round(volume * p.FeeTier / 1e6, 2), Math.Round(tvl, 2), Math.Round(price, 8));
+        return new HistoryPoint((end ?? Now()) - (29 - k) * 86400L, Math.Round(volume, 2), Math.Round(volume * p.FeeTier / 1e6, 2), Math.Round(tvl, 2), Math.Round(price, 8));
     }).ToList();
 }
 
@@ -178,7 +179,7 @@ krystalApi.MapGet("/pools", (string? chainId, string? token, string? tvlFrom, st
 
 krystalApi.MapGet("/pools/{chainId:int}/{pool}/historical", (int chainId, string pool, string? startTime, string? endTime) =>
     FindPool(chainId, pool) is { } p
-        ? Results.Json(History(p).Where(h => h.Timestamp >= (Num(startTime) ?? 0) && h.Timestamp <= (Num(endTime) ?? double.MaxValue)))
+        ? Results.Json(History(p, (long?)Num(endTime)).Where(h => h.Timestamp >= (Num(startTime) ?? 0) && h.Timestamp <= (Num(endTime) ?? double.MaxValue)))
         : Results.Json(new { error = "pool not found" }, statusCode: 404));
 
 // Krystal swap rates: one route per pool of the chain that holds both tokens, priced from the pool's price, fee and depth.

@@ -42,18 +42,29 @@ public class MissingHostsKrystalPoolsAndSwapTests
     }
 
     [Fact]
+    public async Task PoolsAreReadWithTheirTokenPricesSoTheScorerRanksACandidate()
+    {
+        var pools = await new KrystalPoolDiscoveryReadOnlySource(Configuration()).GetPoolsAsync(8453, "WETH", 10_000_000m);
+
+        Assert.Equal((3000m, 1m), (pools[0].Token0.PriceUsd, pools[0].Token1.PriceUsd));
+        var ranked = PoolGuardianScorer.ScorePools(pools, 2000m, PositionStrategyGoal.BalancedExposure);
+        Assert.NotEqual(PoolGuardianVerdict.Observe, ranked[0].Verdict);
+    }
+
+    [Fact]
     public async Task PoolHistoryReadsThe30DayWindowAndReportsARefusedKey()
     {
         var configuration = Configuration();
         var source = new KrystalPoolHistoricalReadOnlySource(configuration);
-        DateTimeOffset end = DateTimeOffset.UtcNow, start = end.AddDays(-30);
+        DateTimeOffset end = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), start = end.AddDays(-30);
 
-        // The window the pool detail asks for (Form1.18.cs); the stand-in's daily points run from midnight 30 days
-        // ago to yesterday, so the first one falls before the window (unless the day turns during the test).
+        // The window the pool detail asks for (Form1.18.cs): daily points over the whole 30 days, so the pool study
+        // has its 30-day change.
         var history = await source.GetHistoryAsync(8453, UniswapPool, start, end);
         Assert.True(history.IsAvailable, history.UnavailableReason);
-        Assert.InRange(history.PointCount, 29, 30);
+        Assert.Equal(31, history.PointCount);
         Assert.All(history.Points, p => Assert.InRange(p.TimestampUtc, start, end));
+        Assert.NotNull(PoolMarketRegimeAnalyzer.Analyze(history).Change30dPercent);
         var last = history.Points[history.Points.Count - 1];
         Assert.Equal(3000m, last.PoolPrice);
         Assert.True(last.TvlUsd > 10_000_000m);

@@ -224,13 +224,14 @@ public class UiPageTests
             UiRunner.Find<Button>(form, "Guardian analyse pour moi").PerformClick();
             await UiRunner.Until(() => UiRunner.Texts(form).Contains("ANALYSE READ-ONLY TERMINÉE"), "the pool search");
             string shown = UiRunner.Texts(form);
-            Assert.Contains("4 pools observées", shown);
-            Assert.Contains("WETH/USDC • Aerodrome Slipstream • Guardian 65/100", shown);
+            Assert.Contains("4 pools observées • 4 candidate(s) à étudier", shown);
+            Assert.Contains("WETH/USDC • Aerodrome Slipstream • Guardian 90/100", shown);
             // The first row's study: 30-day pool history, range, entry costs and wallet balances.
             await UiRunner.Until(() => UiRunner.Texts(form).Contains("30 j"), "the 30-day pool study");
             shown = UiRunner.Texts(form);
-            foreach (string part in new[] { "RANGE GUARDIAN", "COÛTS D'ENTRÉE", "AVOIRS WALLET" })
+            foreach (string part in new[] { "RANGE GUARDIAN", "COÛTS D'ENTRÉE", "AVOIRS WALLET", "Exemple de simulation CLMM" })
                 Assert.Contains(part, shown);
+            Assert.DoesNotContain("30 j n/d", shown);
         }, () => new WindowsCredentialKrystalApiKeyStore().Save(Environment.GetEnvironmentVariable("KRYSTAL_API_KEY") ?? ""));
     }
 }
