@@ -128,7 +128,7 @@ public partial class Form1 : Form
 
         // The card grid is one row of four 25% columns. Each card's right margin of 16 px also
         // applies to the last card.
-        cards.Controls.Add(MetricCard("MODE", settings.OperatingMode.ToUpperInvariant(), "Aucune exécution réelle", Accent, 21), 0, 0);
+        cards.Controls.Add(MetricCard("MODE", globalSettings.OperatingMode.ToUpperInvariant(), "Aucune exécution réelle", Accent, 21), 0, 0);
         cards.Controls.Add(MetricCard("WALLET", settings.WalletStatus, settings.WalletConnected ? "Lecture seule active" : "Lecture seule indisponible", settings.WalletConnected ? Accent : Warning, 24), 1, 0);
         cards.Controls.Add(MetricCard("TRANSACTIONS", settings.TransactionStatus, "Protection développement", settings.RealTransactionsEnabled ? Warning : Accent, 24), 2, 0);
         cards.Controls.Add(MetricCard("DÉLAI SÉCURITÉ", safetyDelayCardValue, "Anti sur-rééquilibrage", Accent, 24), 3, 0);
@@ -230,7 +230,7 @@ public partial class Form1 : Form
         strategyGoalDescription += " • Fees cible : " + feeTargetText + ".";
 
         leftTable.Controls.Add(SettingsRow("Objectif stratégique", strategyGoalLabel, strategyGoalDescription, Accent), 0, 1);
-        leftTable.Controls.Add(SettingsRow("Mode de fonctionnement", settings.OperatingMode, "Analyse et simulation uniquement.", Accent), 0, 2);
+        leftTable.Controls.Add(SettingsRow("Mode de fonctionnement", globalSettings.OperatingMode, "Analyse et simulation uniquement.", Accent), 0, 2);
         leftTable.Controls.Add(SettingsRow("Délai de sécurité", positionSafetyDelayText, "Confirmation hors range : " + positionOutOfRangeDelayText + ".", Accent), 0, 3);
         // SimulationOnly overrides the auto-rebalance status shown. The description depends only
         // on RebalanceWhenOutOfRange.

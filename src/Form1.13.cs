@@ -263,10 +263,10 @@ public partial class Form1 : Form
         save.FlatAppearance.BorderSize = 0;
         save.Click += async (_, _) =>
         {
-            // Every save writes to the global wallet fields, in both edit and watch-only views.
-            editingWalletProfile = null;
+            // The typed wallet goes to a profile below, once the checks pass: the edited one in
+            // the plain view, a new one from a wallet card.
             var allowHolidayAutomation = true;
-            settings.WalletAddress = walletAddress.Text.Trim();
+            var typedWalletAddress = walletAddress.Text.Trim();
             settings.WalletSyncEnabled = syncEnabled.Checked;
             settings.WalletSyncIntervalMinutes = (int)syncInterval.Value;
             // allowHolidayAutomation is always true here, so this equals autoRebalance.Checked.
@@ -274,6 +274,7 @@ public partial class Form1 : Form
             settings.AutoMarketRangeAdjustmentEnabled = autoMarketRange.Checked;
             // holidaySimulationOnly is always checked, so this equals autoMarketRange.Checked.
             settings.AutoMarketRangeSimulationOnly = autoMarketRange.Checked && holidaySimulationOnly.Checked;
+            settings.OperatingMode = OperatingModeLabel(settings.AutoRebalanceEnabled, settings.AutoMarketRangeAdjustmentEnabled);
             settings.MinimumMarketRegimeConfidence = (int)marketConfidence.Value;
             settings.MinimumMarketRangeChangePercent = (double)marketRangeChange.Value;
             settings.TelegramNotificationsEnabled = telegramEnabled.Checked;
@@ -283,11 +284,10 @@ public partial class Form1 : Form
             settings.RequireOutOfRangeConfirmation = confirmation.Checked;
             settings.MaximumTransitionCostUsd = (double)cost.Value;
             settings.MaximumSlippagePercent = (double)slippage.Value;
-            settings.WalletChainId = selectedWalletChainId;
             // Refuses the save only when sync is on and a non-empty address fails validation.
             // Returns before Save so nothing is persisted, though settings fields set above are
             // already changed in memory.
-            if (settings.WalletSyncEnabled && settings.WalletAddress.Length > 0 && !EvmAddressValidator.IsValid(settings.WalletAddress))
+            if (settings.WalletSyncEnabled && typedWalletAddress.Length > 0 && !EvmAddressValidator.IsValid(typedWalletAddress))
             {
                 walletAddress.BackColor = Color.FromArgb(55, 24, 28); walletStatus.ForeColor = Warning;
                 walletStatus.Text = "Adresse 0x invalide : sauvegarde refusée sans effacer votre saisie";
@@ -296,12 +296,11 @@ public partial class Form1 : Form
             // Les réseaux visibles sur le site Guardian et renvoyés par Krystal ne sont pas
             // forcément des chaînes EVM standards et remontables en écriture : on n'oblige plus
             // l'utilisateur à en choisir un pour enregistrer son wallet (lecture seule).
-            if (settings.WalletSyncEnabled && selectedWalletChainId <= 0 && settings.WalletAddress.Length > 0)
+            if (settings.WalletSyncEnabled && selectedWalletChainId <= 0 && typedWalletAddress.Length > 0)
             {
                 walletStatus.ForeColor = Warning;
                 walletStatus.Text = "Réseau choisi ignoré : le wallet est enregistré en lecture seule";
                 selectedWalletChainId = 0;
-                settings.WalletChainId = 0;
             }
             if (allowHolidayAutomation && settings.AutoRebalanceEnabled)
             {
@@ -336,12 +335,16 @@ public partial class Form1 : Form
             // settings file. The key is deleted at save, not at the click, so Annuler keeps it.
             if (!TryStoreTypedSecrets(dialog, krystalApiKey.Text.Trim(), removeKrystalApiKey, telegramBotToken.Text.Trim())) return;
             // Saved as ShowGuardianSettings saves: the shared Krystal configuration, the data and
-            // the sync timer follow the saved settings. The name goes to the active wallet
-            // profile, which holds the address saved above. Closes only after a save with no
-            // error; a failed Save leaves the dialog open.
+            // the sync timer follow the saved settings. A valid address is upserted as
+            // ShowGuardianSettings does and made active: the plain view updates the active profile,
+            // a wallet card (no profile edited) adds a profile of its type and keeps the others.
+            // Without one, only the edited profile's name changes. Closes only after a save with
+            // no error; a failed Save leaves the dialog open.
             if (!await SaveGlobalSettingsAndRefreshAsync(dialog, save, settings, selectedWalletChainId, () =>
             {
-                if (settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
+                if (EvmAddressValidator.IsValid(typedWalletAddress))
+                    editingWalletProfile = settings.UpsertWalletProfile(editingWalletProfile?.Id, walletProfileName.Text, selectedWalletType, typedWalletAddress, selectedWalletChainId);
+                else if (editingWalletProfile is not null && settings.GetActiveWalletProfile() is { } walletProfile) walletProfile.Name = walletProfileName.Text.Trim();
             })) return;
             Log("Configuration globale enregistrée."); dialog.DialogResult = DialogResult.OK; dialog.Close();
         };

@@ -569,12 +569,7 @@ public partial class Form1 : Form
                 settings.MaximumSlippagePercent = (double)slippage.Value;
                 settings.RequireOutOfRangeConfirmation = confirmation.Checked;
                 settings.RealTransactionsEnabled = false;
-                // Label for the mode; both simulated modes together take precedence over either
-                // one alone.
-                settings.OperatingMode = autoRebalance.Checked && autoMarketRange.Checked
-                    ? "Vacances + range marche (simulation)"
-                    : autoMarketRange.Checked ? "Range marche auto (simulation)"
-                    : autoRebalance.Checked ? "Mode vacances (simulation)" : "Observation";
+                settings.OperatingMode = OperatingModeLabel(autoRebalance.Checked, autoMarketRange.Checked);
 
             })) return;
             dialog.DialogResult = DialogResult.OK; dialog.Close();
@@ -754,6 +749,15 @@ public partial class Form1 : Form
         }
         return true;
     }
+
+    /// <summary>
+    /// Label for the operating mode saved by the configuration dialogs; both simulated modes
+    /// together take precedence over either one alone.
+    /// </summary>
+    private static string OperatingModeLabel(bool vacationMode, bool marketRangeAdjustment) =>
+        vacationMode && marketRangeAdjustment ? "Vacances + range marche (simulation)"
+        : marketRangeAdjustment ? "Range marche auto (simulation)"
+        : vacationMode ? "Mode vacances (simulation)" : "Observation";
 
     /// <summary>
     /// Saves the global settings of a configuration dialog: the edits are applied while the sync

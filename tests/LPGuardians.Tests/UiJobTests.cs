@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Windows.Forms;
+using LPGuardians.Controls;
 
 namespace LPGuardians.Tests;
 
@@ -83,6 +84,55 @@ public class UiJobTests
             GuardianGlobalSettings saved = new JsonGuardianGlobalSettingsStore().Load();
             Assert.Equal((1, StandIn), (saved.WalletChainId, saved.WalletAddress));
         }, () => StoreWallets(false, StandIn), readOnly: true);
+    }
+
+    [Fact]
+    public void SavedAutomationsSetTheOperatingModeThatThePagesShow()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Paramètres");
+            Form dialog = await UiRunner.OpenDialog(form, UiRunner.Find<Button>(form, "Configuration globale"));
+            UiRunner.Find<CheckBox>(dialog, "Mode vacances - surveillance et preparation automatique de simulations").Checked = true;
+            UiRunner.Find<CheckBox>(dialog, "Ajustement automatique des ranges selon le marche (simulation)").Checked = true;
+            await Save(form, dialog);
+            Assert.Equal("Vacances + range marche (simulation)", new JsonGuardianGlobalSettingsStore().Load().OperatingMode);
+            // The sidebar and the Paramètres page's card.
+            Assert.Contains("Mode actuel : Vacances + range marche (simulation)", UiRunner.Texts(form));
+            Assert.Contains("MODE\nVACANCES + RANGE MARCHE (SIMULATION)", UiRunner.Texts(form));
+        });
+    }
+
+    [Fact]
+    public void WalletCardsAddAProfileOfTheirTypeEachAndTheActiveAccountSwitchesTheBalance()
+    {
+        string balance = "Solde actuel : " + 9000d.ToString("C2", CultureInfo.CurrentCulture);
+        UiRunner.Run(async form =>
+        {
+            foreach ((string card, string address) in new[] { ("Rabby", StandIn), ("MetaMask", UiPageTests.Wallet) })
+            {
+                await UiRunner.Open(form, "Wallet");
+                Button add = UiRunner.All(form).OfType<Button>().Single(b => b.Text is "Configurer l’adresse" or "Ajouter une adresse");
+                Form selector = await UiRunner.OpenDialog(form, add);
+                Control chosen = UiRunner.Find<Label>(selector, card);
+                while (chosen is not SelectableWalletCardPanel)
+                    chosen = chosen.Parent;
+                Form dialog = await UiRunner.OpenDialog(form, chosen);
+                UiRunner.All(dialog).OfType<TextBox>().Where(t => t.Parent is not UpDownBase).ElementAt(2).Text = address;
+                await Save(form, dialog);
+            }
+            GuardianGlobalSettings saved = new JsonGuardianGlobalSettingsStore().Load();
+            Assert.Equal(new[] { ("Rabby 1", "Rabby", StandIn), ("MetaMask 1", "MetaMask", UiPageTests.Wallet) },
+                saved.WalletProfiles.Select(p => (p.Name, p.WalletType, p.Address)));
+            Assert.Equal(UiPageTests.Wallet, saved.GetActiveWalletProfile()?.Address);
+
+            await UiRunner.Open(form, "Wallet");
+            Assert.DoesNotContain(balance, UiRunner.Texts(form));
+            ComboBox accounts = UiRunner.All(form).OfType<ComboBox>().Single(c => c.AccessibleName == "Compte wallet actif");
+            accounts.SelectedItem = accounts.Items.Cast<string>().Single(item => item.StartsWith("Rabby 1 | Rabby"));
+            await UiRunner.Until(() => UiRunner.Texts(form).Contains(balance), "the Rabby wallet's balance");
+            Assert.Equal(StandIn, new JsonGuardianGlobalSettingsStore().Load().GetActiveWalletProfile()?.Address);
+        }, () => StoreWallets(true), readOnly: true);
     }
 
     [Fact]
