@@ -16,8 +16,8 @@ public sealed class SelectableWalletCardPanel : Button
     protected override bool IsInputKey(Keys keyData)
     {
         var key = keyData & Keys.KeyCode;
-        // Tab, Enter and Space are claimed as input keys so OnKeyDown sees them.
-        return key is Keys.Tab or Keys.Enter or Keys.Space || base.IsInputKey(keyData);
+        // Enter and Space are claimed as input keys so OnKeyDown sees them; Tab still moves the focus.
+        return key is Keys.Enter or Keys.Space || base.IsInputKey(keyData);
     }
 
     protected override void OnCreateControl()
@@ -42,9 +42,9 @@ public sealed class SelectableWalletCardPanel : Button
     protected override void OnKeyDown(KeyEventArgs e)
     {
         base.OnKeyDown(e);
-        // Enter and Space raise Click once; the key press is suppressed so it does not reach other
-        // handlers.
-        if (e.KeyCode is Keys.Enter or Keys.Space)
+        // Enter raises Click once (Space does on key-up, in the base button); the key press is
+        // suppressed so it does not reach other handlers.
+        if (e.KeyCode is Keys.Enter)
         {
             OnClick(EventArgs.Empty);
             e.Handled = true;

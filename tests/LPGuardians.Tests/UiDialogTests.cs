@@ -67,6 +67,28 @@ public class UiDialogTests
     }
 
     [Fact]
+    public void WalletCardLetsTabMoveOnAndAnswersSpaceWithOneClick()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Wallet");
+            Form selector = await UiRunner.OpenDialog(form, UiRunner.Find<Button>(form, "Ajouter une adresse"));
+            var cards = UiRunner.All(selector).OfType<SelectableWalletCardPanel>().ToList();
+            cards[0].Focus();
+            var tab = Message.Create(cards[0].Handle, 0x100, (IntPtr)Keys.Tab, IntPtr.Zero);
+            Assert.True(cards[0].PreProcessMessage(ref tab));
+            Assert.Same(cards[1], selector.ActiveControl);
+
+            int clicks = 0;
+            cards[1].Click += (_, _) => clicks++;
+            foreach (string key in new[] { "OnKeyDown", "OnKeyUp" })
+                typeof(Control).GetMethod(key, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
+                    .Invoke(cards[1], [new KeyEventArgs(Keys.Space)]);
+            Assert.Equal(1, clicks);
+        }, UiPageTests.StoreGlobalSettings);
+    }
+
+    [Fact]
     public void PreparedOperationShowsThePlannedRemovalUnderTheStoredCostCap()
     {
         UiRunner.Run(async form =>
