@@ -308,7 +308,7 @@ public partial class Form1 : Form
                 // Save below. A null list counts as empty.
                 var unsafeManagedPositions = (settings.PositionRules ?? [])
                     .Where(rule => rule.EnableRangeGuardian && rule.AllowSimulatedRangeAdjustments
-                        && (rule.MaximumTransitionCostUsd <= 2 || rule.MaximumSlippagePercent < .5))
+                        && (rule.MaximumTransitionCostUsd < 2 || rule.MaximumSlippagePercent < .5))
                     .ToList();
                 if (unsafeManagedPositions.Count > 0)
                 {
@@ -355,7 +355,7 @@ public partial class Form1 : Form
         page.Controls.Add(buttons, 0, 2);
 
         // In watch-only view, once the dialog is shown, the label containing "NOTIFICATIONS
-        // TELEGRAM" is looked up and, when found, removed from content.
+        // TELEGRAM" is looked up and, when found, its card is removed from content.
         if (watchOnlyWalletView)
         {
             dialog.Shown += (_, _) =>
@@ -366,7 +366,7 @@ public partial class Form1 : Form
                     // Layout is suspended around the removal and resumed with a forced relayout so
                     // the scrolling area resizes at once.
                     content.SuspendLayout();
-                    try { content.Controls.Remove(firstLabel); }
+                    try { content.Controls.Remove(telegramPanel); }
                     finally { content.ResumeLayout(true); }
                 }
             };
