@@ -21,7 +21,7 @@ namespace LPGuardians
             // The profile edited here is the first one whose wallet type matches, ignoring case;
             // it stays null until Save creates one.
             GuardianWalletProfile? editingWalletProfile = settings.WalletProfiles.FirstOrDefault(p => string.Equals(p.WalletType, selectedWalletType, StringComparison.OrdinalIgnoreCase));
-            var dialog = new Form { Text = "Guardian Wallet • Profil", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Width = 560, Height = 690, BackColor = Bg };
+            using var dialog = new Form { Text = "Guardian Wallet • Profil", StartPosition = FormStartPosition.CenterParent, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, Width = 560, Height = 690, BackColor = Bg, AutoScroll = true };
             Label Title(string text, int y) => new() { Text = text, Left = 24, Top = y, Width = 500, Height = 24, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold), ForeColor = TextMain };
             var walletProfileName = new TextBox { Left = 24, Top = 76, Width = 500, Text = editingWalletProfile?.Name ?? string.Empty, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
             var betaTesterId = new TextBox { Left = 24, Top = 136, Width = 500, Text = settings.BetaTesterId, BackColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle };
@@ -132,6 +132,9 @@ namespace LPGuardians
                 settings.WalletAddress = walletAddress.Text;
                 settings.WalletChainId = selectedWalletChainId;
                 settings.BetaTesterId = betaTesterId.Text;
+                settings.AutoRebalanceEnabled = autoRebalance.Checked;
+                settings.AutoMarketRangeAdjustmentEnabled = autoMarketRange.Checked;
+                settings.OperatingMode = OperatingModeLabel(settings.AutoRebalanceEnabled, settings.AutoMarketRangeAdjustmentEnabled);
                 bool validWalletAddress = EvmAddressValidator.IsInteractiveInputValid(settings.WalletAddress);
                 if (!validWalletAddress)
                 {
@@ -163,6 +166,7 @@ namespace LPGuardians
                 Label status = Title(title + " : " + (value / (decimal)scale) + " " + unit, y);
                 var slider = new NumericUpDown { Left = 24, Top = y + 28, Width = 500, Minimum = min, Maximum = max, Value = value, DecimalPlaces = scale == 1 ? 0 : 1, Increment = scale == 1 ? 1 : 1, BackColor = Panel, ForeColor = TextMain };
                 slider.ValueChanged += (_, __) => { set(slider); status.Text = title + " : " + (slider.Value / scale) + " " + unit; };
+                dialog.Controls.Add(status);
                 control = slider;
             }
             // The delay is set in whole units; the label says "min" while the settings field is
@@ -174,6 +178,7 @@ namespace LPGuardians
             var confirmation = new CheckBox { Left = 24, Top = 1072, Width = 500, ForeColor = TextMain, BackColor = Panel, Text = "Confirmation de transaction obligatoire", Checked = settings.RequireOutOfRangeConfirmation, Font = new System.Drawing.Font("Segoe UI", 9, System.Drawing.FontStyle.Bold) };
             AddSlider("Confirmation change seuil +/- %", 1032, 4, 20, Math.Clamp(settings.MinimumMarketRegimeConfidence * 10, 4, 20), 10, "%", v => settings.MinimumMarketRegimeConfidence = (int)(v.Value / 10m), out var marketConfidence);
             AddSlider("Range change seuil +/- %", 1100, 5, 30, (int)Math.Clamp(settings.MinimumMarketRangeChangePercent * 10, 5, 30), 10, "%", v => settings.MinimumMarketRangeChangePercent = (double)(v.Value / 10m), out var marketRangeChange);
+            confirmation.CheckedChanged += (_, __) => settings.RequireOutOfRangeConfirmation = confirmation.Checked;
             autoRebalance.CheckedChanged += (_, __) => autoRebalance.ForeColor = autoRebalance.Checked ? Warning : TextMain;
             autoMarketRange.CheckedChanged += (_, __) => autoMarketRange.ForeColor = autoMarketRange.Checked ? Warning : TextMain;
 
@@ -183,8 +188,8 @@ namespace LPGuardians
             testTelegram.FlatAppearance.BorderColor = Border;
             actions.Controls.Add(testTelegram);
             testTelegram.Click += async (_, __) => await TestTelegramAsync(dialog, telegramBotToken, telegramChatId);
-            // Several controls are placed far below the dialog height of 690; they are added all
-            // the same, and AddRange follows the listed order.
+            // Several controls are placed far below the dialog height of 690; the dialog scrolls to
+            // them, and AddRange follows the listed order.
             dialog.Controls.AddRange(new Control[] { Title("Nom du profil", 54), walletProfileName, Title("Testeur bêta", 114), betaTesterId, Title("Réseau wallet par défaut", 188), walletNetwork, Title("Adresse wallet par défaut (publique, read-only)", 256), walletAddress, walletStatus, checkWalletAddress, Title("Clé Krystal personnelle (optionnelle, jamais journalisée)", 348), krystalApiKey, krystalStatus, testKrystalKey, removeKeyButton, new Label { Left = 24, Top = 420, Width = 500, Height = 38, Text = "Alerte proactive : actualise à la réouverture puis au premier plan (60–1440 min) sans ajouter d’appel automatique.", ForeColor = TextMuted }, Title("Telegram optionnel (destinataire public, jamais journalisé)", 448), telegramBotToken, telegramChatId, autoRebalance, autoMarketRange, delay, score, slippage, confirmation, marketConfidence, marketRangeChange, telegramEnabled, syncInterval, actions });
             dialog.ShowDialog(this);
         }
