@@ -72,8 +72,8 @@ public partial class Form1 : Form
             token1Allocation.Value = Math.Clamp(value, token1Allocation.Minimum, token1Allocation.Maximum);
         };
 
-        var rangeWidth = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 80, Value = current.TargetRangeWidthPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 199), Width = 120};
-        var alertThreshold = new NumericUpDown { DecimalPlaces = 0, Minimum = 10, Maximum = 100, Value = current.RangeAlertThresholdPercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 229), Width = 90};
+        var rangeWidth = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 80, Value = Math.Clamp(current.TargetRangeWidthPercent, 0.1M, 80), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 199), Width = 120};
+        var alertThreshold = new NumericUpDown { DecimalPlaces = 0, Minimum = 10, Maximum = 100, Value = Math.Clamp(current.RangeAlertThresholdPercent, 10, 100), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 229), Width = 90};
         card.Controls.Add(FieldLabel("Objectif", 54)); card.Controls.Add(strategyGoal);
         card.Controls.Add(FieldLabel("Token à accumuler", 84)); card.Controls.Add(accumulationToken);
         card.Controls.Add(FieldLabel("Token préféré pour frais/retraits", 114)); card.Controls.Add(feeTargetToken);
@@ -82,15 +82,15 @@ public partial class Form1 : Form
         card.Controls.Add(FieldLabel("Largeur ciblée autour du prix (%)", 204)); card.Controls.Add(rangeWidth);
         card.Controls.Add(FieldLabel("Surveiller si le range approche (%)", 234)); card.Controls.Add(alertThreshold);
 
-        // Stored delays are turned into whole hours with the given default; the result must still
-        // lie within this control's 6..168 range or setting Value throws.
-        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = NuinHours(current.SafetyDelay, 24), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 259), Width = 120 };
+        // Stored delays are turned into whole hours with the given default, then clamped into this
+        // control's 6..168 range, since setting Value outside it throws.
+        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = Math.Clamp(NuinHours(current.SafetyDelay, 24), 6, 168), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 259), Width = 120 };
         var rebalanceCheck = new CheckBox { Text = "Autoriser Guardian à recentrer le range (simulation)", Checked = current.RebalanceWhenOutOfRange, BackColor = Bg, ForeColor = TextMain, Location = new Point(18, 292), Width = 500};
         // Same conversion for the out-of-range confirmation delay, with a default of 15 and an
         // allowed range of 5..120 hours.
-        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = NuinHours(current.OutOfRangeConfirmationDelay, 15), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 322), Width = 120};
-        var maxCost = new NumericUpDown { DecimalPlaces = 2, Minimum = 0, Maximum = 100000, Value = current.MaxEstimatedTransitionCostUsd, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 352), Width = 120};
-        var maxSlippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0, Maximum = 5, Value = current.MaxSlippagePercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 382), Width = 120};
+        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = Math.Clamp(NuinHours(current.OutOfRangeConfirmationDelay, 15), 5, 120), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 322), Width = 120};
+        var maxCost = new NumericUpDown { DecimalPlaces = 2, Minimum = 0, Maximum = 100000, Value = Math.Clamp(current.MaxEstimatedTransitionCostUsd, 0, 100000), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 352), Width = 120};
+        var maxSlippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0, Maximum = 5, Value = Math.Clamp(current.MaxSlippagePercent, 0, 5), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 382), Width = 120};
         card.Controls.Add(FieldLabel("Délai avant de penser au prochain repositionnement (h)", 264)); card.Controls.Add(safetyDelayHours);
         card.Controls.Add(rebalanceCheck);
         card.Controls.Add(FieldLabel("Hors range depuis au moins (h)", 327)); card.Controls.Add(confirmationDelayHours);
@@ -317,8 +317,8 @@ public partial class Form1 : Form
             selectedWalletChainId = ShowMonitoredNetworkPickerDialog(dialog, selectedWalletChainId);
             walletNetworkButton.Text = GetMonitoredNetworkLabel(selectedWalletChainId);
         };
-        // The wallet type is reclassified on every keystroke but not when the network changes, so
-        // the saved type follows the chain chosen at the last address edit.
+        // The wallet type is reclassified on every keystroke and again at save, so the saved type
+        // follows the saved address and chain.
         var selectedWalletType = GuardianWalletClassifier.Classify(walletAddress.Text, selectedWalletChainId);
         walletAddress.TextChanged += (_, _) =>
         {
@@ -428,12 +428,12 @@ public partial class Form1 : Form
         card.Controls.Add(FieldLabel("Changement minimal du range (%)", 485));
         card.Controls.Add(marketRangeChange);
 
-        // These casts and the Math.Min on delay only protect the upper bound; a stored value below
-        // a control's Minimum, such as a score under 50, still throws when Value is set.
-        var score = new NumericUpDown { DecimalPlaces = 0, Minimum = 50, Maximum = 100, Value = (decimal)settings.MinimumGuardianScore, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 512), Width = 220 };
+        // The score and slippage, which the other configuration dialog allows below these
+        // controls' minimums, are clamped into their ranges, since setting Value outside throws.
+        var score = new NumericUpDown { DecimalPlaces = 0, Minimum = 50, Maximum = 100, Value = (decimal)Math.Clamp(settings.MinimumGuardianScore, 50, 100), BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 512), Width = 220 };
         var cost = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 1000000, Value = (decimal)settings.MaximumTransitionCostUsd, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 542), Width = 220 };
         var delay = new NumericUpDown { DecimalPlaces = 0, Minimum = 0, Maximum = 168, Value = Math.Min(168, settings.SafetyDelayHours), BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 572), Width = 220 };
-        var slippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 10, Value = (decimal)settings.MaximumSlippagePercent, BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 602), Width = 220 };
+        var slippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 10, Value = (decimal)Math.Clamp(settings.MaximumSlippagePercent, 0.1, 10), BackColor = Panel2, ForeColor = TextMain, Location = new Point(338, 602), Width = 220 };
         card.Controls.Add(FieldLabel("Score Guardian minimal (%)", 515)); card.Controls.Add(score);
         card.Controls.Add(FieldLabel("Coût transition max (USD)", 545)); card.Controls.Add(cost);
         card.Controls.Add(FieldLabel("Délai de sécurité (h)", 575)); card.Controls.Add(delay);
@@ -517,6 +517,7 @@ public partial class Form1 : Form
         save.Click += async (_, _) =>
         {
             var selectedWalletAddress = NormalizeInteractiveWalletAddress(walletAddress.Text);
+            selectedWalletType = GuardianWalletClassifier.Classify(walletAddress.Text, selectedWalletChainId);
             // An empty address is allowed and means the wallet profile is cleared further down.
             if (selectedWalletAddress.Length > 0 && !EvmAddressValidator.IsValid(selectedWalletAddress))
             {
