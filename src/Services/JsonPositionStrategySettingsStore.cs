@@ -27,6 +27,8 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
     /// <summary>
     /// Returns stored settings for the position, migrating them when their key or identity fields
     /// differ from the defaults. If none are valid, a copy of the defaults is stored and returned.
+    /// When the existing file cannot be read, a copy of the defaults is returned and nothing is
+    /// written, so the other positions' entries are kept.
     /// </summary>
     public PositionStrategySettingsSnapshot GetOrCreate(
         string positionId,
@@ -38,7 +40,15 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
         string requestedPositionKey = NormalizePositionId(positionId, defaults.EffectivePositionKey);
         lock (_sync)
         {
-            Dictionary<string, PositionStrategySettingsSnapshot> all = LoadUnsafe();
+            Dictionary<string, PositionStrategySettingsSnapshot> all;
+            try
+            {
+                all = LoadUnsafe();
+            }
+            catch (IOException)
+            {
+                return CopyForPosition(defaults, requestedPositionKey);
+            }
             PositionStrategySettingsSnapshot? existing = null;
             string? storageKey = null;
             // Stored entries that fail IsValid are treated as absent and end up replaced by a copy
@@ -143,7 +153,8 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
     }
 
     /// <summary>
-    /// Caller must hold _sync. A missing, malformed or unreadable file reads as empty. Loaded data
+    /// Caller must hold _sync. A missing or malformed file reads as empty; an existing file that
+    /// cannot be read throws IOException rather than reading as empty. Loaded data
     /// is copied into a case-insensitive dictionary because deserialization uses the default
     /// ordinal comparer.
     /// </summary>
@@ -166,7 +177,7 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
         {
             return new Dictionary<string, PositionStrategySettingsSnapshot>(StringComparer.OrdinalIgnoreCase);
         }
-        catch (IOException)
+        catch (IOException) when (!File.Exists(_filePath))
         {
             return new Dictionary<string, PositionStrategySettingsSnapshot>(StringComparer.OrdinalIgnoreCase);
         }

@@ -69,6 +69,22 @@ public class ServicesJsonStoreTests : IDisposable
     }
 
     [Fact]
+    public void PositionStrategySettingsFileThatCannotBeReadIsNotOverwritten()
+    {
+        var store = new JsonPositionStrategySettingsStore(FilePath("settings.json"));
+        store.Save(Settings("a", 25m));
+
+        // Held open by another writer: the defaults are shown, and a save fails rather than replacing the file.
+        using (new FileStream(FilePath("settings.json"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+        {
+            Assert.Equal(18m, store.GetOrCreate("b", Settings("b", 18m)).TargetRangeWidthPercent);
+            Assert.Throws<IOException>(() => store.Save(Settings("b", 30m)));
+        }
+
+        Assert.Equal(25m, store.GetOrCreate("a", Settings("a", 18m)).TargetRangeWidthPercent);
+    }
+
+    [Fact]
     public void GuardianHistoryRecordsStateChangesOnceAndSurvivesReopening()
     {
         var store = new JsonGuardianHistoryStore(FilePath("history.json"));
