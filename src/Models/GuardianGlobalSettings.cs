@@ -106,7 +106,9 @@ public sealed class GuardianGlobalSettings
         profile.Address = address!.Trim();
         profile.ChainId = chainId > 0 ? chainId : 8453;
 
-        if (activate)
+        // An edit of the active profile is mirrored even without activate, so a later
+        // normalization does not write the old address back onto it.
+        if (activate || string.Equals(profile.Id, ActiveWalletProfileId, StringComparison.Ordinal))
         {
             ActiveWalletProfileId = profile.Id;
             WalletAddress = profile.Address;

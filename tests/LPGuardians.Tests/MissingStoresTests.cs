@@ -31,6 +31,16 @@ public class MissingStoresTests
     }
 
     [Fact]
+    public void AnEditOfTheActiveProfileWithoutActivatingItIsKeptByTheNextNormalization()
+    {
+        var settings = new GuardianGlobalSettings();
+        var profile = settings.UpsertWalletProfile(null, "Principal", "Wallet", "0x" + new string('a', 40), 8453);
+        settings.UpsertWalletProfile(profile.Id, "Principal", "Wallet", "0x" + new string('b', 40), 8453, activate: false);
+
+        Assert.Equal("0x" + new string('b', 40), settings.GetActiveWalletProfile()!.Address);
+    }
+
+    [Fact]
     public void EntitlementCacheKeepsTheSignedEnvelopeAndDropsADamagedOne()
     {
         string dir = Path.Combine(Path.GetTempPath(), "lpg-" + Guid.NewGuid().ToString("N"));
