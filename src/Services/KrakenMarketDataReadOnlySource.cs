@@ -46,7 +46,12 @@ public sealed class KrakenMarketDataReadOnlySource : IMarketHistoryReadOnlySourc
         var pair = ResolveKrakenPair(symbol);
         if (pair is null)
         {
-            SetUnavailable("Paire marche non prise en charge pour le regime Guardian.");
+            // While fresh data is served for a supported pair, the shared status is left as it is.
+            if (!IsLive)
+            {
+                SetUnavailable("Paire marche non prise en charge pour le regime Guardian.");
+            }
+
             return null;
         }
 

@@ -13,8 +13,12 @@ public class HostsMarketTests
         Assert.True(bitcoin is { IsComplete: true, Volatility7dPercent: > 0m });
         Assert.NotEqual(0m, bitcoin!.Change30dPercent);
         Assert.True(kraken.IsLive);
+        // An unsupported pair has no price; it makes the source unavailable only when no fresh data is served.
         Assert.Null(kraken.GetReferencePrice("AERO/USDC"));
-        Assert.Equal(DataSourceAvailability.Unavailable, kraken.Status.Availability);
+        Assert.True(kraken.IsLive);
+        var unread = new KrakenMarketDataReadOnlySource();
+        Assert.Null(unread.GetReferencePrice("AERO/USDC"));
+        Assert.Equal(DataSourceAvailability.Unavailable, unread.Status.Availability);
     }
 
     [Fact]
