@@ -102,9 +102,11 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 ? "Aucune position exploitable détectée."
                 : !walletAvailable
                     ? "Avoirs wallet indisponibles : impossible de confirmer les fonds pour un ajout de liquidité."
-                    : safeAddLiquidityUsd.HasValue
-                        ? $"Ajout de liquidité simulable. Montant proposé basé uniquement sur la valeur USD connue des tokens de la paire : ${safeAddLiquidityUsd.Value:0.##} maximum à confirmer par l'utilisateur."
-                        : "Ajout de liquidité simulable. Les tokens de la paire sont détectés, mais leur valorisation USD exploitable est indisponible : aucun montant USD n'est proposé automatiquement.",
+                    : !increaseLiquidityAvailable
+                        ? $"Wallet insuffisant : {t0} ou {t1} doit être détecté avant de préparer un ajout de liquidité."
+                        : safeAddLiquidityUsd.HasValue
+                            ? $"Ajout de liquidité simulable. Montant proposé basé uniquement sur la valeur USD connue des tokens de la paire : ${safeAddLiquidityUsd.Value:0.##} maximum à confirmer par l'utilisateur."
+                            : "Ajout de liquidité simulable. Les tokens de la paire sont détectés, mais leur valorisation USD exploitable est indisponible : aucun montant USD n'est proposé automatiquement.",
             safeAddLiquidityUsd,
             maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
             maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,

@@ -36,6 +36,10 @@ public class ServicesOperationPlannerTests
         Assert.True(Op(one, LiquidityPositionOperationType.AddLiquidity).IsAvailable);
         Assert.Null(Op(one, LiquidityPositionOperationType.AddLiquidity).RequestedAmountUsd);
 
+        var neither = Op(Planner.GetAvailableOperations(Position(), Wallet(true, ("AERO", "5", 5m))), LiquidityPositionOperationType.AddLiquidity);
+        Assert.False(neither.IsAvailable);
+        Assert.Equal("Wallet insuffisant : ETH ou USDC doit être détecté avant de préparer un ajout de liquidité.", neither.UnavailableReason);
+
         var unreadable = Planner.GetAvailableOperations(Position(), Wallet(false, ("ETH", "1", 1m), ("USDC", "1", 1m)));
         Assert.False(Op(unreadable, LiquidityPositionOperationType.EnterLiquidityPosition).IsAvailable);
         Assert.False(Op(unreadable, LiquidityPositionOperationType.AddLiquidity).IsAvailable);
