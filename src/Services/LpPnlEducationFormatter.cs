@@ -79,7 +79,8 @@ public static class LpPnlEducationFormatter
         var unclaimed = snapshot.HasUnclaimedFeesData
             ? FormatObservedUsd(snapshot.UnclaimedFees)
             : "INDISPONIBLE";
-        var feeAnomaly = HasFeeSourceAnomaly(snapshot)
+        // As in FeeStateLabel, a missing fee figure arrives as zero, so the anomaly check needs both.
+        var feeAnomaly = snapshot.HasTotalFeesGeneratedData && snapshot.HasUnclaimedFeesData && HasFeeSourceAnomaly(snapshot)
             ? " Une valeur de frais inhabituelle est conservee telle que fournie par la source et doit etre verifiee ; Guardian ne la corrige pas silencieusement."
             : string.Empty;
 

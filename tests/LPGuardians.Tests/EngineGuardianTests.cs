@@ -125,4 +125,12 @@ public class EngineGuardianTests
         Assert.Equal(50m, range.AlertThresholdPercent);
         Assert.Equal(82, Engine.Evaluate(inverted, range).Score);
     }
+
+    [Fact]
+    public void PnlExplanationReportsNoFeeAnomalyWhenTheTotalFeesAreMissing()
+    {
+        var snapshot = new PortfolioSnapshot { LpPnl = 10m, UnclaimedFees = 5m, HasTotalFeesGeneratedData = false };
+
+        Assert.DoesNotContain("inhabituelle", LpPnlEducationFormatter.BuildExplanation(snapshot));
+    }
 }
