@@ -67,6 +67,7 @@ public static class FirstPositionRangeAdvisor
             decimal totalWidth = Math.Clamp(baseWidth + buffer, baseWidth, 100m);
             return Symmetric(
                 current,
+                baseWidth,
                 totalWidth,
                 regime,
                 $"Marche lateral observe sur la pool : Guardian conserve une range symetrique. Un tampon prudent de {buffer:0.##} point(s) est derive de la volatilite observee, sans prediction de prix.");
@@ -111,6 +112,7 @@ public static class FirstPositionRangeAdvisor
 
     private static MarketRegimeRangeRecommendationSnapshot Symmetric(
         decimal poolPrice,
+        decimal baseWidth,
         decimal width,
         PoolMarketRegimeAnalysisSnapshot regime,
         string explanation)
@@ -124,7 +126,7 @@ public static class FirstPositionRangeAdvisor
             Regime = regime.Regime,
             ConfidenceScore = regime.ConfidenceScore,
             PriceOrientation = MarketPriceOrientation.Direct,
-            BaseRangeWidthPercent = width,
+            BaseRangeWidthPercent = baseWidth,
             ProposedTotalRangeWidthPercent = width,
             LowerDistancePercent = side,
             UpperDistancePercent = side,
