@@ -35,7 +35,8 @@ public sealed class BasePoolFeeReadOnlyClient
             // hex characters (32 bytes).
             string normalizedPool = poolAddress[2..].ToLowerInvariant().PadLeft(64, '0');
             string? feeResponse = EthCall(feeModule, GetSwapFeeSelector + normalizedPool);
-            if (string.IsNullOrWhiteSpace(feeResponse)) return null;
+            // A bare "0x" reply (no code at the fee module) carries no fee.
+            if (string.IsNullOrWhiteSpace(feeResponse) || feeResponse.Length <= 2) return null;
             BigInteger rawFee = ParseHex(feeResponse);
             // Values above 1,000,000 are rejected. The result is divided by 10,000, so a raw value
             // of 3000 gives 0.3%.
