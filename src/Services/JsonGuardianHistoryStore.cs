@@ -114,13 +114,15 @@ public sealed class JsonGuardianHistoryStore : IGuardianHistoryStore
         string normalizedPositionKey = positionKey.Trim();
         bool isAlert = !isInRange || analysis.IsNearBoundary;
         // Field order is relied on: TryReadIsInRange reads the third field as the in-range flag.
+        // The nearest bound is part of an alert only, so a recovered position keeps one state
+        // while the price crosses the range midpoint.
         string stateKey = string.Join(
             "|",
             "range",
             normalizedPositionKey,
             isInRange,
             analysis.IsNearBoundary,
-            analysis.NearestBound?.Trim().ToLowerInvariant() ?? string.Empty);
+            isAlert ? analysis.NearestBound?.Trim().ToLowerInvariant() ?? string.Empty : string.Empty);
         lock (_sync)
         {
             List<StoredHistoryEvent> events = LoadUnsafe();
