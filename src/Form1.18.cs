@@ -87,13 +87,20 @@ namespace LPGuardians
             // advisor.
             var entrySimulation = FirstPositionClmmEntrySimulator.Simulate(selected.Pool, capital, 18m);
             // The history covers the last 30 days for this pool only, and the token is never
-            // cancelled; a stale result is dropped after the await instead of being aborted.
-            PoolHistoricalSnapshot protocolHistory = await _poolHistoricalSource.GetHistoryAsync(
-                selected.Pool.ChainId,
-                selected.Pool.PoolAddress,
-                DateTimeOffset.UtcNow.AddDays(-30),
-                DateTimeOffset.UtcNow,
-                CancellationToken.None);
+            // cancelled; a stale result is dropped after the await instead of being aborted. A
+            // read failure becomes an unavailable history, so the detail still renders with the
+            // pool study marked unavailable.
+            PoolHistoricalSnapshot protocolHistory;
+            try
+            {
+                protocolHistory = await _poolHistoricalSource.GetHistoryAsync(
+                    selected.Pool.ChainId,
+                    selected.Pool.PoolAddress,
+                    DateTimeOffset.UtcNow.AddDays(-30),
+                    DateTimeOffset.UtcNow,
+                    CancellationToken.None);
+            }
+            catch (Exception historyFailure) { protocolHistory = new PoolHistoricalSnapshot { IsAvailable = false, ChainId = selected.Pool.ChainId, UnavailableReason = historyFailure.Message }; }
             // Rechecked after each await: if the user picked another row, or the form closed,
             // this result must not overwrite the newer detail or touch disposed controls.
             if (loadVersion != view.DetailLoadVersion || poolDetail.IsDisposed || poolGrid.IsDisposed) return;
@@ -116,7 +123,7 @@ namespace LPGuardians
             poolEntryCosts.ForeColor = entryCostEstimate.HasCompleteExecutionCost ? Accent : Warning;
             WalletBalanceSnapshot poolWalletBalanceSnapshot;
             // A balance read failure is turned into an unavailable snapshot, so the detail
-            // still renders with the reason shown; the history call above has no such catch.
+            // still renders with the reason shown; the history call above is caught the same way.
             try { poolWalletBalanceSnapshot = await _dataProvider.GetWalletBalancesAsync(selected.Pool.ChainId, CancellationToken.None); }
             catch { poolWalletBalanceSnapshot = new WalletBalanceSnapshot { IsAvailable = false, ChainId = selected.Pool.ChainId, UnavailableReason = "Lecture publique des balances temporairement indisponible.", Tokens = Array.Empty<WalletTokenBalanceSnapshot>() }; }
             // Second staleness check, because the balance read is another await during which
