@@ -216,7 +216,7 @@ namespace LPGuardians
                 // pool loads without a click.
                 poolGrid.Visible = ranked.Length > 0; poolDetail.Visible = ranked.Length > 0; if (poolGrid.Rows.Count > 0) { poolGrid.ClearSelection(); poolGrid.Rows[0].Selected = true; poolGrid.CurrentCell = poolGrid.Rows[0].Cells[0]; }
             }
-            catch (Exception searchFailure) { if (!host.IsDisposed && !result.IsDisposed && !poolGrid.IsDisposed && !poolDetail.IsDisposed && IsSearchContextCurrent()) { result.ForeColor = Warning; result.Text = "La recherche read-only n'a pas pu être terminée : " + searchFailure.Message + " • Aucune pool n'est inventée et aucune transaction n'a été créée."; poolGrid.Visible = false; poolDetail.Visible = false; } }
+            catch (Exception searchFailure) { if (!host.IsDisposed && !result.IsDisposed && !poolGrid.IsDisposed && !poolDetail.IsDisposed) { if (!IsSearchContextCurrent()) ClearPoolScan(view, "les paramètres de recherche ont changé pendant l'analyse"); else { result.ForeColor = Warning; result.Text = "La recherche read-only n'a pas pu être terminée : " + searchFailure.Message + " • Aucune pool n'est inventée et aucune transaction n'a été créée."; poolGrid.Visible = false; poolDetail.Visible = false; } } }
             finally { if (!prepare.IsDisposed) { prepare.Enabled = true; prepare.Text = "Guardian analyse pour moi"; } }
         }
     }
