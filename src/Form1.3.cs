@@ -193,8 +193,8 @@ public partial class Form1 : Form
         }
 
         /// <summary>
-        /// Rebuilds the whole window from scratch. Controls.Clear discards the old sidebar and
-        /// page, so any state held in those controls is lost on each rebuild.
+        /// Rebuilds the whole window from scratch. The old sidebar and page are removed and
+        /// disposed, so any state held in those controls is lost on each rebuild.
         /// </summary>
         private void BuildUi()
         {
@@ -206,7 +206,9 @@ public partial class Form1 : Form
             Size = new Size(1440, 900);
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Segoe UI", 10.5F);
+            var oldControls = Controls.Cast<Control>().ToList();
             Controls.Clear();
+            oldControls.ForEach(oldControl => oldControl.Dispose());
 
             TableLayoutPanel layout = new TableLayoutPanel
             {

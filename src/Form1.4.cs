@@ -291,9 +291,12 @@ public partial class Form1 : Form
         };
 
         // Layout is suspended while the old page is removed and the new one added, then a single
-        // layout pass runs on resume.
+        // layout pass runs on resume. The old page is disposed, so its handles are released;
+        // continuations still running for it check IsDisposed.
         _contentHost.SuspendLayout();
+        var oldPages = _contentHost.Controls.Cast<Control>().ToList();
         _contentHost.Controls.Clear();
+        oldPages.ForEach(oldPage => oldPage.Dispose());
         _contentHost.Controls.Add(page);
         _contentHost.ResumeLayout(performLayout: true);
         _currentPageKey = pageKey;

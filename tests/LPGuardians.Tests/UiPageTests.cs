@@ -108,6 +108,23 @@ public class UiPageTests
     }
 
     [Fact]
+    public void ALeftPageAndTheControlsOfARebuiltWindowAreReleased()
+    {
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Open(form, "Positions");
+            Button guided = UiRunner.Find<Button>(form, "Parcours guide");
+            await UiRunner.Open(form, "Analyses");
+            Assert.True(guided.IsDisposed, "the positions page is still held");
+            Button dashboard = UiRunner.Find<Button>(form, "Tableau de bord");
+            UiRunner.Find<Button>(form, "Actualiser").PerformClick();
+            await UiRunner.Until(() => UiRunner.Find<Button>(form, "Tableau de bord") != dashboard, "the rebuilt window");
+            Assert.True(dashboard.IsDisposed, "the sidebar before the rebuild is still held");
+            Assert.Contains("PERFORMANCE LP\n+24.14%", UiRunner.Texts(form));
+        });
+    }
+
+    [Fact]
     public void HistoryShowsTheJournalCounts()
     {
         UiRunner.Run(async form =>
