@@ -406,12 +406,13 @@ public partial class Form1 : Form
         var simulatedScoreForText = hasGuardianScoreEstimate
             ? $"{simulatedGuardianScore!.Value} / 100"
             : "INDISPONIBLE";
-        // Demo mode, or a recommendation without a proposed range, falls back to the demo
-        // simulation's width. In the non-demo case that value comes from _rebalancingSimulation
-        // even though it has no estimates.
-        var simulatedRangeWidthText = hasSimulationEstimates || !regimeRangeRecommendation.HasProposedRange
+        // Demo mode shows the demo simulation's width; otherwise a recommendation without a
+        // proposed range shows unavailable, as the recalculation message does.
+        var simulatedRangeWidthText = hasSimulationEstimates
             ? $"{_rebalancingSimulation.ProposedRangeWidthPercent:0.#}% autour du prix"
-            : $"{regimeRangeRecommendation.ProposedTotalRangeWidthPercent:0.#}% total • basse -{regimeRangeRecommendation.LowerDistancePercent:0.#}% / haute +{regimeRangeRecommendation.UpperDistancePercent:0.#}%";
+            : !regimeRangeRecommendation.HasProposedRange
+                ? "INDISPONIBLE"
+                : $"{regimeRangeRecommendation.ProposedTotalRangeWidthPercent:0.#}% total • basse -{regimeRangeRecommendation.LowerDistancePercent:0.#}% / haute +{regimeRangeRecommendation.UpperDistancePercent:0.#}%";
         var simulatedRegimeText = hasSimulationEstimates
             ? "Scénario de démonstration"
             : regimeRangeRecommendation.Summary + " • prix " + regimeRangeRecommendation.OrientationDisplayName;
