@@ -319,7 +319,7 @@ public partial class Form1 : Form
         // The absolute row heights are sized to the fixed multi-line text blocks below. Adding
         // lines to those labels without raising these heights will clip the text.
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 165));
-        compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 125));
+        compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 175));
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 215));
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
