@@ -400,11 +400,14 @@ public partial class Form1 : Form
         card.Margin = new Padding(0, 0, 16, 0);
         card.Padding = new Padding(16);
 
+        // Docking runs from the last control added, so only the value docks at the top: the
+        // title sits in the value's 24 px top padding, and the subtitle's text starts 6 px below
+        // the value's 58 px.
         card.Controls.Add(new Label
         {
             Text = title,
-            Dock = DockStyle.Top,
-            Height = 24,
+            AutoSize = true,
+            Location = new Point(card.Padding.Left, card.Padding.Top),
             ForeColor = TextMuted,
             Font = new Font("Segoe UI", 8.5f, FontStyle.Bold)
         });
@@ -413,7 +416,8 @@ public partial class Form1 : Form
         {
             Text = value,
             Dock = DockStyle.Top,
-            Height = 58,
+            Height = 82,
+            Padding = new Padding(0, 24, 0, 0),
             ForeColor = valueColor,
             Font = new Font("Segoe UI Semibold", valueFontSize, FontStyle.Bold)
         });
@@ -423,7 +427,7 @@ public partial class Form1 : Form
             Text = sub,
             Dock = DockStyle.Fill,
             ForeColor = TextMuted,
-            Padding = new Padding(0, 6, 0, 0),
+            Padding = new Padding(0, 88, 0, 0),
             Font = new Font("Segoe UI", 10.5f)
         });
 
