@@ -145,7 +145,7 @@ public partial class Form1 : Form
         layout.Controls.Add(new Label
         {
             Text = "Vous avez déjà une position mais elle n'apparaît pas ? Utilisez Actualiser dans la barre latérale. LP Guardians ne crée jamais de fausse position pour remplacer une donnée manquante.",
-            Dock = DockStyle.Top,
+            Dock = DockStyle.Fill,
             Padding = new Padding(2, 12, 0, 0),
             ForeColor = TextMuted,
             Font = new Font("Segoe UI", 10.5F)

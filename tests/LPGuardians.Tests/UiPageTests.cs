@@ -107,6 +107,33 @@ public class UiPageTests
         }, StoreStrategy);
     }
 
+    /// <summary>True when the label's area inside its padding holds its whole text, wrapped at its width.</summary>
+    private static bool ShowsWholeText(Label label)
+        => TextRenderer.MeasureText(label.Text, label.Font, new System.Drawing.Size(label.ClientSize.Width - label.Padding.Horizontal, int.MaxValue), TextFormatFlags.WordBreak).Height
+           <= label.ClientSize.Height - label.Padding.Vertical;
+
+    [Fact]
+    public void TextsOfTheSettingsCardsTheEmptyStartAndTheLabRangeAreShownWhole()
+    {
+        UiRunner.Run(async form =>
+        {
+            // A metric card reads top down: title, value, then its subtitle, none covering another.
+            await UiRunner.Open(form, "Paramètres");
+            Label[] card = UiRunner.Find<Label>(form, "MODE").Parent.Controls.Cast<Label>().ToArray();
+            Assert.Equal(new[] { "MODE", "OBSERVATION", "Aucune exécution réelle" }, card.Select(l => l.Text));
+            Assert.True(card[0].Bottom <= card[1].Top + card[1].Padding.Top, $"title {card[0].Bounds} over value {card[1].Bounds}");
+            Assert.True(card[1].Bottom <= card[2].Top + card[2].Padding.Top, $"value {card[1].Bounds} over subtitle {card[2].Bounds}");
+            await UiRunner.Open(form, "Laboratoire de rééquilibrage");
+            Assert.True(ShowsWholeText(UiRunner.All(form).OfType<Label>().Single(l => l.Text.StartsWith("RANGE ACTUELLE"))), "the current range is clipped");
+        });
+        // Without a Krystal key no position is read, so the start page replaces the dashboard.
+        UiRunner.Run(async form =>
+        {
+            await UiRunner.Settle();
+            Assert.True(ShowsWholeText(UiRunner.All(form).OfType<Label>().Single(l => l.Text.StartsWith("Vous avez déjà une position mais"))), "the help is clipped");
+        }, readOnly: true);
+    }
+
     [Fact]
     public void ALeftPageAndTheControlsOfARebuiltWindowAreReleased()
     {
