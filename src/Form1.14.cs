@@ -286,8 +286,10 @@ namespace LPGuardians
                     ? operation.Summary + "\nGuardian : validé pour une éventuelle confirmation externe."
                     : operation.Summary + "\n" + operation.GuardrailSummary + "\nSimulation consultable, mais NON PRÊTE pour confirmation externe."
                 : operation.UnavailableReason;
-            // A new ToolTip is created for each button, and each rebuild adds new ones.
-            new ToolTip().SetToolTip(button, tooltip);
+            // A new ToolTip is created for each button and disposed with it.
+            ToolTip buttonToolTip = new ToolTip();
+            buttonToolTip.SetToolTip(button, tooltip);
+            button.Disposed += (_, _) => buttonToolTip.Dispose();
             button.AccessibleName = operation.IsAvailable
                 ? guardianValidated
                     ? text + " - simulation disponible - garde-fous validés"
