@@ -453,6 +453,8 @@ public partial class Form1 : Form
             if (File.Exists(logoPath))
             {
                 PictureBox logo = new() { Image = new Bitmap(logoPath), Size = new Size(58, 58), Location = new Point(0, 0), BackColor = Bg, SizeMode = PictureBoxSizeMode.Zoom };
+                // The bitmap holds the file open until it is disposed, with the header.
+                logo.Disposed += (_, _) => logo.Image.Dispose();
                 header.Controls.Add(logo);
                 logo.BringToFront();
             }
