@@ -226,9 +226,10 @@ public partial class Form1 : Form
             // The requested page is resolved against the current commercial access before being
             // stored. Without subscription access this can redirect to "subscription", and the nav
             // highlight built later reads the stored key. BuildSidebar runs before this line, so
-            // its highlight uses the key as it stood before resolution.
+            // its highlight is set again from the resolved key.
             string pageKey = CommercialUiAccessPolicy.ResolvePage(_currentPageKey, CurrentCommercialAccess);
             _currentPageKey = pageKey;
+            SetActiveNav(pageKey);
             // Only "subscription" gets its own page here. Every other resolved key renders the
             // dashboard.
             _contentHost.Controls.Add(pageKey == "subscription" ? BuildSubscriptionPage() : BuildDashboard());
