@@ -87,13 +87,20 @@ namespace LPGuardians
             // advisor.
             var entrySimulation = FirstPositionClmmEntrySimulator.Simulate(selected.Pool, capital, 18m);
             // The history covers the last 30 days for this pool only, and the token is never
-            // cancelled; a stale result is dropped after the await instead of being aborted.
-            PoolHistoricalSnapshot protocolHistory = await _poolHistoricalSource.GetHistoryAsync(
-                selected.Pool.ChainId,
-                selected.Pool.PoolAddress,
-                DateTimeOffset.UtcNow.AddDays(-30),
-                DateTimeOffset.UtcNow,
-                CancellationToken.None);
+            // cancelled; a stale result is dropped after the await instead of being aborted. A
+            // read failure becomes an unavailable history, so the detail still renders with the
+            // pool study marked unavailable.
+            PoolHistoricalSnapshot protocolHistory;
+            try
+            {
+                protocolHistory = await _poolHistoricalSource.GetHistoryAsync(
+                    selected.Pool.ChainId,
+                    selected.Pool.PoolAddress,
+                    DateTimeOffset.UtcNow.AddDays(-30),
+                    DateTimeOffset.UtcNow,
+                    CancellationToken.None);
+            }
+            catch (Exception historyFailure) { protocolHistory = new PoolHistoricalSnapshot { IsAvailable = false, ChainId = selected.Pool.ChainId, UnavailableReason = historyFailure.Message }; }
             // Rechecked after each await: if the user picked another row, or the form closed,
             // this result must not overwrite the newer detail or touch disposed controls.
             if (loadVersion != view.DetailLoadVersion || poolDetail.IsDisposed || poolGrid.IsDisposed) return;
@@ -116,7 +123,7 @@ namespace LPGuardians
             poolEntryCosts.ForeColor = entryCostEstimate.HasCompleteExecutionCost ? Accent : Warning;
             WalletBalanceSnapshot poolWalletBalanceSnapshot;
             // A balance read failure is turned into an unavailable snapshot, so the detail
-            // still renders with the reason shown; the history call above has no such catch.
+            // still renders with the reason shown; the history call above is caught the same way.
             try { poolWalletBalanceSnapshot = await _dataProvider.GetWalletBalancesAsync(selected.Pool.ChainId, CancellationToken.None); }
             catch { poolWalletBalanceSnapshot = new WalletBalanceSnapshot { IsAvailable = false, ChainId = selected.Pool.ChainId, UnavailableReason = "Lecture publique des balances temporairement indisponible.", Tokens = Array.Empty<WalletTokenBalanceSnapshot>() }; }
             // Second staleness check, because the balance read is another await during which
@@ -209,7 +216,7 @@ namespace LPGuardians
                 // pool loads without a click.
                 poolGrid.Visible = ranked.Length > 0; poolDetail.Visible = ranked.Length > 0; if (poolGrid.Rows.Count > 0) { poolGrid.ClearSelection(); poolGrid.Rows[0].Selected = true; poolGrid.CurrentCell = poolGrid.Rows[0].Cells[0]; }
             }
-            catch (Exception searchFailure) { if (!host.IsDisposed && !result.IsDisposed && !poolGrid.IsDisposed && !poolDetail.IsDisposed && IsSearchContextCurrent()) { result.ForeColor = Warning; result.Text = "La recherche read-only n'a pas pu être terminée : " + searchFailure.Message + " • Aucune pool n'est inventée et aucune transaction n'a été créée."; poolGrid.Visible = false; poolDetail.Visible = false; } }
+            catch (Exception searchFailure) { if (!host.IsDisposed && !result.IsDisposed && !poolGrid.IsDisposed && !poolDetail.IsDisposed) { if (!IsSearchContextCurrent()) ClearPoolScan(view, "les paramètres de recherche ont changé pendant l'analyse"); else { result.ForeColor = Warning; result.Text = "La recherche read-only n'a pas pu être terminée : " + searchFailure.Message + " • Aucune pool n'est inventée et aucune transaction n'a été créée."; poolGrid.Visible = false; poolDetail.Visible = false; } } }
             finally { if (!prepare.IsDisposed) { prepare.Enabled = true; prepare.Text = "Guardian analyse pour moi"; } }
         }
     }

@@ -193,8 +193,8 @@ public partial class Form1 : Form
         }
 
         /// <summary>
-        /// Rebuilds the whole window from scratch. Controls.Clear discards the old sidebar and
-        /// page, so any state held in those controls is lost on each rebuild.
+        /// Rebuilds the whole window from scratch. The old sidebar and page are removed and
+        /// disposed, so any state held in those controls is lost on each rebuild.
         /// </summary>
         private void BuildUi()
         {
@@ -206,7 +206,9 @@ public partial class Form1 : Form
             Size = new Size(1440, 900);
             StartPosition = FormStartPosition.CenterScreen;
             Font = new Font("Segoe UI", 10.5F);
+            var oldControls = Controls.Cast<Control>().ToList();
             Controls.Clear();
+            oldControls.ForEach(oldControl => oldControl.Dispose());
 
             TableLayoutPanel layout = new TableLayoutPanel
             {
@@ -224,9 +226,10 @@ public partial class Form1 : Form
             // The requested page is resolved against the current commercial access before being
             // stored. Without subscription access this can redirect to "subscription", and the nav
             // highlight built later reads the stored key. BuildSidebar runs before this line, so
-            // its highlight uses the key as it stood before resolution.
+            // its highlight is set again from the resolved key.
             string pageKey = CommercialUiAccessPolicy.ResolvePage(_currentPageKey, CurrentCommercialAccess);
             _currentPageKey = pageKey;
+            SetActiveNav(pageKey);
             // Only "subscription" gets its own page here. Every other resolved key renders the
             // dashboard.
             _contentHost.Controls.Add(pageKey == "subscription" ? BuildSubscriptionPage() : BuildDashboard());
@@ -451,6 +454,8 @@ public partial class Form1 : Form
             if (File.Exists(logoPath))
             {
                 PictureBox logo = new() { Image = new Bitmap(logoPath), Size = new Size(58, 58), Location = new Point(0, 0), BackColor = Bg, SizeMode = PictureBoxSizeMode.Zoom };
+                // The bitmap holds the file open until it is disposed, with the header.
+                logo.Disposed += (_, _) => logo.Image.Dispose();
                 header.Controls.Add(logo);
                 logo.BringToFront();
             }

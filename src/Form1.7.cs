@@ -319,7 +319,7 @@ public partial class Form1 : Form
         // The absolute row heights are sized to the fixed multi-line text blocks below. Adding
         // lines to those labels without raising these heights will clip the text.
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 165));
-        compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 125));
+        compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 175));
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 215));
         compareLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
@@ -406,12 +406,13 @@ public partial class Form1 : Form
         var simulatedScoreForText = hasGuardianScoreEstimate
             ? $"{simulatedGuardianScore!.Value} / 100"
             : "INDISPONIBLE";
-        // Demo mode, or a recommendation without a proposed range, falls back to the demo
-        // simulation's width. In the non-demo case that value comes from _rebalancingSimulation
-        // even though it has no estimates.
-        var simulatedRangeWidthText = hasSimulationEstimates || !regimeRangeRecommendation.HasProposedRange
+        // Demo mode shows the demo simulation's width; otherwise a recommendation without a
+        // proposed range shows unavailable, as the recalculation message does.
+        var simulatedRangeWidthText = hasSimulationEstimates
             ? $"{_rebalancingSimulation.ProposedRangeWidthPercent:0.#}% autour du prix"
-            : $"{regimeRangeRecommendation.ProposedTotalRangeWidthPercent:0.#}% total • basse -{regimeRangeRecommendation.LowerDistancePercent:0.#}% / haute +{regimeRangeRecommendation.UpperDistancePercent:0.#}%";
+            : !regimeRangeRecommendation.HasProposedRange
+                ? "INDISPONIBLE"
+                : $"{regimeRangeRecommendation.ProposedTotalRangeWidthPercent:0.#}% total • basse -{regimeRangeRecommendation.LowerDistancePercent:0.#}% / haute +{regimeRangeRecommendation.UpperDistancePercent:0.#}%";
         var simulatedRegimeText = hasSimulationEstimates
             ? "Scénario de démonstration"
             : regimeRangeRecommendation.Summary + " • prix " + regimeRangeRecommendation.OrientationDisplayName;
