@@ -79,8 +79,9 @@ public static class LpPnlEducationFormatter
         var unclaimed = snapshot.HasUnclaimedFeesData
             ? FormatObservedUsd(snapshot.UnclaimedFees)
             : "INDISPONIBLE";
-        // As in FeeStateLabel, a missing fee figure arrives as zero, so the anomaly check needs both.
-        var feeAnomaly = snapshot.HasTotalFeesGeneratedData && snapshot.HasUnclaimedFeesData && HasFeeSourceAnomaly(snapshot)
+        // FeeStateLabel checks the anomaly only once both fee figures are present, since a missing
+        // one arrives as zero.
+        var feeAnomaly = FeeStateLabel(snapshot) == "ANOMALIE SOURCE"
             ? " Une valeur de frais inhabituelle est conservee telle que fournie par la source et doit etre verifiee ; Guardian ne la corrige pas silencieusement."
             : string.Empty;
 
