@@ -21,7 +21,6 @@ public static class MarketRegimeAnalyzer
         var change7d = market.Change7dPercent!.Value;
         var change30d = market.Change30dPercent!.Value;
         var volatility7d = Math.Abs(market.Volatility7dPercent!.Value);
-        _ = market.Change24hPercent.GetValueOrDefault();
 
         // The 30 day horizon dominates: 7d +10 and 30d +4 give 0.65*4 + 0.35*10 = 6.1.
         var weightedTrend = (change30d * 0.65m) + (change7d * 0.35m);
