@@ -64,7 +64,7 @@ public static class MarketRegimeRangeAdvisor
         // 10%: threshold 5 gives 5.5 / 0.40 = 13.75% total width.
         var alertFloorWidth = Math.Max(
             settings.RangeAlertThresholdPercent * AlertSafetyMultiplier,
-            1m) / 0.40m;
+            1m) / OppositeSideShare;
         // The lower bound keeps the proposal never narrower than the configured width; 100 caps
         // it.
         var proposedWidth = Math.Clamp(
