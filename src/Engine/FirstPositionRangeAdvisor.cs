@@ -89,7 +89,7 @@ public static class FirstPositionRangeAdvisor
             return Unavailable(regime, baseWidth, "La range calculee serait invalide : aucune proposition Guardian n'est affichee.");
 
         string directionText = bullScenario ? "borne haute" : "borne basse";
-        var recommendation = new MarketRegimeRangeRecommendationSnapshot
+        return new MarketRegimeRangeRecommendationSnapshot
         {
             Regime = regime.Regime,
             ConfidenceScore = regime.ConfidenceScore,
@@ -107,7 +107,6 @@ public static class FirstPositionRangeAdvisor
             Explanation =
                 $"Guardian part de {baseWidth:0.#}% de largeur, ajoute uniquement un tampon borne lie a la volatilite historique observee ({observedVolatility:0.##}%), puis reserve 60% de la marge du cote du mouvement constate. Cette etude est analytique et non predictive."
         };
-        return recommendation;
     }
 
     private static MarketRegimeRangeRecommendationSnapshot Symmetric(
@@ -121,7 +120,7 @@ public static class FirstPositionRangeAdvisor
         decimal side = width / 2m;
         decimal minPrice = poolPrice * (1m - side / 100m);
         decimal maxPrice = poolPrice * (1m + side / 100m);
-        var recommendation = new MarketRegimeRangeRecommendationSnapshot
+        return new MarketRegimeRangeRecommendationSnapshot
         {
             Regime = regime.Regime,
             ConfidenceScore = regime.ConfidenceScore,
@@ -137,7 +136,6 @@ public static class FirstPositionRangeAdvisor
             Summary = $"RANGE specifique a la pool ({regime.ConfidenceScore}% confiance) - range symetrique prudente.",
             Explanation = explanation
         };
-        return recommendation;
     }
 
     private static MarketRegimeRangeRecommendationSnapshot Unavailable(
