@@ -100,8 +100,8 @@ public static class RebalancingSimulationEstimator
         // The range analysis is recomputed on the simulated bounds so the engine sees distances
         // consistent with them.
         var simulatedRange = PositionRangeAnalyzer.Analyze(portfolio, settings);
-        var score = guardianEngine.Evaluate(portfolio, simulatedRange);
+        var decision = guardianEngine.Evaluate(portfolio, simulatedRange);
 
-        return score.HasSufficientData ? score.Score : null;
+        return decision.HasSufficientData ? decision.Score : null;
     }
 }
