@@ -14,7 +14,6 @@ public static class PoolMarketRegimeAnalyzer
     private const int MinimumPoints = 8;
     private static readonly decimal DirectionThresholdPercent = 1.5m;
     private static readonly decimal StrongDirectionThresholdPercent = 6.0m;
-    private static readonly decimal RangeThresholdPercent = 1.5m;
     private const int MinimumHoursFor24h = 20;
     private const int MinimumDaysFor7d = 5;
     private const int MinimumDaysFor30d = 20;
