@@ -29,13 +29,13 @@ public sealed class BasePoolFeeReadOnlyClient
             // eth_call returns a 32-byte word, and the last 40 hex characters are the address. A
             // reply shorter than "0x" plus 40 characters cannot hold one.
             if (string.IsNullOrWhiteSpace(factoryResponse) || factoryResponse.Length < 42) return null;
-            string feeModule = "0x" + factoryResponse[^40..];
-            if (!IsAddress(feeModule)) return null;
+            string factoryAddress = "0x" + factoryResponse[^40..];
+            if (!IsAddress(factoryAddress)) return null;
             // The ABI argument is the address without its 0x prefix, left-padded with zeros to 64
             // hex characters (32 bytes).
             string normalizedPool = poolAddress[2..].ToLowerInvariant().PadLeft(64, '0');
-            string? feeResponse = EthCall(feeModule, GetSwapFeeSelector + normalizedPool);
-            // A bare "0x" reply (no code at the fee module) carries no fee.
+            string? feeResponse = EthCall(factoryAddress, GetSwapFeeSelector + normalizedPool);
+            // A bare "0x" reply (no code at the factory) carries no fee.
             if (string.IsNullOrWhiteSpace(feeResponse) || feeResponse.Length <= 2) return null;
             BigInteger rawFee = ParseHex(feeResponse);
             // Values above 1,000,000 are rejected. The result is divided by 10,000, so a raw value
