@@ -8,7 +8,7 @@ public interface IPositionStrategySettingsStore
     /// Returns the stored settings for the position, or the given defaults when none exist.
     /// </summary>
     PositionStrategySettingsSnapshot GetOrCreate(
-        string positionId,
+        string positionKey,
         PositionStrategySettingsSnapshot defaults);
 
     void Save(PositionStrategySettingsSnapshot settings);

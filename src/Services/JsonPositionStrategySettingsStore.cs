@@ -31,13 +31,13 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
     /// written, so the other positions' entries are kept.
     /// </summary>
     public PositionStrategySettingsSnapshot GetOrCreate(
-        string positionId,
+        string positionKey,
         PositionStrategySettingsSnapshot defaults)
     {
         if (defaults is null)
             throw new ArgumentNullException(nameof(defaults));
-        // Key fallback order: positionId, then defaults.EffectivePositionKey, then "default".
-        string requestedPositionKey = NormalizePositionId(positionId, defaults.EffectivePositionKey);
+        // Key fallback order: positionKey, then defaults.EffectivePositionKey, then "default".
+        string requestedPositionKey = NormalizePositionKey(positionKey, defaults.EffectivePositionKey);
         lock (_sync)
         {
             Dictionary<string, PositionStrategySettingsSnapshot> all;
@@ -198,12 +198,12 @@ public sealed class JsonPositionStrategySettingsStore : IPositionStrategySetting
         File.Move(tempFilePath, _filePath, overwrite: true);
     }
 
-    private static string NormalizePositionId(string positionId, string defaultPositionId)
+    private static string NormalizePositionKey(string positionKey, string defaultPositionKey)
     {
-        if (!string.IsNullOrWhiteSpace(positionId))
-            return positionId.Trim();
-        if (!string.IsNullOrWhiteSpace(defaultPositionId))
-            return defaultPositionId.Trim();
+        if (!string.IsNullOrWhiteSpace(positionKey))
+            return positionKey.Trim();
+        if (!string.IsNullOrWhiteSpace(defaultPositionKey))
+            return defaultPositionKey.Trim();
         return "default";
     }
 
