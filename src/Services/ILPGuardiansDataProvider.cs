@@ -18,9 +18,9 @@ public interface ILPGuardiansDataProvider
     string? ActivePositionKey { get; }
 
     /// <summary>
-    /// Returns false when the id does not select a position.
+    /// Returns false when the key does not select a position.
     /// </summary>
-    bool TrySelectPosition(string positionId);
+    bool TrySelectPosition(string positionKey);
 
     /// <summary>
     /// Returns whether the refresh succeeded.
