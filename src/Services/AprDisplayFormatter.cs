@@ -1,7 +1,3 @@
-using System.Net.Http;
-using System.Text.Json;
-using LPGuardians.Models;
-
 namespace LPGuardians.Services;
 
 public static class AprDisplayFormatter
