@@ -11,7 +11,7 @@ public static class LPGuardiansDataProviderFactory
         LPGuardiansDataMode mode = LPGuardiansDataMode.Demo,
         IWalletBalanceReadOnlySource? walletBalanceSource = null) =>
         mode == LPGuardiansDataMode.ReadOnly
-            ? CreateDisconnectedReadOnlyProvider(
+            ? CreateReadOnlyProvider(
                 configuration ?? KrystalReadOnlyConfiguration.FromEnvironment(),
                 walletBalanceSource)
             : new DemoLPGuardiansDataProvider();
@@ -20,7 +20,7 @@ public static class LPGuardiansDataProviderFactory
     /// A caller-supplied wallet balance source takes precedence over the configured one; the others
     /// are always built from configuration.
     /// </summary>
-    private static ILPGuardiansDataProvider CreateDisconnectedReadOnlyProvider(
+    private static ILPGuardiansDataProvider CreateReadOnlyProvider(
         KrystalReadOnlyConfiguration configuration,
         IWalletBalanceReadOnlySource? walletBalanceSource)
     {
