@@ -266,7 +266,7 @@ public sealed class KrystalLiquidityPositionReadOnlySource : ILiquidityPositionR
             : decimal.Zero;
         // PnL minus the net principal gain is the part of PnL not explained by token price moves.
         // With PnL 250 and net principal 250 this is 0.
-        var impermanentLossValue = lpPnl - netPrincipalValue;
+        var lpVsHodlValueGap = lpPnl - netPrincipalValue;
         // The hold comparison is published only when the service's compareToHold agrees with the
         // locally derived gap within 0.05. This cross-check keeps the hold figures consistent with
         // the reported PnL. A zero deposit is excluded because it is the divisor below.
@@ -278,7 +278,7 @@ public sealed class KrystalLiquidityPositionReadOnlySource : ILiquidityPositionR
             totalDepositValue.Value > decimal.Zero &&
             totalWithdrawValue.HasValue &&
             compareToHold.HasValue &&
-            Math.Abs(impermanentLossValue - compareToHold.Value) <= 0.05m;
+            Math.Abs(lpVsHodlValueGap - compareToHold.Value) <= 0.05m;
         var hodlEstimatedValue = hodlPerformancePolicyApplies ? principalComponents : default(decimal?);
         // Hold return as a percent of deposits, e.g. 250 / 1 000 × 100 = 25 %. The null-forgiving
         // operator holds because the policy flag already required a positive deposit value.
