@@ -60,9 +60,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 2)
             : (decimal?)null;
 
-        var evaluatedSettings = settings;
         var addLiquidityGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
-            evaluatedSettings);
+            settings);
         operations.Add(Create(
             LiquidityPositionOperationType.EnterLiquidityPosition,
             position,
@@ -77,16 +76,16 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             requestedToken1Amount: null,
             requestedPercentage: null,
             estimatedValueUsd: null,
-            targetRangeWidthPercent: evaluatedSettings.TargetRangeWidthPercent <= 0
+            targetRangeWidthPercent: settings.TargetRangeWidthPercent <= 0
                 ? null
-                : evaluatedSettings.TargetRangeWidthPercent,
-            targetToken0AllocationPercent: evaluatedSettings.TargetToken0AllocationPercent,
-            targetToken1AllocationPercent: evaluatedSettings.TargetToken1AllocationPercent,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+                : settings.TargetRangeWidthPercent,
+            targetToken0AllocationPercent: settings.TargetToken0AllocationPercent,
+            targetToken1AllocationPercent: settings.TargetToken1AllocationPercent,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             knownMinimumTransitionCostUsd: null,
             estimatedTotalTransitionCostUsd: null,
             estimatedSlippagePercent: null,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
+            maxSlippagePercent: settings.MaxSlippagePercent,
             guardrailSummary: addLiquidityGuardrails.Summary));
 
         // Increasing needs an existing position, a readable wallet and at least one of the two
@@ -108,8 +107,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                             ? $"Ajout de liquidité simulable. Montant proposé basé uniquement sur la valeur USD connue des tokens de la paire : ${safeAddLiquidityUsd.Value:0.##} maximum à confirmer par l'utilisateur."
                             : "Ajout de liquidité simulable. Les tokens de la paire sont détectés, mais leur valorisation USD exploitable est indisponible : aucun montant USD n'est proposé automatiquement.",
             safeAddLiquidityUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
             guardrailSummary: addLiquidityGuardrails.Summary));
 
         // Partial withdrawal is fixed at 25 %; the USD figure is shown only when the position
@@ -130,8 +129,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : "Aucune position exploitable détectée.",
             requestedPercentage: demoPartialWithdrawPercent,
             estimatedValueUsd: demoPartialWithdrawUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
             guardrailSummary: addLiquidityGuardrails.Summary));
 
         // Swap fees are estimated only for an existing position; when the estimator reports no fee
@@ -145,7 +144,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         // Only rebalancing passes its status through to Create. Other operations keep the
         // Unresolved default, so they are never ready for external confirmation here.
         var rebalancingGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
-            evaluatedSettings,
+            settings,
             knownMinimumTransitionCostUsd: plannedSwapFeeUsd);
         operations.Add(Create(
             LiquidityPositionOperationType.RebalanceLiquidityPosition,
@@ -201,8 +200,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : "Aucune position exploitable détectée.",
             requestedPercentage: hasPosition ? 100m : 0m,
             estimatedValueUsd: closePositionUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
             guardrailSummary: addLiquidityGuardrails.Summary));
 
         // Both migrations are always unavailable and skip guardrail evaluation.
@@ -213,7 +212,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             t1,
             false,
             "Aucune source Vault réelle n'est encore branchée.",
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
         operations.Add(Create(
             LiquidityPositionOperationType.WithdrawFromVault,
@@ -222,7 +221,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             t1,
             false,
             "Aucune source Vault réelle n'est encore branchée.",
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
 
         return operations;
