@@ -60,7 +60,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 2)
             : (decimal?)null;
 
-        var addLiquidityGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
+        var settingsOnlyGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
             settings);
         operations.Add(Create(
             LiquidityPositionOperationType.EnterLiquidityPosition,
@@ -86,7 +86,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             estimatedTotalTransitionCostUsd: null,
             estimatedSlippagePercent: null,
             maxSlippagePercent: settings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Increasing needs an existing position, a readable wallet and at least one of the two
         // tokens, unlike a fresh entry which needs both.
@@ -109,7 +109,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             safeAddLiquidityUsd,
             maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             maxSlippagePercent: settings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Partial withdrawal is fixed at 25 %; the USD figure is shown only when the position
         // value is actually known, so a missing value is never presented as $0.
@@ -131,7 +131,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             estimatedValueUsd: demoPartialWithdrawUsd,
             maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             maxSlippagePercent: settings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Swap fees are estimated only for an existing position; when the estimator reports no fee
         // estimate, the known minimum cost stays null instead of zero.
@@ -182,7 +182,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                     : "Aucun frais non réclamé positif n'est actuellement observé.",
             hasCollectableFees ? position.UnclaimedFees : null,
             maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Closing reports the full position value only when that value is known.
         decimal? closePositionUsd =
@@ -202,7 +202,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             estimatedValueUsd: closePositionUsd,
             maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             maxSlippagePercent: settings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Both migrations are always unavailable and skip guardrail evaluation.
         operations.Add(Create(
