@@ -106,8 +106,7 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
     /// </summary>
     public RebalancingSimulation GetRebalancingSimulation()
     {
-        var positionSnapshot = GetActiveSnapshot();
-        var position = positionSnapshot?.Position;
+        var position = GetActiveSnapshot()?.Position;
         return new RebalancingSimulation
         {
             ProposedRangeWidthPercent = 0m,
@@ -124,8 +123,7 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
 
     public GuardianSettingsSnapshot GetSettingsSnapshot()
     {
-        var positionSnapshot = GetActiveSnapshot();
-        var position = positionSnapshot?.Position;
+        var position = GetActiveSnapshot()?.Position;
         return new GuardianSettingsSnapshot
         {
             OperatingMode = "Observation",
@@ -146,8 +144,7 @@ public sealed class RealLPGuardiansDataProvider : ILPGuardiansDataProvider
     /// </summary>
     public PositionStrategySettingsSnapshot GetPositionStrategySettingsSnapshot()
     {
-        var positionSnapshot = GetActiveSnapshot();
-        var position = positionSnapshot?.Position;
+        var position = GetActiveSnapshot()?.Position;
         return new PositionStrategySettingsSnapshot
         {
             PositionId = position?.Id ?? string.Empty,
