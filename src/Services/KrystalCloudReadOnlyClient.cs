@@ -88,14 +88,12 @@ public sealed class KrystalCloudReadOnlyClient
                 };
             }
 
-            var message = FailureMessage(response.StatusCode);
-
             return new KrystalApiResult
             {
                 IsSuccess = false,
                 StatusCode = (int)response.StatusCode,
                 Json = json,
-                Message = message,
+                Message = FailureMessage(response.StatusCode),
                 RequestedChainId = requestedChainId,
                 RequestedWalletAddress = requestedWalletAddress
             };
