@@ -60,9 +60,8 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 2)
             : (decimal?)null;
 
-        var evaluatedSettings = settings;
-        var addLiquidityGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
-            evaluatedSettings);
+        var settingsOnlyGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
+            settings);
         operations.Add(Create(
             LiquidityPositionOperationType.EnterLiquidityPosition,
             position,
@@ -77,17 +76,17 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             requestedToken1Amount: null,
             requestedPercentage: null,
             estimatedValueUsd: null,
-            targetRangeWidthPercent: evaluatedSettings.TargetRangeWidthPercent <= 0
+            targetRangeWidthPercent: settings.TargetRangeWidthPercent <= 0
                 ? null
-                : evaluatedSettings.TargetRangeWidthPercent,
-            targetToken0AllocationPercent: evaluatedSettings.TargetToken0AllocationPercent,
-            targetToken1AllocationPercent: evaluatedSettings.TargetToken1AllocationPercent,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+                : settings.TargetRangeWidthPercent,
+            targetToken0AllocationPercent: settings.TargetToken0AllocationPercent,
+            targetToken1AllocationPercent: settings.TargetToken1AllocationPercent,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             knownMinimumTransitionCostUsd: null,
             estimatedTotalTransitionCostUsd: null,
             estimatedSlippagePercent: null,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            maxSlippagePercent: settings.MaxSlippagePercent,
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Increasing needs an existing position, a readable wallet and at least one of the two
         // tokens, unlike a fresh entry which needs both.
@@ -108,9 +107,9 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                             ? $"Ajout de liquidité simulable. Montant proposé basé uniquement sur la valeur USD connue des tokens de la paire : ${safeAddLiquidityUsd.Value:0.##} maximum à confirmer par l'utilisateur."
                             : "Ajout de liquidité simulable. Les tokens de la paire sont détectés, mais leur valorisation USD exploitable est indisponible : aucun montant USD n'est proposé automatiquement.",
             safeAddLiquidityUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Partial withdrawal is fixed at 25 %; the USD figure is shown only when the position
         // value is actually known, so a missing value is never presented as $0.
@@ -130,9 +129,9 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : "Aucune position exploitable détectée.",
             requestedPercentage: demoPartialWithdrawPercent,
             estimatedValueUsd: demoPartialWithdrawUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Swap fees are estimated only for an existing position; when the estimator reports no fee
         // estimate, the known minimum cost stays null instead of zero.
@@ -145,7 +144,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
         // Only rebalancing passes its status through to Create. Other operations keep the
         // Unresolved default, so they are never ready for external confirmation here.
         var rebalancingGuardrails = LiquidityPositionOperationGuardrailEvaluator.Evaluate(
-            evaluatedSettings,
+            settings,
             knownMinimumTransitionCostUsd: plannedSwapFeeUsd);
         operations.Add(Create(
             LiquidityPositionOperationType.RebalanceLiquidityPosition,
@@ -183,7 +182,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                     : "Aucun frais non réclamé positif n'est actuellement observé.",
             hasCollectableFees ? position.UnclaimedFees : null,
             maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Closing reports the full position value only when that value is known.
         decimal? closePositionUsd =
@@ -201,9 +200,9 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
                 : "Aucune position exploitable détectée.",
             requestedPercentage: hasPosition ? 100m : 0m,
             estimatedValueUsd: closePositionUsd,
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
-            maxSlippagePercent: evaluatedSettings.MaxSlippagePercent,
-            guardrailSummary: addLiquidityGuardrails.Summary));
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
+            maxSlippagePercent: settings.MaxSlippagePercent,
+            guardrailSummary: settingsOnlyGuardrails.Summary));
 
         // Both migrations are always unavailable and skip guardrail evaluation.
         operations.Add(Create(
@@ -213,7 +212,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             t1,
             false,
             "Aucune source Vault réelle n'est encore branchée.",
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
         operations.Add(Create(
             LiquidityPositionOperationType.WithdrawFromVault,
@@ -222,7 +221,7 @@ public sealed class LiquidityPositionOperationPlanner : ILiquidityPositionOperat
             t1,
             false,
             "Aucune source Vault réelle n'est encore branchée.",
-            maxEstimatedTransitionCostUsd: evaluatedSettings.MaxEstimatedTransitionCostUsd,
+            maxEstimatedTransitionCostUsd: settings.MaxEstimatedTransitionCostUsd,
             guardrailSummary: "Garde-fous non évalués : opération Vault indisponible."));
 
         return operations;
