@@ -66,8 +66,8 @@ public sealed class ClmmRangeChart : UserControl
         var currentPrice = GetCurrentPrice();
 
         using var rulerBrush = new SolidBrush(Color.FromArgb(148, 163, 184));
-        using var currentRangeBrush = new SolidBrush(Color.FromArgb(238, 242, 247));
-        using var currentBorderBrush = new SolidBrush(Color.FromArgb(74, 144, 226));
+        using var mainTextBrush = new SolidBrush(Color.FromArgb(238, 242, 247));
+        using var currentRangeBrush = new SolidBrush(Color.FromArgb(74, 144, 226));
         using var proposedRangeBrush = new SolidBrush(Color.FromArgb(55, 214, 122));
         using var currentPriceBrush = new SolidBrush(Color.FromArgb(245, 181, 58));
         using var currentRangePen = new Pen(Color.FromArgb(110, 176, 255), 1.5f);
@@ -104,7 +104,7 @@ public sealed class ClmmRangeChart : UserControl
         const int proposedY = 81;
         const int height = 12;
 
-        g.DrawString("ACTUELLE", titleFont, currentBorderBrush, 8, currentY - 2);
+        g.DrawString("ACTUELLE", titleFont, currentRangeBrush, 8, currentY - 2);
         g.DrawString("GUARDIAN", titleFont, proposedRangeBrush, 8, proposedY - 2);
 
         g.DrawLine(guidePen, plot.Left, currentY + height / 2, plot.Right, currentY + height / 2);
@@ -117,7 +117,7 @@ public sealed class ClmmRangeChart : UserControl
             && chartProjection.CurrentRangeEndRatio is { } currentEndRatio)
         {
             DrawRange(g, plot, currentY, height, currentMin, currentMax, currentStartRatio, currentEndRatio,
-                currentBorderBrush, currentRangePen, labelFont, currentRangeBrush);
+                currentRangeBrush, currentRangePen, labelFont, mainTextBrush);
         }
         else
         {
@@ -129,7 +129,7 @@ public sealed class ClmmRangeChart : UserControl
             && chartProjection.ProposedRangeEndRatio is { } proposedEndRatio)
         {
             DrawRange(g, plot, proposedY, height, proposedMin, proposedMax, proposedStartRatio, proposedEndRatio,
-                proposedRangeBrush, proposedRangePen, labelFont, currentRangeBrush);
+                proposedRangeBrush, proposedRangePen, labelFont, mainTextBrush);
         }
         else
         {
