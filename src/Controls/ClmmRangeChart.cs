@@ -65,7 +65,7 @@ public sealed class ClmmRangeChart : UserControl
         var proposedMax = hasProposedRange ? Recommendation!.ProposedMaxPrice!.Value : 0m;
         var currentPrice = GetCurrentPrice();
 
-        using var rulerBrush = new SolidBrush(Color.FromArgb(148, 163, 184));
+        using var mutedTextBrush = new SolidBrush(Color.FromArgb(148, 163, 184));
         using var mainTextBrush = new SolidBrush(Color.FromArgb(238, 242, 247));
         using var currentRangeBrush = new SolidBrush(Color.FromArgb(74, 144, 226));
         using var proposedRangeBrush = new SolidBrush(Color.FromArgb(55, 214, 122));
@@ -91,7 +91,7 @@ public sealed class ClmmRangeChart : UserControl
             g.DrawString(
                 "Visualisation de range indisponible : bornes de prix non fiables.",
                 Font,
-                rulerBrush,
+                mutedTextBrush,
                 14f,
                 18f);
             return;
@@ -121,7 +121,7 @@ public sealed class ClmmRangeChart : UserControl
         }
         else
         {
-            g.DrawString("indisponible", labelFont, rulerBrush, plot.Left, currentY - 2);
+            g.DrawString("indisponible", labelFont, mutedTextBrush, plot.Left, currentY - 2);
         }
 
         if (hasProposedRange
@@ -133,7 +133,7 @@ public sealed class ClmmRangeChart : UserControl
         }
         else
         {
-            g.DrawString("aucune range proposee", labelFont, rulerBrush, plot.Left, proposedY - 2);
+            g.DrawString("aucune range proposee", labelFont, mutedTextBrush, plot.Left, proposedY - 2);
         }
 
         if (currentPrice > 0
@@ -155,17 +155,17 @@ public sealed class ClmmRangeChart : UserControl
         {
             var distanceText =
                 $"Distances • basse {RangeAnalysis.DistanceToLowerBoundPercent:0.00}% • haute {RangeAnalysis.DistanceToUpperBoundPercent:0.00}% • position {RangeAnalysis.PositionInsideRangePercent:0.0}%";
-            g.DrawString(distanceText, labelFont, RangeAnalysis.IsNearBoundary ? currentPriceBrush : rulerBrush, 8, 122);
+            g.DrawString(distanceText, labelFont, RangeAnalysis.IsNearBoundary ? currentPriceBrush : mutedTextBrush, 8, 122);
 
             var alertText = RangeAnalysis.IsNearBoundary
                 ? $"ALERTE • borne {RangeAnalysis.NearestBound.ToLowerInvariant()} a {RangeAnalysis.NearestBoundDistancePercent:0.00}% • seuil {RangeAnalysis.AlertThresholdPercent:0.##}%"
                 : $"Borne la plus proche {RangeAnalysis.NearestBoundDistancePercent:0.00}% • seuil {RangeAnalysis.AlertThresholdPercent:0.##}%";
-            g.DrawString(alertText, labelFont, RangeAnalysis.IsNearBoundary ? currentPriceBrush : rulerBrush, 8, 139);
+            g.DrawString(alertText, labelFont, RangeAnalysis.IsNearBoundary ? currentPriceBrush : mutedTextBrush, 8, 139);
         }
         else
         {
             // This fallback line sits at 128, between the two lines it replaces at 122 and 139.
-            g.DrawString("Distances aux bornes indisponibles.", labelFont, rulerBrush, 8, 128);
+            g.DrawString("Distances aux bornes indisponibles.", labelFont, mutedTextBrush, 8, 128);
         }
     }
 
