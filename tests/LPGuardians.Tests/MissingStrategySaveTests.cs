@@ -10,7 +10,7 @@ public class MissingStrategySaveTests
         {
             var store = new JsonPositionStrategySettingsStore(Path.Combine(dir, "position-strategy-settings.json"));
             ILPGuardiansDataProvider provider = new DemoLPGuardiansDataProvider(store);
-            // Form1's CurrentPositionStrategySettings read (Form1.2.cs).
+            // Form1's CurrentPositionStrategySettings read (Form1.SubscriptionPageAndStartup.cs).
             PositionStrategySettingsSnapshot Current()
             {
                 var runtime = PositionStrategyGlobalDefaultsPolicy.Apply(
