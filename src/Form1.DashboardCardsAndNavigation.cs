@@ -180,7 +180,7 @@ public partial class Form1 : Form
             Location = new Point(20, 70),
             FlatStyle = FlatStyle.Flat,
             BackColor = canComputeScore ? Accent : Panel2,
-            ForeColor = canComputeScore ? Color.FromArgb(8, 18, 12) : TextMuted,
+            ForeColor = canComputeScore ? AccentText : TextMuted,
             Font = new Font("Segoe UI Semibold", 11F, FontStyle.Bold),
             Cursor = canComputeScore ? Cursors.Hand : Cursors.Default,
             Enabled = canComputeScore

@@ -693,7 +693,7 @@ public partial class Form1 : Form
             Margin = new Padding(0, 8, 0, 0),
             FlatStyle = FlatStyle.Flat,
             BackColor = Accent,
-            ForeColor = Color.FromArgb(8, 18, 12),
+            ForeColor = AccentText,
             Font = new Font("Segoe UI Semibold", 11, FontStyle.Bold),
             Cursor = Cursors.Hand
         };

@@ -185,7 +185,7 @@ namespace LPGuardians
                     Enabled = enabled,
                     FlatStyle = FlatStyle.Flat,
                     BackColor = enabled ? Accent : Panel2,
-                    ForeColor = enabled ? Color.FromArgb(8, 18, 12) : TextMuted,
+                    ForeColor = enabled ? AccentText : TextMuted,
                     Cursor = enabled ? Cursors.Hand : Cursors.Default,
                     Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold)
                 };
@@ -291,7 +291,7 @@ namespace LPGuardians
                         Enabled = !_commercialInvoiceOperationInProgress && CommercialServerConnected,
                         FlatStyle = FlatStyle.Flat,
                         BackColor = Accent,
-                        ForeColor = Color.FromArgb(8, 18, 12),
+                        ForeColor = AccentText,
                         Cursor = Cursors.Hand,
                         Font = new Font("Segoe UI Semibold", 10, FontStyle.Bold)
                     };
