@@ -59,25 +59,24 @@ namespace LPGuardians
             }
 
             var snapshot = CurrentHistory;
-            // Despite its name, this holds the message shown for missing history. A blank or
-            // whitespace reason is replaced by a default text.
-            var isUnavailable = string.IsNullOrWhiteSpace(snapshot.UnavailableReason)
+            // A blank or whitespace reason is replaced by a default text.
+            var unavailableReason = string.IsNullOrWhiteSpace(snapshot.UnavailableReason)
                 ? "Source historique indisponible"
                 : snapshot.UnavailableReason;
             // Counts are shown only when the history source has data. Otherwise each card shows
             // INDISPONIBLE, so a missing source never looks like zero events.
             var rangeLabel = snapshot.HasHistoryData
                 ? $"{snapshot.ObservedDays} jours observes"
-                : isUnavailable;
+                : unavailableReason;
             var decisionValue = snapshot.HasHistoryData ? snapshot.DecisionCount.ToString() : "INDISPONIBLE";
             var simulationValue = snapshot.HasHistoryData ? snapshot.SimulationCount.ToString() : "INDISPONIBLE";
             var alertValue = snapshot.HasHistoryData ? snapshot.RangeAlertCount.ToString() : "INDISPONIBLE";
             var rebalanceValue = snapshot.HasHistoryData ? snapshot.RebalanceCount.ToString() : "INDISPONIBLE";
 
             stats.Controls.Add(MetricCard("DÉCISIONS", decisionValue, rangeLabel, snapshot.HasHistoryData ? Accent : TextMuted, 24f), 0, 0);
-            stats.Controls.Add(MetricCard("SIMULATIONS", simulationValue, snapshot.HasHistoryData ? "Aucune transaction reelle" : isUnavailable, snapshot.HasHistoryData ? Accent : TextMuted, 24f), 1, 0);
-            stats.Controls.Add(MetricCard("ALERTES RANGE", alertValue, snapshot.HasHistoryData ? "Alertes enregistrees dans le journal" : isUnavailable, snapshot.HasHistoryData ? Warning : TextMuted, 24f), 2, 0);
-            stats.Controls.Add(MetricCard("RÉÉQUILIBRAGES", rebalanceValue, snapshot.HasHistoryData ? "Reequilibrages enregistres dans le journal" : isUnavailable, snapshot.HasHistoryData ? Accent : TextMuted, 24f), 3, 0);
+            stats.Controls.Add(MetricCard("SIMULATIONS", simulationValue, snapshot.HasHistoryData ? "Aucune transaction reelle" : unavailableReason, snapshot.HasHistoryData ? Accent : TextMuted, 24f), 1, 0);
+            stats.Controls.Add(MetricCard("ALERTES RANGE", alertValue, snapshot.HasHistoryData ? "Alertes enregistrees dans le journal" : unavailableReason, snapshot.HasHistoryData ? Warning : TextMuted, 24f), 2, 0);
+            stats.Controls.Add(MetricCard("RÉÉQUILIBRAGES", rebalanceValue, snapshot.HasHistoryData ? "Reequilibrages enregistres dans le journal" : unavailableReason, snapshot.HasHistoryData ? Accent : TextMuted, 24f), 3, 0);
             root.Controls.Add(stats, 0, 1);
 
             var card = CardPanel();
@@ -107,7 +106,7 @@ namespace LPGuardians
                 // The message takes the five event rows under the title.
                 var unavailableLabel = new Label
                 {
-                    Text = $"Historique reel indisponible.\n{isUnavailable}\n\nLP Guardians ne transforme pas cette absence de source en zero evenement observe.",
+                    Text = $"Historique reel indisponible.\n{unavailableReason}\n\nLP Guardians ne transforme pas cette absence de source en zero evenement observe.",
                     Dock = DockStyle.Fill,
                     AutoSize = true,
                     ForeColor = TextMuted,
