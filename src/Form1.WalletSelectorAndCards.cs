@@ -184,7 +184,7 @@ public partial class Form1 : Form
         // recorded, then the wallet page is rebuilt. Closing or cancelling does nothing.
         if (dialog.ShowDialog(this) == DialogResult.OK && !string.IsNullOrWhiteSpace(selectedWalletName))
         {
-            ShowWalletConnectionMessage(selectedWalletName!);
+            OpenWalletSettings(selectedWalletName!);
         }
     }
 
@@ -244,7 +244,7 @@ public partial class Form1 : Form
     }
 
     private void AddWalletCard(TableLayoutPanel host, int column, int row, string name, string badgeText, bool available, Color accent, string logoFileName)
-        => host.Controls.Add(WalletCard(name, badgeText, available, accent, logoFileName, (_, _) => ShowWalletConnectionMessage(name)), column, row);
+        => host.Controls.Add(WalletCard(name, badgeText, available, accent, logoFileName, (_, _) => OpenWalletSettings(name)), column, row);
 
     private Control WalletCard(string name, string badgeText, bool available, Color accent, string logoFileName, EventHandler openSettings)
     {
@@ -347,7 +347,7 @@ public partial class Form1 : Form
         return card;
     }
 
-    private void ShowWalletConnectionMessage(string walletName)
+    private void OpenWalletSettings(string walletName)
     {
         // A deliberate click on a supported wallet opens that wallet's configuration page.
         // No private key, seed phrase, WalletConnect session or signature is used.
