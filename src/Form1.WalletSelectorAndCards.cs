@@ -219,19 +219,19 @@ public partial class Form1 : Form
             bool trezorLogo = string.Equals(logoFileName, "trezor.png", StringComparison.OrdinalIgnoreCase);
             // The logo fills 48% of the tile (40% for Trezor), never less than 18 px. For size 82
             // that is 39 px, or 33 px for Trezor.
-            int adjusted = trezorLogo ? Math.Max(18, (int)Math.Round(size * 0.40)) : Math.Max(18, (int)Math.Round(size * 0.48));
-            int logoX = (size - adjusted) / 2;
+            int logoSize = trezorLogo ? Math.Max(18, (int)Math.Round(size * 0.40)) : Math.Max(18, (int)Math.Round(size * 0.48));
+            int logoX = (size - logoSize) / 2;
             // Centres the logo, then lifts it by size/32. For size 82 the normal logo sits at (21,
             // 19) and the Trezor logo at (24, 22).
-            int logoY = (size - adjusted) / 2 - Math.Max(0, size / 32);
+            int logoY = (size - logoSize) / 2 - Math.Max(0, size / 32);
             if (trezorLogo)
             {
                 using SolidBrush trezorGreen = new SolidBrush(Color.FromArgb(45, 220, 90));
                 // The green disc extends 7 px past the logo on every side. For size 82 with Trezor
                 // it is drawn at (17, 15) and is 47 px across.
-                g.FillEllipse(trezorGreen, logoX - 7, logoY - 7, adjusted + 14, adjusted + 14);
+                g.FillEllipse(trezorGreen, logoX - 7, logoY - 7, logoSize + 14, logoSize + 14);
             }
-            g.DrawImage(walletImage, new Rectangle(logoX, logoY, adjusted, adjusted));
+            g.DrawImage(walletImage, new Rectangle(logoX, logoY, logoSize, logoSize));
             // The shield is drawn last over the full tile, so it overlays the logo and any disc
             // beneath it.
             g.DrawImage(shieldImage, new Rectangle(0, 0, size, size));
