@@ -132,7 +132,7 @@ public partial class Form1 : Form
             var lp = new Label { Dock = DockStyle.Fill, Text = $"ALLOCATION\n\n{allocationText}\n\nRANGE\n\nÉtat                              {rangeText}\nDélai de sécurité                 {delayText}\nAuto-rééquilibrage                {rebalanceText}", ForeColor = TextMuted, Font = new Font("Segoe UI", 10.5f), Padding = new Padding(0, 12, 20, 0) };
             posGrid.Controls.Add(lp, 0, 0);
 
-            var depends = new Panel { Dock = DockStyle.Fill, BackColor = Panel2, Padding = new Padding(20), Margin = new Padding(12, 0, 0, 0) };
+            var decisionPanel = new Panel { Dock = DockStyle.Fill, BackColor = Panel2, Padding = new Padding(20), Margin = new Padding(12, 0, 0, 0) };
             var decisionRoot = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 3, BackColor = Panel2, Margin = new Padding(0), Padding = new Padding(0) };
             decisionRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 66));
             decisionRoot.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
@@ -153,8 +153,8 @@ public partial class Form1 : Form
                 : "Données de range insuffisantes pour attribuer un niveau de risque Guardian.";
             var rangeState = !_snapshot.HasRangeStateData ? "État de range source indisponible." : _snapshot.Position.IsInRange ? "La position reste dans sa range active." : "La position est actuellement hors de sa range active.";
             decisionRoot.Controls.Add(new Label { Text = $"{riskText}\n{rangeState}\n\nDécision actuelle : {decision.Summary}", Dock = DockStyle.Fill, Padding = new Padding(0, 8, 0, 0), ForeColor = TextMuted, Font = new Font("Segoe UI", 10.5f) }, 0, 2);
-            depends.Controls.Add(decisionRoot);
-            posGrid.Controls.Add(depends, 1, 0);
+            decisionPanel.Controls.Add(decisionRoot);
+            posGrid.Controls.Add(decisionPanel, 1, 0);
 
             detailRoot.Controls.Add(posGrid, 0, 2);
             detailCard.Controls.Add(detailRoot);
