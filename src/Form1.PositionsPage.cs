@@ -162,8 +162,7 @@ public partial class Form1 : Form
 
             // The operations panel takes the fixed 170 px bottom row whatever the detail card
             // needs above it.
-            var detailsPanel = BuildPositionOperationsPanel();
-            root.Controls.Add(detailsPanel, 0, 3);
+            root.Controls.Add(BuildPositionOperationsPanel(), 0, 3);
             return page;
         }
 
