@@ -97,7 +97,6 @@ public partial class Form1 : Form
             Font = new Font("Segoe UI", 10.5f)
         });
 
-        const int labBadgeRightMargin = 0;
         // The null-forgiving operator asserts that Badge returns a control here; Width and
         // Location are set on it right away.
         var labBadge = Badge("MODE SIMULATION", Warning)!;
@@ -106,7 +105,7 @@ public partial class Form1 : Form
         // from getting a negative X. The Resize handler re-applies the right-aligned position once
         // the real width is known.
         labBadge.Location = new Point(
-            Math.Max(labBadgeRightMargin, header.ClientSize.Width - labBadge.Width),
+            Math.Max(0, header.ClientSize.Width - labBadge.Width),
             12);
         labBadge.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         header.Resize += (_, _) =>
