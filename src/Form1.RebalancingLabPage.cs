@@ -97,9 +97,7 @@ public partial class Form1 : Form
             Font = new Font("Segoe UI", 10.5f)
         });
 
-        // The null-forgiving operator asserts that Badge returns a control here; Width and
-        // Location are set on it right away.
-        var labBadge = Badge("MODE SIMULATION", Warning)!;
+        var labBadge = Badge("MODE SIMULATION", Warning);
         labBadge.Width = 160;
         // The header's ClientSize may still be zero before layout, so Math.Max keeps the badge
         // from getting a negative X. The Resize handler re-applies the right-aligned position once
