@@ -164,7 +164,7 @@ namespace LPGuardians
                 // The initial label divides in decimal, but the ValueChanged label divides by the
                 // int scale, so the two can round differently.
                 Label status = Title(title + " : " + (value / (decimal)scale) + " " + unit, y);
-                var slider = new NumericUpDown { Left = 24, Top = y + 28, Width = 500, Minimum = min, Maximum = max, Value = value, DecimalPlaces = scale == 1 ? 0 : 1, Increment = scale == 1 ? 1 : 1, BackColor = Panel, ForeColor = TextMain };
+                var slider = new NumericUpDown { Left = 24, Top = y + 28, Width = 500, Minimum = min, Maximum = max, Value = value, DecimalPlaces = scale == 1 ? 0 : 1, Increment = 1, BackColor = Panel, ForeColor = TextMain };
                 slider.ValueChanged += (_, __) => { set(slider); status.Text = title + " : " + (slider.Value / scale) + " " + unit; };
                 dialog.Controls.Add(status);
                 control = slider;
