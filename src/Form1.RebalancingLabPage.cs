@@ -97,16 +97,13 @@ public partial class Form1 : Form
             Font = new Font("Segoe UI", 10.5f)
         });
 
-        const int labBadgeRightMargin = 0;
-        // The null-forgiving operator asserts that Badge returns a control here; Width and
-        // Location are set on it right away.
-        var labBadge = Badge("MODE SIMULATION", Warning)!;
+        var labBadge = Badge("MODE SIMULATION", Warning);
         labBadge.Width = 160;
         // The header's ClientSize may still be zero before layout, so Math.Max keeps the badge
         // from getting a negative X. The Resize handler re-applies the right-aligned position once
         // the real width is known.
         labBadge.Location = new Point(
-            Math.Max(labBadgeRightMargin, header.ClientSize.Width - labBadge.Width),
+            Math.Max(0, header.ClientSize.Width - labBadge.Width),
             12);
         labBadge.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         header.Resize += (_, _) =>
@@ -693,7 +690,7 @@ public partial class Form1 : Form
             Margin = new Padding(0, 8, 0, 0),
             FlatStyle = FlatStyle.Flat,
             BackColor = Accent,
-            ForeColor = Color.FromArgb(8, 18, 12),
+            ForeColor = AccentText,
             Font = new Font("Segoe UI Semibold", 11, FontStyle.Bold),
             Cursor = Cursors.Hand
         };
