@@ -33,7 +33,7 @@ public class MissingHostsKrystalPoolsAndSwapTests
         Assert.True(top.TvlUsd > 10_000_000m && top.Stats24h.VolumeUsd > 0m && top.Stats30d.ObservedApr > 0m);
         Assert.Equal(DataSourceAvailability.Available, source.Status.Availability);
 
-        // The settings dialog reads an empty chain list as a refused key (Form1.19.cs); a pool search throws the reason.
+        // The settings dialog reads an empty chain list as a refused key (Form1.GuardianSettingsDialogs.cs); a pool search throws the reason.
         configuration.ApiKey = "not-the-key";
         Assert.Empty(await source.GetSupportedChainsAsync());
         Assert.Equal(DataSourceAvailability.Unavailable, source.Status.Availability);
@@ -58,7 +58,7 @@ public class MissingHostsKrystalPoolsAndSwapTests
         var source = new KrystalPoolHistoricalReadOnlySource(configuration);
         DateTimeOffset end = DateTimeOffset.FromUnixTimeSeconds(DateTimeOffset.UtcNow.ToUnixTimeSeconds()), start = end.AddDays(-30);
 
-        // The window the pool detail asks for (Form1.18.cs): daily points over the whole 30 days, so the pool study
+        // The window the pool detail asks for (Form1.FirstPositionPoolSearch.cs): daily points over the whole 30 days, so the pool study
         // has its 30-day change.
         var history = await source.GetHistoryAsync(8453, UniswapPool, start, end);
         Assert.True(history.IsAvailable, history.UnavailableReason);
