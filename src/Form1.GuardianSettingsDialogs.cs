@@ -84,11 +84,11 @@ public partial class Form1 : Form
 
         // Stored delays are turned into whole hours with the given default, then clamped into this
         // control's 6..168 range, since setting Value outside it throws.
-        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = Math.Clamp(NuinHours(current.SafetyDelay, 24), 6, 168), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 259), Width = 120 };
+        var safetyDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 6, Maximum = 168, Value = Math.Clamp(WholeHoursOrDefault(current.SafetyDelay, 24), 6, 168), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 259), Width = 120 };
         var rebalanceCheck = new CheckBox { Text = "Autoriser Guardian à recentrer le range (simulation)", Checked = current.RebalanceWhenOutOfRange, BackColor = Bg, ForeColor = TextMain, Location = new Point(18, 292), Width = 500};
         // Same conversion for the out-of-range confirmation delay, with a default of 15 and an
         // allowed range of 5..120 hours.
-        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = Math.Clamp(NuinHours(current.OutOfRangeConfirmationDelay, 15), 5, 120), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 322), Width = 120};
+        var confirmationDelayHours = new NumericUpDown { DecimalPlaces = 0, Minimum = 5, Maximum = 120, Value = Math.Clamp(WholeHoursOrDefault(current.OutOfRangeConfirmationDelay, 15), 5, 120), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 322), Width = 120};
         var maxCost = new NumericUpDown { DecimalPlaces = 2, Minimum = 0, Maximum = 100000, Value = Math.Clamp(current.MaxEstimatedTransitionCostUsd, 0, 100000), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 352), Width = 120};
         var maxSlippage = new NumericUpDown { DecimalPlaces = 1, Minimum = 0, Maximum = 5, Value = Math.Clamp(current.MaxSlippagePercent, 0, 5), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 382), Width = 120};
         card.Controls.Add(FieldLabel("Délai avant de penser au prochain repositionnement (h)", 264)); card.Controls.Add(safetyDelayHours);
@@ -685,7 +685,7 @@ public partial class Form1 : Form
     /// <summary>
     /// A stored delay in whole hours; a zero or negative delay gives the default.
     /// </summary>
-    private static decimal NuinHours(TimeSpan delay, decimal defaultHours)
+    private static decimal WholeHoursOrDefault(TimeSpan delay, decimal defaultHours)
         => delay > TimeSpan.Zero ? Math.Round((decimal)delay.TotalHours) : defaultHours;
 
     /// <summary>
