@@ -93,7 +93,7 @@ public partial class Form1 : Form
         // Address priority: the edited profile, then the saved global address (edit mode only),
         // then the Krystal configuration address if it passes EVM validation (edit mode only),
         // otherwise empty.
-        var walletName = editingWalletProfile != null
+        var initialWalletAddress = editingWalletProfile != null
             ? editingWalletProfile.Address
             : !watchOnlyWalletView && settings.HasWalletAddress ? settings.WalletAddress
             : !watchOnlyWalletView && EvmAddressValidator.IsValid(_krystalConfiguration.WalletAddress)
@@ -105,9 +105,9 @@ public partial class Form1 : Form
         var walletProfileName = new TextBox { Dock = DockStyle.Top, Text = editingWalletProfile?.Name ?? (watchOnlyWalletView ? $"{selectedWalletType} {settings.WalletProfiles.Count(w => w.WalletType == selectedWalletType) + 1}" : "Wallet principal"), BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Segoe UI", 10), Margin = new(0, 4, 0, 8) };
         walletLayout.Controls.Add(walletProfileName);
         walletLayout.Controls.Add(new Label { Text = "Adresse publique EVM 0x...", AutoSize = true, ForeColor = TextMuted, Margin = new(0, 4, 0, 0) });
-        var walletAddress = new TextBox { Dock = DockStyle.Top, Text = walletName, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 10), Margin = new(0, 4, 0, 8) };
+        var walletAddress = new TextBox { Dock = DockStyle.Top, Text = initialWalletAddress, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 10), Margin = new(0, 4, 0, 8) };
         walletLayout.Controls.Add(walletAddress);
-        var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(walletName) ? Accent : Warning, Text = EvmAddressValidator.IsValid(walletName) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
+        var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(initialWalletAddress) ? Accent : Warning, Text = EvmAddressValidator.IsValid(initialWalletAddress) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
         walletLayout.Controls.Add(walletStatus);
         // The saved chain, until another network is picked in the list below.
         var selectedWalletChainId = editingWalletProfile?.ChainId > 0
