@@ -159,16 +159,16 @@ public partial class Form1
         => token is null ? $"{symbol}: non détecté dans la réponse"
             : token.ValueUsd is null ? $"{symbol}: {token.DisplayAmount}" : $"{symbol}: {token.DisplayAmount} (~${token.ValueUsd:0.##})";
 
-    private bool CouldStillBeCurrent(ref ApprovalFollowUp context)
-        => PositionSelectionContinuationPolicy.IsStillCurrent(context.operation.PositionKey, _dataProvider.ActivePositionKey);
+    private bool CouldStillBeCurrent(ref PositionOperationContext context)
+        => PositionSelectionContinuationPolicy.IsStillCurrent(context.Operation.PositionKey, _dataProvider.ActivePositionKey);
 
     private bool IsSamePositionOperationContext(LiquidityPositionOperationSnapshot operation)
     {
-        var context = new ApprovalFollowUp(operation);
+        var context = new PositionOperationContext(operation);
         return CouldStillBeCurrent(ref context);
     }
 
-    private record struct ApprovalFollowUp(LiquidityPositionOperationSnapshot operation);
+    private record struct PositionOperationContext(LiquidityPositionOperationSnapshot Operation);
 
     private sealed class PositionSelectorItem
     {
