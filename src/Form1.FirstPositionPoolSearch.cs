@@ -142,7 +142,7 @@ namespace LPGuardians
             {
                 string token0Label = string.IsNullOrWhiteSpace(selected.Pool.Token0.Symbol) ? "token0" : selected.Pool.Token0.Symbol;
                 string token1Label = string.IsNullOrWhiteSpace(selected.Pool.Token1.Symbol) ? "token1" : selected.Pool.Token1.Symbol;
-                poolWalletBalances.Text = $"AVOIRS WALLET • {FormatApprovalTokenBalance(token0Balance, token0Label)} • {FormatApprovalTokenBalance(token1Balance, token1Label)} • non engagés automatiquement";
+                poolWalletBalances.Text = $"AVOIRS WALLET • {FormatWalletTokenBalance(token0Balance, token0Label)} • {FormatWalletTokenBalance(token1Balance, token1Label)} • non engagés automatiquement";
                 poolWalletBalances.ForeColor = TextMuted;
             }
             string poolSimulationPreview;

@@ -155,7 +155,7 @@ public partial class Form1
 
     private static readonly TimeSpan WalletBalanceUiReuseWindow = TimeSpan.FromSeconds(15);
 
-    internal static string FormatApprovalTokenBalance(WalletTokenBalanceSnapshot? token, string symbol)
+    internal static string FormatWalletTokenBalance(WalletTokenBalanceSnapshot? token, string symbol)
         => token is null ? $"{symbol}: non détecté dans la réponse"
             : token.ValueUsd is null ? $"{symbol}: {token.DisplayAmount}" : $"{symbol}: {token.DisplayAmount} (~${token.ValueUsd:0.##})";
 
