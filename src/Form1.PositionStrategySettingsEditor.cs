@@ -121,13 +121,13 @@ namespace LPGuardians
                 : string.Equals(current.FeeTargetTokenSymbol, token1, StringComparison.OrdinalIgnoreCase)
                     ? 2 : 0;
 
-            void UpdateStrategyGoalVisibility()
+            void UpdateAccumulationTokenEnabled()
             {
                 accumulationToken.Enabled = strategyGoal.SelectedIndex == 1;
             }
 
-            strategyGoal.SelectedIndexChanged += (_, _) => UpdateStrategyGoalVisibility();
-            UpdateStrategyGoalVisibility();
+            strategyGoal.SelectedIndexChanged += (_, _) => UpdateAccumulationTokenEnabled();
+            UpdateAccumulationTokenEnabled();
 
             var rangeWidth = PositionSettingNumeric(1M, 100M, current.TargetRangeWidthPercent, 1, 1M, "%");
             var alertThreshold = PositionSettingNumeric(0M, 50M, current.RangeAlertThresholdPercent, 1, 1M, "%");
