@@ -215,7 +215,7 @@ public partial class Form1 : Form
         var syncInterval = new NumericUpDown { Minimum = 1, Maximum = 60, Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 1, 60), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         automationLayout.Controls.Add(syncEnabled, 0, 1); automationLayout.Controls.Add(syncInterval, 1, 1);
         var intervalLabel = new Label { Text = "Intervalle (minutes)", AutoSize = true, ForeColor = TextMuted }; automationLayout.Controls.Add(intervalLabel, 0, 2); automationLayout.SetColumnSpan(intervalLabel, 2);
-        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsVisibility.
+        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsEnabled.
         var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var marketConfidence = new NumericUpDown { Minimum = 60, Maximum = 95, Value = Math.Clamp(settings.MinimumMarketRegimeConfidence, 60, 95), Width = 90, BackColor = Panel2, ForeColor = TextMain };
@@ -223,10 +223,10 @@ public partial class Form1 : Form
         // is 0.5.
         var marketRangeChange = new NumericUpDown { Minimum = .5M, Maximum = 25M, DecimalPlaces = 2, Increment = .5M, Value = (decimal)Math.Clamp(settings.MinimumMarketRangeChangePercent, .5, 25), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         // The market thresholds only apply while the market-range adjustment is on.
-        void RefreshAutomationFieldsVisibility() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
-        RefreshAutomationFieldsVisibility();
-        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
-        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
+        void RefreshAutomationFieldsEnabled() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
+        RefreshAutomationFieldsEnabled();
+        autoRebalance.Click += (_, _) => RefreshAutomationFieldsEnabled();
+        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsEnabled();
         // Always checked and disabled, so every value read from it at save is true.
         var holidaySimulationOnly = new CheckBox { Text = "Simulation uniquement - aucune transaction reelle", Checked = true, AutoSize = true, ForeColor = TextMuted, BackColor = Panel, Enabled = false };
         automationLayout.Controls.Add(autoRebalance, 0, 3); automationLayout.SetColumnSpan(autoRebalance, 2);
