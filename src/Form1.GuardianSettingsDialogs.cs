@@ -609,10 +609,9 @@ public partial class Form1 : Form
         krystalStatus.ForeColor = TextMuted;
         try
         {
-            var key = typed;
             var source = new KrystalPoolDiscoveryReadOnlySource(new KrystalReadOnlyConfiguration
             {
-                ApiKey = key,
+                ApiKey = typed,
                 WalletAddress = NormalizeInteractiveWalletAddress(walletAddress),
                 ChainId = selectedWalletChainId
             });
