@@ -107,8 +107,7 @@ namespace LPGuardians
                 token0,
                 StringComparison.OrdinalIgnoreCase)
                 ? 0
-                : string.Equals(current.AccumulationTokenSymbol, token1, StringComparison.OrdinalIgnoreCase)
-                    ? 1 : 1;
+                : 1;
 
             var feeTargetToken = PositionSettingCombo();
             feeTargetToken.Items.AddRange(new object[] { "Aucun objectif", token0, token1 });
