@@ -337,7 +337,7 @@ namespace LPGuardians
             // clamped first. Out-of-range settings are therefore shown, and saved, at the nearest
             // bound.
             value = Math.Clamp(value, minimum, maximum);
-            var input = new NumericUpDown
+            return new NumericUpDown
             {
                 Dock = DockStyle.Fill,
                 Minimum = minimum,
@@ -353,7 +353,6 @@ namespace LPGuardians
                 Font = new Font("Segoe UI Semibold", 11F, FontStyle.Bold),
                 Margin = new Padding(10, 8, 0, 8)
             };
-            return input;
         }
 
         private ComboBox PositionSettingCombo()
