@@ -98,8 +98,8 @@ public partial class Form1 : Form
         retour.FlatAppearance.BorderSize = 0; retour.Click += (_, _) => ShowPage("setup");
         actions.Controls.Add(prepare); actions.Controls.Add(retour);
         form.Controls.Add(actions, 0, 4); form.SetColumnSpan(actions, 2);
-        var h = new Label { Text = "MODE GUIDÉ GUARDIAN • Si vous choisissez \"Je ne sais pas\", Guardian utilise un profil de départ prudent et équilibré pour classer les pools et proposer une plage automatique en simulation.", Dock = DockStyle.Fill, ForeColor = Accent, BackColor = Panel, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Font = new WinFont("Segoe UI Semibold", 9.5F, FontStyle.Bold), Padding = new Padding(20, 0, 20, 0), Margin = new Padding(0) };
-        form.Controls.Add(h, 0, 5); form.SetColumnSpan(h, 2);
+        var hint = new Label { Text = "MODE GUIDÉ GUARDIAN • Si vous choisissez \"Je ne sais pas\", Guardian utilise un profil de départ prudent et équilibré pour classer les pools et proposer une plage automatique en simulation.", Dock = DockStyle.Fill, ForeColor = Accent, BackColor = Panel, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Font = new WinFont("Segoe UI Semibold", 9.5F, FontStyle.Bold), Padding = new Padding(20, 0, 20, 0), Margin = new Padding(0) };
+        form.Controls.Add(hint, 0, 5); form.SetColumnSpan(hint, 2);
         layout.Controls.Add(form, 0, 2);
 
         var rightPanel = new Panel { Dock = DockStyle.Fill, BackColor = Bg, Padding = new Padding(2, 8, 0, 0), Margin = new Padding(0) };
