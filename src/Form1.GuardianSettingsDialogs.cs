@@ -68,8 +68,7 @@ public partial class Form1 : Form
         // token1 directly does not update token0, so the saved pair can differ from 100.
         token0Allocation.ValueChanged += (_, _) =>
         {
-            var value = 100 - token0Allocation.Value;
-            token1Allocation.Value = Math.Clamp(value, token1Allocation.Minimum, token1Allocation.Maximum);
+            token1Allocation.Value = Math.Clamp(100 - token0Allocation.Value, token1Allocation.Minimum, token1Allocation.Maximum);
         };
 
         var rangeWidth = new NumericUpDown { DecimalPlaces = 1, Minimum = 0.1M, Maximum = 80, Value = Math.Clamp(current.TargetRangeWidthPercent, 0.1M, 80), BackColor = Panel2, ForeColor = TextMain, Location = new Point(238, 199), Width = 120};
