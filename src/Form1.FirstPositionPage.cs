@@ -191,7 +191,7 @@ public partial class Form1 : Form
         detailLayout.Controls.Add(poolDetailBody, 0, 5);
         poolDetail.Controls.Add(detailLayout);
         resultLayout.Controls.Add(poolDetail, 0, 2);
-        // The search and detail code is shared with RenderSelectedPool; the view also holds the
+        // The search and detail code is shared with BuildPoolSearchResults; the view also holds the
         // detail load counter of this page instance.
         var poolView = new PoolSearchView(result, poolGrid, poolDetail, poolDetailTitle, poolDetailStatus, poolDetailScores, poolGuardianRange, poolEntryCosts, poolWalletBalances, poolDetailBody);
         // Shown results are cleared; a search still running is dropped by its own context check.

@@ -15,7 +15,7 @@ namespace LPGuardians
         /// search button and the row selection to them; the controls are only added to the host at
         /// the end, after both handlers exist.
         /// </summary>
-        private void RenderSelectedPool(Panel host, TextBox target, ComboBox objective, NumericUpDown capital, Label result, Button prepare)
+        private void BuildPoolSearchResults(Panel host, TextBox target, ComboBox objective, NumericUpDown capital, Label result, Button prepare)
         {
             int selectedChainId = GetSearchChainId();
             var poolGrid = new DataGridView { Location = new System.Drawing.Point(16, 136), Width = 748, Height = 250, BackgroundColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.None, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, Visible = false };
