@@ -78,10 +78,10 @@ public partial class Form1 : Form
         betaTesterLayout.Controls.Add(new Label { Text = "Identifiant anonyme de cette installation beta. Communiquez-le avec vos retours ; ne transmettez jamais de seed phrase, cle privee ou secret.", AutoSize = true, MaximumSize = new(650, 0), ForeColor = TextMuted, Margin = new(0, 0, 0, 8) });
         // The ID was already set when the dialog opened, so the fallback branch only runs if
         // BetaTesterId becomes empty in between; a value made here is displayed but never saved.
-        var generatedBetaTesterId = string.IsNullOrWhiteSpace(settings.BetaTesterId)
+        var displayedBetaTesterId = string.IsNullOrWhiteSpace(settings.BetaTesterId)
             ? "TORLATOR-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant()
             : settings.BetaTesterId.Trim();
-        var betaTesterId = new TextBox { Dock = DockStyle.Top, Text = generatedBetaTesterId, ReadOnly = true, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 11), Margin = new(0, 4, 0, 6) };
+        var betaTesterId = new TextBox { Dock = DockStyle.Top, Text = displayedBetaTesterId, ReadOnly = true, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 11), Margin = new(0, 4, 0, 6) };
         betaTesterLayout.Controls.Add(betaTesterId);
         content.Controls.Add(betaTesterPanel);
 
