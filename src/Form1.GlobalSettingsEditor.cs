@@ -78,10 +78,10 @@ public partial class Form1 : Form
         betaTesterLayout.Controls.Add(new Label { Text = "Identifiant anonyme de cette installation beta. Communiquez-le avec vos retours ; ne transmettez jamais de seed phrase, cle privee ou secret.", AutoSize = true, MaximumSize = new(650, 0), ForeColor = TextMuted, Margin = new(0, 0, 0, 8) });
         // The ID was already set when the dialog opened, so the fallback branch only runs if
         // BetaTesterId becomes empty in between; a value made here is displayed but never saved.
-        var generatedBetaTesterId = string.IsNullOrWhiteSpace(settings.BetaTesterId)
+        var displayedBetaTesterId = string.IsNullOrWhiteSpace(settings.BetaTesterId)
             ? "TORLATOR-" + Guid.NewGuid().ToString("N")[..8].ToUpperInvariant()
             : settings.BetaTesterId.Trim();
-        var betaTesterId = new TextBox { Dock = DockStyle.Top, Text = generatedBetaTesterId, ReadOnly = true, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 11), Margin = new(0, 4, 0, 6) };
+        var betaTesterId = new TextBox { Dock = DockStyle.Top, Text = displayedBetaTesterId, ReadOnly = true, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 11), Margin = new(0, 4, 0, 6) };
         betaTesterLayout.Controls.Add(betaTesterId);
         content.Controls.Add(betaTesterPanel);
 
@@ -93,7 +93,7 @@ public partial class Form1 : Form
         // Address priority: the edited profile, then the saved global address (edit mode only),
         // then the Krystal configuration address if it passes EVM validation (edit mode only),
         // otherwise empty.
-        var walletName = editingWalletProfile != null
+        var initialWalletAddress = editingWalletProfile != null
             ? editingWalletProfile.Address
             : !watchOnlyWalletView && settings.HasWalletAddress ? settings.WalletAddress
             : !watchOnlyWalletView && EvmAddressValidator.IsValid(_krystalConfiguration.WalletAddress)
@@ -105,9 +105,9 @@ public partial class Form1 : Form
         var walletProfileName = new TextBox { Dock = DockStyle.Top, Text = editingWalletProfile?.Name ?? (watchOnlyWalletView ? $"{selectedWalletType} {settings.WalletProfiles.Count(w => w.WalletType == selectedWalletType) + 1}" : "Wallet principal"), BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Segoe UI", 10), Margin = new(0, 4, 0, 8) };
         walletLayout.Controls.Add(walletProfileName);
         walletLayout.Controls.Add(new Label { Text = "Adresse publique EVM 0x...", AutoSize = true, ForeColor = TextMuted, Margin = new(0, 4, 0, 0) });
-        var walletAddress = new TextBox { Dock = DockStyle.Top, Text = walletName, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 10), Margin = new(0, 4, 0, 8) };
+        var walletAddress = new TextBox { Dock = DockStyle.Top, Text = initialWalletAddress, BackColor = Panel2, ForeColor = TextMain, BorderStyle = BorderStyle.FixedSingle, Font = new("Consolas", 10), Margin = new(0, 4, 0, 8) };
         walletLayout.Controls.Add(walletAddress);
-        var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(walletName) ? Accent : Warning, Text = EvmAddressValidator.IsValid(walletName) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
+        var walletStatus = new Label { AutoSize = true, ForeColor = EvmAddressValidator.IsValid(initialWalletAddress) ? Accent : Warning, Text = EvmAddressValidator.IsValid(initialWalletAddress) ? "Adresse valide - observation read-only" : "Aucune adresse publique configuree" };
         walletLayout.Controls.Add(walletStatus);
         // The saved chain, until another network is picked in the list below.
         var selectedWalletChainId = editingWalletProfile?.ChainId > 0
@@ -215,7 +215,7 @@ public partial class Form1 : Form
         var syncInterval = new NumericUpDown { Minimum = 1, Maximum = 60, Value = Math.Clamp(settings.WalletSyncIntervalMinutes, 1, 60), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         automationLayout.Controls.Add(syncEnabled, 0, 1); automationLayout.Controls.Add(syncInterval, 1, 1);
         var intervalLabel = new Label { Text = "Intervalle (minutes)", AutoSize = true, ForeColor = TextMuted }; automationLayout.Controls.Add(intervalLabel, 0, 2); automationLayout.SetColumnSpan(intervalLabel, 2);
-        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsVisibility.
+        // A click toggles the box, then its Click handler runs RefreshAutomationFieldsEnabled.
         var autoRebalance = new CheckBox { Text = "Mode vacances - surveillance et preparation automatique de simulations", Checked = settings.AutoRebalanceEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var autoMarketRange = new CheckBox { Text = "Ajustement automatique des ranges selon le marche (simulation)", Checked = settings.AutoMarketRangeAdjustmentEnabled, AutoSize = true, ForeColor = TextMain, BackColor = Panel, Enabled = true, ThreeState = false, FlatStyle = FlatStyle.Standard };
         var marketConfidence = new NumericUpDown { Minimum = 60, Maximum = 95, Value = Math.Clamp(settings.MinimumMarketRegimeConfidence, 60, 95), Width = 90, BackColor = Panel2, ForeColor = TextMain };
@@ -223,10 +223,10 @@ public partial class Form1 : Form
         // is 0.5.
         var marketRangeChange = new NumericUpDown { Minimum = .5M, Maximum = 25M, DecimalPlaces = 2, Increment = .5M, Value = (decimal)Math.Clamp(settings.MinimumMarketRangeChangePercent, .5, 25), Width = 90, BackColor = Panel2, ForeColor = TextMain };
         // The market thresholds only apply while the market-range adjustment is on.
-        void RefreshAutomationFieldsVisibility() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
-        RefreshAutomationFieldsVisibility();
-        autoRebalance.Click += (_, _) => RefreshAutomationFieldsVisibility();
-        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsVisibility();
+        void RefreshAutomationFieldsEnabled() => marketConfidence.Enabled = marketRangeChange.Enabled = autoMarketRange.Checked;
+        RefreshAutomationFieldsEnabled();
+        autoRebalance.Click += (_, _) => RefreshAutomationFieldsEnabled();
+        autoMarketRange.Click += (_, _) => RefreshAutomationFieldsEnabled();
         // Always checked and disabled, so every value read from it at save is true.
         var holidaySimulationOnly = new CheckBox { Text = "Simulation uniquement - aucune transaction reelle", Checked = true, AutoSize = true, ForeColor = TextMuted, BackColor = Panel, Enabled = false };
         automationLayout.Controls.Add(autoRebalance, 0, 3); automationLayout.SetColumnSpan(autoRebalance, 2);

@@ -155,20 +155,20 @@ public partial class Form1
 
     private static readonly TimeSpan WalletBalanceUiReuseWindow = TimeSpan.FromSeconds(15);
 
-    internal static string FormatApprovalTokenBalance(WalletTokenBalanceSnapshot? token, string symbol)
+    internal static string FormatWalletTokenBalance(WalletTokenBalanceSnapshot? token, string symbol)
         => token is null ? $"{symbol}: non détecté dans la réponse"
             : token.ValueUsd is null ? $"{symbol}: {token.DisplayAmount}" : $"{symbol}: {token.DisplayAmount} (~${token.ValueUsd:0.##})";
 
-    private bool CouldStillBeCurrent(ref ApprovalFollowUp context)
-        => PositionSelectionContinuationPolicy.IsStillCurrent(context.operation.PositionKey, _dataProvider.ActivePositionKey);
+    private bool CouldStillBeCurrent(ref PositionOperationContext context)
+        => PositionSelectionContinuationPolicy.IsStillCurrent(context.Operation.PositionKey, _dataProvider.ActivePositionKey);
 
     private bool IsSamePositionOperationContext(LiquidityPositionOperationSnapshot operation)
     {
-        var context = new ApprovalFollowUp(operation);
+        var context = new PositionOperationContext(operation);
         return CouldStillBeCurrent(ref context);
     }
 
-    private record struct ApprovalFollowUp(LiquidityPositionOperationSnapshot operation);
+    private record struct PositionOperationContext(LiquidityPositionOperationSnapshot Operation);
 
     private sealed class PositionSelectorItem
     {

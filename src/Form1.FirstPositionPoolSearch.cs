@@ -15,7 +15,7 @@ namespace LPGuardians
         /// search button and the row selection to them; the controls are only added to the host at
         /// the end, after both handlers exist.
         /// </summary>
-        private void RenderSelectedPool(Panel host, TextBox target, ComboBox objective, NumericUpDown capital, Label result, Button prepare)
+        private void BuildPoolSearchResults(Panel host, TextBox target, ComboBox objective, NumericUpDown capital, Label result, Button prepare)
         {
             int selectedChainId = GetSearchChainId();
             var poolGrid = new DataGridView { Location = new System.Drawing.Point(16, 136), Width = 748, Height = 250, BackgroundColor = Panel, ForeColor = TextMain, BorderStyle = BorderStyle.None, ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false, Visible = false };
@@ -142,7 +142,7 @@ namespace LPGuardians
             {
                 string token0Label = string.IsNullOrWhiteSpace(selected.Pool.Token0.Symbol) ? "token0" : selected.Pool.Token0.Symbol;
                 string token1Label = string.IsNullOrWhiteSpace(selected.Pool.Token1.Symbol) ? "token1" : selected.Pool.Token1.Symbol;
-                poolWalletBalances.Text = $"AVOIRS WALLET • {FormatApprovalTokenBalance(token0Balance, token0Label)} • {FormatApprovalTokenBalance(token1Balance, token1Label)} • non engagés automatiquement";
+                poolWalletBalances.Text = $"AVOIRS WALLET • {FormatWalletTokenBalance(token0Balance, token0Label)} • {FormatWalletTokenBalance(token1Balance, token1Label)} • non engagés automatiquement";
                 poolWalletBalances.ForeColor = TextMuted;
             }
             string poolSimulationPreview;

@@ -107,8 +107,7 @@ namespace LPGuardians
                 token0,
                 StringComparison.OrdinalIgnoreCase)
                 ? 0
-                : string.Equals(current.AccumulationTokenSymbol, token1, StringComparison.OrdinalIgnoreCase)
-                    ? 1 : 1;
+                : 1;
 
             var feeTargetToken = PositionSettingCombo();
             feeTargetToken.Items.AddRange(new object[] { "Aucun objectif", token0, token1 });
@@ -121,13 +120,13 @@ namespace LPGuardians
                 : string.Equals(current.FeeTargetTokenSymbol, token1, StringComparison.OrdinalIgnoreCase)
                     ? 2 : 0;
 
-            void UpdateStrategyGoalVisibility()
+            void UpdateAccumulationTokenEnabled()
             {
                 accumulationToken.Enabled = strategyGoal.SelectedIndex == 1;
             }
 
-            strategyGoal.SelectedIndexChanged += (_, _) => UpdateStrategyGoalVisibility();
-            UpdateStrategyGoalVisibility();
+            strategyGoal.SelectedIndexChanged += (_, _) => UpdateAccumulationTokenEnabled();
+            UpdateAccumulationTokenEnabled();
 
             var rangeWidth = PositionSettingNumeric(1M, 100M, current.TargetRangeWidthPercent, 1, 1M, "%");
             var alertThreshold = PositionSettingNumeric(0M, 50M, current.RangeAlertThresholdPercent, 1, 1M, "%");
@@ -338,7 +337,7 @@ namespace LPGuardians
             // clamped first. Out-of-range settings are therefore shown, and saved, at the nearest
             // bound.
             value = Math.Clamp(value, minimum, maximum);
-            var input = new NumericUpDown
+            return new NumericUpDown
             {
                 Dock = DockStyle.Fill,
                 Minimum = minimum,
@@ -354,7 +353,6 @@ namespace LPGuardians
                 Font = new Font("Segoe UI Semibold", 11F, FontStyle.Bold),
                 Margin = new Padding(10, 8, 0, 8)
             };
-            return input;
         }
 
         private ComboBox PositionSettingCombo()
